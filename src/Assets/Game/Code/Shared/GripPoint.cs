@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Code.Shared
+{
+    public class GripPoint : MonoBehaviour
+    {
+    }
+}

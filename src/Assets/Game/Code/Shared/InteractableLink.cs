@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Code.Shared
+{
+    public class InteractableLink : MonoBehaviour
+    {
+        public IInteractable Interactable { get; set; } = null;
+    }
+}

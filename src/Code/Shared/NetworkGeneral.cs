@@ -1,0 +1,75 @@
+using LiteEntitySystem;
+using LiteEntitySystem.Internal;
+using UnityEngine;
+
+namespace Code.Shared
+{
+    public static class NetworkGeneral
+    {
+        // Fixed simulation rate.
+        public const int TicksPerSecond = 20;
+        public const float SecondsPerTick = 1f / TicksPerSecond;
+
+        // Build sha read from StreamingAssets; part of the game key so different builds do not match.
+        private static string _buildSha;
+        public static string BuildSha => _buildSha ?? (_buildSha = ResolveBuildSha());
+        public static string CurrentGameKey => "Wrong Warp " + BuildSha;
+
+        private static string ResolveBuildSha()
+        {
+            var path = System.IO.Path.Combine(Application.streamingAssetsPath, "build-sha.txt");
+            return System.IO.File.ReadAllText(path).Trim();
+        }
+
+        public static void RegisterNetworkFieldTypes()
+        {
+            // Interpolation behavior is chosen by the snapshotted type, not entity logic:
+            // vectors and quaternions blend positional fields smoothly between authoritative states.
+            EntityManager.RegisterFieldType<Vector3>(Vector3.Lerp);
+            EntityManager.RegisterFieldType<Vector2>(Vector2.Lerp);
+            EntityManager.RegisterFieldType<Quaternion>(Quaternion.Slerp);
+            EntityManager.RegisterFieldType<CompressedQuaternion>(CompressedQuaternion.Slerp);
+            EntityManager.RegisterFieldType<ByteAngle>(ByteAngle.Lerp);
+        }
+
+        public static EntityTypesMap<GameEntities> GetBaseEntityTypesMap(Transform gameRootTransform, byte serverId)
+        {
+            return new EntityTypesMap<GameEntities>()
+                .Register<UnityPhysicsManager>(GameEntities.PhysicsManager,
+                    e => new UnityPhysicsManager(e).Init(gameRootTransform,  serverId))
+                .Register<BasePawnController>(GameEntities.BasePlayerController, e => new BasePawnController(e))
+                .Register<ProjectileLagCompensationBatcher>(GameEntities.ProjectileLagCompensationBatcher,
+                    e => new ProjectileLagCompensationBatcher(e))
+                .Register<SyncedRigidbodyCube>(GameEntities.SyncedRigidbodyCube,
+                    e => new SyncedRigidbodyCube(e))
+                .Register<DroppedItemEntity>(GameEntities.DroppedItemEntity, e => new DroppedItemEntity(e))
+                .Register<ChestEntity>(GameEntities.ChestEntity, e => new ChestEntity(e))
+                .Register<InventoryAccessManager>(GameEntities.InventoryAccessManager, e => new InventoryAccessManager(e))
+                .Register<PortalEntity>(GameEntities.PortalEntity, e => new PortalEntity(e))
+                .Register<RadioEntity>(GameEntities.RadioEntity, e => new RadioEntity(e))
+                .Register<Koth.KnightPawn>(GameEntities.KnightPawn, e => new Koth.KnightPawn(e))
+                .Register<HeldItemEntity>(GameEntities.HeldItemEntity, e => new HeldItemEntity(e))
+                .Register<Koth.ShotgunProjectileEntity>(GameEntities.ShotgunProjectileEntity, e => new Koth.ShotgunProjectileEntity(e))
+                .Register<Koth.TestWandProjectileEntity>(GameEntities.TestWandProjectileEntity,
+                    e => new Koth.TestWandProjectileEntity(e))
+                .Register<Koth.AbominationPawn>(GameEntities.AbominationPawn, e => new Koth.AbominationPawn(e))
+                .Register<BaseHumanoidRagdollEntity>(GameEntities.BaseHumanoidRagdollEntity, e => new BaseHumanoidRagdollEntity(e))
+                .Register<InventoryEntity>(GameEntities.InventoryEntity, e => new InventoryEntity(e))
+                .Register<Koth.SeagullPawn>(GameEntities.SeagullPawn, e => new Koth.SeagullPawn(e))
+                .Register<Koth.BeholderPawn>(GameEntities.BeholderPawn, e => new Koth.BeholderPawn(e))
+                .Register<Koth.SkeletonPawn>(GameEntities.SkeletonPawn, e => new Koth.SkeletonPawn(e))
+                .Register<Koth.TestDummyPawn>(GameEntities.TestDummyPawn, e => new Koth.TestDummyPawn(e))
+                .Register<Halls.HallsPlayerPawn>(GameEntities.HallsPlayerPawn,
+                    e => new Halls.HallsPlayerPawn(e))
+                .Register<Climber.ClimberPawn>(GameEntities.ClimberPawn, e => new Climber.ClimberPawn(e))
+                .Register<Climber.ModularCentipedePawn>(GameEntities.ModularCentipedePawn,
+                    e => new Climber.ModularCentipedePawn(e))
+                .Register<Climber.ClimberLimbSwingEntity>(GameEntities.ClimberLimbSwingEntity,
+                    e => new Climber.ClimberLimbSwingEntity(e))
+                .Register<Climber.ModularRagdollEntity>(GameEntities.ModularRagdollEntity,
+                    e => new Climber.ModularRagdollEntity(e))
+                .Register<Climber.ObserverEntity>(GameEntities.ObserverEntity,
+                    e => new Climber.ObserverEntity(e));
+        }
+    }
+}

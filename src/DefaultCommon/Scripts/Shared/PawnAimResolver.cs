@@ -1,0 +1,73 @@
+using LiteEntitySystem.Collections;
+using UnityEngine;
+
+namespace Code.Shared
+{
+    /// <summary>
+    /// Shared aim math. Owner runs it for the predicted muzzle flash/projectile; the
+    /// server runs it for the authoritative projectile fallback and for the lag-comp
+    /// rewind. Both must stay in lockstep or the predicted shot and the server's
+    /// shot diverge.
+    /// </summary>
+    public static class PawnAimResolver
+    {
+        /// <summary>
+        /// Muzzle position clamped behind whatever the owner's own aim ray hits between
+        /// head and muzzle, plus a portal-boundary clamp for a gun physically behind its
+        /// own plane.
+        ///
+        /// The ray is cast against CameraUtils.FireGeometryLayers.
+        ///
+        /// Portal test is geometric only: the segment crosses the portal while active.
+        /// A crossing pulls the muzzle back to the crossing point, 2cm short of it.
+        /// </summary>
+        public static Vector3 GetFireOrigin(
+            LiteEntitySystem.EntityManager em,
+            UnityPhysicsManager phys,
+            Vector3 head, Vector2 look, Vector3 muzzleOffset)
+        {
+            Vector3 a = head + (Quaternion.Euler(-look.y, look.x, 0) * muzzleOffset);
+            Vector3 d = a - head; float len = d.magnitude;
+            if (len < 1e-4f) return a;
+            Vector3 dir = d / len, head_w = phys.ToWorld(head);
+            if (phys.PhysicsScene.Raycast(head_w, dir, out RaycastHit aimHit, len,
+                CameraUtils.FireGeometryLayers))
+                a = head + dir * Mathf.Max(aimHit.distance - 0.01f, 0f);
+            foreach (var p in em.GetEntities<PortalEntity>()) {
+                if (p.IsActive && p.SegmentCrosses(head, a, out float t))
+                    a = Vector3.Lerp(head, a, t) - dir * 0.02f;
+            }
+            return a;
+        }
+
+        public static Vector3 ResolveAimPoint(
+            LiteEntitySystem.EntityManager em,
+            UnityPhysicsManager phys,
+            Vector3 head,
+            Vector2 look,
+            float claimedDistance,
+            bool overShoulder)
+        {
+            Quaternion aimRot = Quaternion.Euler(-look.y, look.x, 0);
+            Vector3 aimDir = aimRot * Vector3.forward,
+                aimOrigin = overShoulder
+                    ? head + CameraUtils.GetCameraOffsetFromHead(
+                        phys.PhysicsScene, phys.ToWorld(head),
+                        aimRot, CameraUtils.FireGeometryLayers)
+                    : head;
+            float max = 1000f;
+            if (phys.PhysicsScene.Raycast(phys.ToWorld(aimOrigin), aimDir, out RaycastHit surface,
+                max, CameraUtils.FireGeometryLayers))
+                max = surface.distance;
+            foreach (var p in em.GetEntities<PortalEntity>())
+            {
+                if (p.IsActive && p.SegmentCrosses(aimOrigin, aimOrigin + aimDir * max))
+                {
+                    max = 1000f;
+                    break;
+                }
+            }
+            return aimOrigin + aimDir * Mathf.Clamp(claimedDistance, 0, max);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Code.Shared
+{
+    public delegate void ItemAnimationDriver(float itemFireElapsed, float simulationTime);
+}

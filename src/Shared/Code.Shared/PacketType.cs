@@ -1,0 +1,9 @@
+namespace Code.Shared
+{
+    public enum PacketType : byte
+    {
+        EntitySystem,
+        Serialized,
+        Voice
+    }
+}

@@ -1,0 +1,7 @@
+namespace Code.Shared
+{
+    public enum SurfaceMark : byte
+    {
+        None, Blood, BulletHole, Scorch
+    }
+}

@@ -1,0 +1,7 @@
+namespace Code.Shared
+{
+    public enum TransferKind : byte
+    {
+        Pawn, Item, Projectile
+    }
+}

@@ -1,0 +1,10 @@
+namespace Code.Shared
+{
+    public enum UILayerName
+    {
+        KothHud,
+        KothEscapeMenu,
+        KothInventory,
+        ClimberHud
+    }
+}
