@@ -1,0 +1,15 @@
+namespace UnityEngine { internal class _Ns {} }
+namespace UnityEngine.UI { internal class _Ns {} }
+namespace UnityEngine.Playables { internal class _Ns {} }
+namespace UnityEngine.Rendering { internal class _Ns {} }
+namespace UnityEngine.Rendering.Universal { internal class _Ns {} }
+namespace UnityEngine.InputSystem { internal class _Ns {} }
+namespace UnityEngine.Animations { internal class _Ns {} }
+namespace UnityEngine.AddressableAssets { internal class _Ns {} }
+namespace UnityEngine.EventSystems { internal class _Ns {} }
+namespace UnityEngine.SceneManagement { internal class _Ns {} }
+namespace UnityEngine.ResourceManagement.AsyncOperations { internal class _Ns {} }
+namespace UnityEngine.ResourceManagement.ResourceProviders { internal class _Ns {} }
+namespace UnityEngine.Serialization { internal class _Ns {} }
+namespace UnityEngine.Audio { internal class _Ns {} }
+namespace TMPro { internal class _Ns {} }
