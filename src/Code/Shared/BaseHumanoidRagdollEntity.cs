@@ -229,7 +229,7 @@ namespace Code.Shared
         private void DropPart(int bodySlot, Vector3 worldPosition, Vector3 velocity)
         {
             var part = ClimberPartRegistry.PartFor(_partModel.Value, bodySlot);
-            if (part == ItemType.None)
+            if (part == ItemType.Empty)
                 return;
 
             var localPosition = _physicsManager.ToLocal(worldPosition);

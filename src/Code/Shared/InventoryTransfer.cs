@@ -197,7 +197,7 @@ namespace Code.Shared
         {
             ItemType type = stack.itemType;
             ushort count = stack.stackSize;
-            if (type == ItemType.None || count == 0)
+            if (type == ItemType.Empty || count == 0)
                 return count;
             int maxStack = ItemRegistry.Items[type].MaxStackSize;
             // merge into existing stacks first

@@ -28,7 +28,7 @@ namespace Code.Shared
                     Game = GameType.Koth,
                     Categories = ItemCategory.Weapon,
                     ItemStackImage = AddressableName.Koth__Items__Icons__Shotgun,
-                    HeldItemType = HeldItemType.KothShotgun,
+                    HeldItemType = HeldItemType.Shotgun,
                     MaxStackSize = 1,
                     MaxDurability = 6,
                     Name = "Shotgun",
@@ -40,7 +40,7 @@ namespace Code.Shared
                     Game = GameType.Koth,
                     Categories = ItemCategory.Weapon,
                     ItemStackImage = AddressableName.Koth__Items__Icons__Wand,
-                    HeldItemType = HeldItemType.KothTestWand,
+                    HeldItemType = HeldItemType.TestWand,
                     MaxStackSize = 1,
                     MaxDurability = 50,
                     Name = "Wand",
@@ -142,7 +142,7 @@ namespace Code.Shared
         private static readonly Color Broken = new Color(0.85f, 0.2f, 0.15f);
 
         public static ushort MaxOf(ItemType type)
-            => ItemRegistry.Items.TryGetValue(type, out ItemDefinition definition) ? definition.MaxDurability : 0;
+            => ItemRegistry.Items.TryGetValue(type, out ItemDefinition definition) ? definition.MaxDurability : (ushort)0;
 
         public static ushort Max(in ItemStack stack) => MaxOf(stack.itemType);
 

@@ -13,6 +13,7 @@ namespace Code.Shared
         public static event Action<DamageType, ushort> OnInjuryChanged;
         public static event Action<ushort> OnMaxHealthChanged;
         public static event Action<bool> OnTargetReachableChanged;
+        public static event Action OnPlayerDeleted;
 
         internal static void SetCurrentPawn(BasePlayablePawnLogic pawn)
         {
@@ -23,6 +24,16 @@ namespace Code.Shared
         internal static void NotifyGameTypeChanged(GameType gameType)
         {
             OnGameTypeChanged?.Invoke(gameType);
+        }
+
+        internal static void NotifyLocalPlayerEntered(BasePlayablePawnLogic pawn)
+        {
+            NotifyGameTypeChanged(pawn.GameType);
+        }
+
+        internal static void NotifyPlayerDeleted()
+        {
+            OnPlayerDeleted?.Invoke();
         }
 
         public static void NotifyInjuryChanged(DamageType damageType, ushort newValue)

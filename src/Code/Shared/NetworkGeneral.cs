@@ -35,40 +35,40 @@ namespace Code.Shared
         public static EntityTypesMap<GameEntities> GetBaseEntityTypesMap(Transform gameRootTransform, byte serverId)
         {
             return new EntityTypesMap<GameEntities>()
-                .Register<UnityPhysicsManager>(GameEntities.PhysicsManager,
+                .Register<UnityPhysicsManager>(GameEntities.Physics,
                     e => new UnityPhysicsManager(e).Init(gameRootTransform,  serverId))
-                .Register<BasePawnController>(GameEntities.BasePlayerController, e => new BasePawnController(e))
+                .Register<BasePawnController>(GameEntities.PlayerController, e => new BasePawnController(e))
                 .Register<ProjectileLagCompensationBatcher>(GameEntities.ProjectileLagCompensationBatcher,
                     e => new ProjectileLagCompensationBatcher(e))
-                .Register<SyncedRigidbodyCube>(GameEntities.SyncedRigidbodyCube,
+                .Register<SyncedRigidbodyCube>(GameEntities.RigidbodyCube,
                     e => new SyncedRigidbodyCube(e))
-                .Register<DroppedItemEntity>(GameEntities.DroppedItemEntity, e => new DroppedItemEntity(e))
-                .Register<ChestEntity>(GameEntities.ChestEntity, e => new ChestEntity(e))
+                .Register<DroppedItemEntity>(GameEntities.DroppedItem, e => new DroppedItemEntity(e))
+                .Register<ChestEntity>(GameEntities.Chest, e => new ChestEntity(e))
                 .Register<InventoryAccessManager>(GameEntities.InventoryAccessManager, e => new InventoryAccessManager(e))
-                .Register<PortalEntity>(GameEntities.PortalEntity, e => new PortalEntity(e))
-                .Register<RadioEntity>(GameEntities.RadioEntity, e => new RadioEntity(e))
-                .Register<Koth.KnightPawn>(GameEntities.KnightPawn, e => new Koth.KnightPawn(e))
-                .Register<HeldItemEntity>(GameEntities.HeldItemEntity, e => new HeldItemEntity(e))
-                .Register<Koth.ShotgunProjectileEntity>(GameEntities.ShotgunProjectileEntity, e => new Koth.ShotgunProjectileEntity(e))
-                .Register<Koth.TestWandProjectileEntity>(GameEntities.TestWandProjectileEntity,
+                .Register<PortalEntity>(GameEntities.Portal, e => new PortalEntity(e))
+                .Register<RadioEntity>(GameEntities.Radio, e => new RadioEntity(e))
+                .Register<Koth.KnightPawn>(GameEntities.Knight, e => new Koth.KnightPawn(e))
+                .Register<HeldItemEntity>(GameEntities.HeldItem, e => new HeldItemEntity(e))
+                .Register<Koth.ShotgunProjectileEntity>(GameEntities.ShotgunProjectile, e => new Koth.ShotgunProjectileEntity(e))
+                .Register<Koth.TestWandProjectileEntity>(GameEntities.TestWandProjectile,
                     e => new Koth.TestWandProjectileEntity(e))
-                .Register<Koth.AbominationPawn>(GameEntities.AbominationPawn, e => new Koth.AbominationPawn(e))
-                .Register<BaseHumanoidRagdollEntity>(GameEntities.BaseHumanoidRagdollEntity, e => new BaseHumanoidRagdollEntity(e))
-                .Register<InventoryEntity>(GameEntities.InventoryEntity, e => new InventoryEntity(e))
-                .Register<Koth.SeagullPawn>(GameEntities.SeagullPawn, e => new Koth.SeagullPawn(e))
-                .Register<Koth.BeholderPawn>(GameEntities.BeholderPawn, e => new Koth.BeholderPawn(e))
-                .Register<Koth.SkeletonPawn>(GameEntities.SkeletonPawn, e => new Koth.SkeletonPawn(e))
-                .Register<Koth.TestDummyPawn>(GameEntities.TestDummyPawn, e => new Koth.TestDummyPawn(e))
-                .Register<Halls.HallsPlayerPawn>(GameEntities.HallsPlayerPawn,
+                .Register<Koth.AbominationPawn>(GameEntities.Abomination, e => new Koth.AbominationPawn(e))
+                .Register<BaseHumanoidRagdollEntity>(GameEntities.HumanoidRagdoll, e => new BaseHumanoidRagdollEntity(e))
+                .Register<InventoryEntity>(GameEntities.Inventory, e => new InventoryEntity(e))
+                .Register<Koth.SeagullPawn>(GameEntities.Seagull, e => new Koth.SeagullPawn(e))
+                .Register<Koth.BeholderPawn>(GameEntities.Beholder, e => new Koth.BeholderPawn(e))
+                .Register<Koth.SkeletonPawn>(GameEntities.Skeleton, e => new Koth.SkeletonPawn(e))
+                .Register<Koth.TestDummyPawn>(GameEntities.TestDummy, e => new Koth.TestDummyPawn(e))
+                .Register<Halls.HallsPlayerPawn>(GameEntities.HallsPlayer,
                     e => new Halls.HallsPlayerPawn(e))
-                .Register<Climber.ClimberPawn>(GameEntities.ClimberPawn, e => new Climber.ClimberPawn(e))
-                .Register<Climber.ModularCentipedePawn>(GameEntities.ModularCentipedePawn,
+                .Register<Climber.ClimberPawn>(GameEntities.ClimberPlayer, e => new Climber.ClimberPawn(e))
+                .Register<Climber.ModularCentipedePawn>(GameEntities.ModularCentipede,
                     e => new Climber.ModularCentipedePawn(e))
-                .Register<Climber.ClimberLimbSwingEntity>(GameEntities.ClimberLimbSwingEntity,
+                .Register<Climber.ClimberLimbSwingEntity>(GameEntities.ClimberLimbSwing,
                     e => new Climber.ClimberLimbSwingEntity(e))
-                .Register<Climber.ModularRagdollEntity>(GameEntities.ModularRagdollEntity,
+                .Register<Climber.ModularRagdollEntity>(GameEntities.ModularRagdoll,
                     e => new Climber.ModularRagdollEntity(e))
-                .Register<Climber.ObserverEntity>(GameEntities.ObserverEntity,
+                .Register<Climber.ObserverEntity>(GameEntities.Observer,
                     e => new Climber.ObserverEntity(e));
         }
     }

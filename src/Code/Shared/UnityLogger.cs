@@ -3,7 +3,7 @@ using LiteEntitySystem;
 
 namespace Code.Shared
 {
-    public class UnityLogger : ILogger
+    public class UnityLogger : LiteEntitySystem.ILogger
     {
         public void Log(string log) => UnityEngine.Debug.Log(log);
         public void LogError(string log) => UnityEngine.Debug.LogError(log);

@@ -34,5 +34,9 @@ namespace Code.Shared
         PlayerDisconnect = 21,
         RadioMusic       = 22,
         NoclipMusic      = 23,
+        SliderTransition = 24,
+        ClimberStep      = 25,
+        UiSelect         = 26,
+        Dash             = 27,
     }
 }

@@ -91,9 +91,9 @@ namespace Code.Shared.Climber
         public float LatchTension => _latchTension.Value / 255f;
         ClimberPawn LatchVictim => Latched && EntityManager.TryGetEntityById(_latchTarget.Value, out ClimberPawn v) ? v : null;
         // Slot 0 holds the head.
-        bool HeadAttached => Part(0) != ItemType.DEFAULT;
+        bool HeadAttached => Part(0) != ItemType.Empty;
 
-        bool ArmAttached(int limb) => Part(ModularCentipedeBody.SocketSlot(Torso, limb)) != ItemType.DEFAULT;
+        bool ArmAttached(int limb) => Part(ModularCentipedeBody.SocketSlot(Torso, limb)) != ItemType.Empty;
         bool ArmStiff(int limb) => ArmAttached(limb) && !_limp;
         bool ArmHeld(int limb) => (ushort)(EntityManager.Tick - _pullTick[limb]) <= 1;
         bool LatchingArm(int limb) => Latched && _latchHand.Value == limb;
@@ -136,7 +136,7 @@ namespace Code.Shared.Climber
             for (int limb = 0; limb < 2; limb++)
             {
                 ItemType part = seed.Parts[ModularCentipedeBody.SocketSlot(Torso, limb)];
-                if (part == ItemType.DEFAULT)
+                if (part == ItemType.Empty)
                     continue;
                 ClimberPartDefinition bodyPart = ClimberPartRegistry.Get(part);
                 ClimberPartDefinition wrist = ObserverPose.WristDefinition(in bodyPart);
@@ -404,7 +404,7 @@ namespace Code.Shared.Climber
             ClimberPawn victim = LatchVictim;
             int slot = _latchSlot.Value;
             if (victim == null || victim.IsDead || victim.IsMigrating || victim.LatchSlot != slot
-                || victim.BodyPart(slot) == ItemType.DEFAULT || !ArmStiff(_latchHand.Value))
+                || victim.BodyPart(slot) == ItemType.Empty || !ArmStiff(_latchHand.Value))
             {
                 ReleaseLatch();  // torn arm, escaped victim, dead body
                 return;

@@ -167,6 +167,7 @@ namespace Code.Shared
         Koth__Audio__Beholder__Collide3              = 154,
         Koth__Audio__Beholder__Ambience              = 155,
         Koth__Audio__Beholder__Death                 = 156,
+        None                                         = 157,
     }
 
     public enum AudioCategory
@@ -298,6 +299,7 @@ namespace Code.Shared
 
     [FlagsAttribute] public enum GameKeys
     {
+        None = 0,
         Left = 1 << 0,
         Forward = 1 << 1,
         Right = 1 << 2,

@@ -3,21 +3,6 @@ using UnityEngine;
 
 namespace Code.Shared
 {
-    /// <summary>
-    /// Humanoid body segmentation. A missing appendage (flag set)
-    /// collapses to its resting scale; present parts are the complement.
-    /// </summary>
-    [Flags]
-    public enum HumanoidAppendages
-    {
-        None = 0,
-        Head = 1 << 0,
-        LeftArm = 1 << 1,
-        RightArm = 1 << 2,
-        LeftLeg = 1 << 3,
-        RightLeg = 1 << 4,
-    }
-
     /// <summary>Collapse math and canonical mesh binding for HumanoidAppendages.</summary>
     public static class HumanoidAppendage
     {

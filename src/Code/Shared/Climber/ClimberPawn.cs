@@ -92,7 +92,7 @@ namespace Code.Shared.Climber
         private const float HandSupportScale = 0.6f;
         private const float LegMovePerTick = 0.1f;
 
-        private static PhysicsMaterial _slick;
+        private static UnityEngine.PhysicsMaterial _slick;
 
         private const float LipSlideAcceleration = 15f;
         private const float LipSweepDistance = 0.2f;
@@ -216,7 +216,7 @@ namespace Code.Shared.Climber
 
         public ItemType LimbPart(int limb) => BodyPart(LimbBodySlot(limb));
 
-        public bool LimbExists(int limb) => LimbPart(limb) != ItemType.None;
+        public bool LimbExists(int limb) => LimbPart(limb) != ItemType.Empty;
 
         /// <summary>A limb that exists and is not held by a latch.</summary>
         public bool LimbUsable(int limb) => LimbExists(limb) && LatchedLimb != limb;
@@ -516,7 +516,7 @@ namespace Code.Shared.Climber
                 _hurtUpper[i] = null;
                 _hurtLower[i] = null;
                 var part = LimbPart(i);
-                if (part == ItemType.None) continue;
+                if (part == ItemType.Empty) continue;
                 var definition = ClimberPartRegistry.Get(part);
                 var radius = i < 2 ? 0.09f : 0.10f;
                 _hurtUpper[i] = MakeHurtCapsule($"Limb{i}Upper", layer, radius, definition.UpperLength + radius,
@@ -936,7 +936,7 @@ namespace Code.Shared.Climber
             }
 
             bodySlot = 0;
-            if (!anyHand && BodyPart(0) != ItemType.None)
+            if (!anyHand && BodyPart(0) != ItemType.Empty)
                 return (_hurtPose.HeadPivot - mouthWorld).sqrMagnitude <= grabSquared;
             return false;
         }
@@ -1078,7 +1078,7 @@ namespace Code.Shared.Climber
         }
 
         /// <summary>Frictionless, non-bouncy material for the body sphere.</summary>
-        public static PhysicsMaterial SlickMaterial => _slick ??= new PhysicsMaterial("ClimberSlick")
+        public static UnityEngine.PhysicsMaterial SlickMaterial => _slick ??= new UnityEngine.PhysicsMaterial("ClimberSlick")
         {
             dynamicFriction = 0f,
             staticFriction = 0f,
@@ -1493,10 +1493,10 @@ namespace Code.Shared.Climber
                 inputs.AttachedFlags |= (byte)(1 << inputs.LatchedLimb);
             }
 
-            inputs.ArmLeft = _bodyLeftArm.Value != ItemType.None;
-            inputs.ArmRight = _bodyRightArm.Value != ItemType.None;
-            inputs.LegLeft = _bodyLeftLeg.Value != ItemType.None;
-            inputs.LegRight = _bodyRightLeg.Value != ItemType.None;
+            inputs.ArmLeft = _bodyLeftArm.Value != ItemType.Empty;
+            inputs.ArmRight = _bodyRightArm.Value != ItemType.Empty;
+            inputs.LegLeft = _bodyLeftLeg.Value != ItemType.Empty;
+            inputs.LegRight = _bodyRightLeg.Value != ItemType.Empty;
         }
 
         public void FillHoldInputs(ref ClimberPose.BodyInputs inputs, bool interpolated)

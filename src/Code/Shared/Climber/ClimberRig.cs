@@ -404,7 +404,7 @@ namespace Code.Shared.Climber
                 }
                 else CaptureHand(i, bones, chain.End, chain.Lower, Local, LocalRot);
                 chain.Detach(_root.transform);
-                _limbPresent[i] = _pawn.LimbPart(i) != ItemType.NONE;
+                _limbPresent[i] = _pawn.LimbPart(i) != ItemType.Empty;
             }
             for (var i = 0; i < _builtParts.Length; i++) AttachPart(i);
 

@@ -16,6 +16,7 @@ namespace Code.Shared
         public static UILayerName? InventoryLayer { get; set; } = null;
         private BasePlayablePawnLogic _pawn;
         private bool _hadExternal;
+        private static int _suppressedToggleFrame = -1;
 
         // Something deliberately opened that holds the cursor (inventory, escape menu, ... — the Hud
         // is not one).
@@ -92,7 +93,7 @@ namespace Code.Shared
             var currKeyboard = Keyboard.current;
             if (currKeyboard == null)
                 return;
-            if (InputReader.InventoryPressedThisFrame)
+            if (InputReader.InventoryPressedThisFrame && _suppressedToggleFrame != Time.frameCount)
             {
                 if (InventoryLayer != null)
                     SetLayerEnabled(InventoryLayer.Value, !GetLayerEnabled(InventoryLayer.Value));
@@ -201,6 +202,9 @@ namespace Code.Shared
             else
                 HideLayer(layer);
         }
+
+        // The press that closed a layer this frame must not toggle it again.
+        public static void SuppressMenuToggle() => _suppressedToggleFrame = Time.frameCount;
 
         public static bool GetLayerEnabled(UILayerName layer)
         {

@@ -8,6 +8,8 @@ namespace Code.Shared
     /// </summary>
     public static class GameObjectLayers
     {
+        public const int Default = 0;
+
         public const string PlayerPortrait = "PlayerPortrait";
 
         public const string Portal = "Portal";

@@ -151,7 +151,7 @@ namespace Code.Shared
             var packet = InputReader.PollGameKeys();
             packet.stickyHeldKeys |= GameKeys.Present;
             if (!pawn.SupportsAltLook)
-                packet.stickyHeldKeys &= ~GameKeys.DungeonAltLook;
+                packet.stickyHeldKeys &= ~GameKeys.AltLook;
             if (!CursorLockStateHandler.IsLocked)
                 packet.clickedKeys &= ~GameKeys.Interact;
             // Inventory menu open: hold InventoryOpen.

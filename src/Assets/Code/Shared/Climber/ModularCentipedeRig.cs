@@ -213,7 +213,7 @@ namespace Code.Shared.Climber
                     if (!ModularCentipedeBody.SocketActive(t, s, torsoCount))
                         continue;
                     var part = _pawn.SocketPart(t, s);
-                    if (part == ItemType.None)
+                    if (part == ItemType.Empty)
                         continue;
                     BuildSocket(armaturePrefab, t, s, part);
                 }

@@ -106,7 +106,7 @@ namespace Code.Shared
                 AimHead,
                 look,
                 claimedDistance,
-                ignoreSelfCollider: !FirstPerson);
+                overShoulder: !FirstPerson);
 
         private void OnFire(FireAction action)
         {
@@ -434,7 +434,7 @@ namespace Code.Shared
             if (!EntityManager.TryGetEntityById(_heldItem.Value, out HeldItemEntity heldItemEntity))
             {
                 HeldItemType heldItemType = _heldItemType.Value;
-                AddPredictedEntity(ref _heldItem, item => item.SetInitialHeldItemType(heldItemType));
+                AddPredictedEntity<HeldItemEntity>(ref _heldItem, item => item.SetInitialHeldItemType(heldItemType));
             }
             else heldItemEntity.SetHeldItemType(_heldItemType.Value);
         }

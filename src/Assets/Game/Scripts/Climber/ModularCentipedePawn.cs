@@ -113,7 +113,7 @@ namespace Code.Shared.Climber
                     if (!ModularCentipedeBody.SocketActive(t, s, _hurtTorsos))
                         continue;
                     ItemType part = SocketPart(t, s);
-                    if (part == ItemType.None)
+                    if (part == ItemType.Empty)
                         continue;
                     int index = ModularCentipedeBody.EffectorIndex(t, s);
                     var definition = ModularCentipedeBody.LimbDefinition(part);
@@ -392,7 +392,7 @@ namespace Code.Shared.Climber
             ClimberPawn victim = LatchVictim;
             int slot = _latchSlot.Value;
             if (victim == null || victim.IsDead || victim.IsMigrating || victim.LatchSlot != slot
-                || victim.BodyPart(slot) == ItemType.None)
+                || victim.BodyPart(slot) == ItemType.Empty)
             {
                 ReleaseLatch();
                 return;
@@ -482,7 +482,7 @@ namespace Code.Shared.Climber
             get
             {
                 int count = 0;
-                while (count < MaxTorsos && _body[ModularCentipedeBody.TorsoSlot(count)] != ItemType.None)
+                while (count < MaxTorsos && _body[ModularCentipedeBody.TorsoSlot(count)] != ItemType.Empty)
                     count++;
                 return count;
             }
@@ -721,7 +721,7 @@ namespace Code.Shared.Climber
                         continue;
                     int index = ModularCentipedeBody.EffectorIndex(t, s);
                     ItemType part = SocketPart(t, s);
-                    _limbPresent[index] = part != ItemType.None;
+                    _limbPresent[index] = part != ItemType.Empty;
                     _limbDef[index] = ModularCentipedeBody.LimbDefinition(part);
                     if (_limbPresent[index])
                     {
@@ -1126,7 +1126,7 @@ namespace Code.Shared.Climber
                     if (!ModularCentipedeBody.SocketActive(t, s, torsos))
                         continue;
                     ItemType part = SocketPart(t, s);
-                    if (part == ItemType.None)
+                    if (part == ItemType.Empty)
                         continue;
                     int index = ModularCentipedeBody.EffectorIndex(t, s);
                     ClimberPartDefinition definition = ModularCentipedeBody.LimbDefinition(part);

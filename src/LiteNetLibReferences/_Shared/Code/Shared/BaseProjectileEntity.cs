@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Code.Client;
-using Code.Shared.OctoBots;
-using Code.Shared.Stats;
 using LiteEntitySystem;
 using UnityEngine;
 

@@ -1,6 +1,4 @@
 using System;
-using Code.Server.Common;
-using Code.Shared.Abilities;
 using LiteEntitySystem;
 using UnityEngine;
 

@@ -177,7 +177,7 @@ namespace Code.Shared
             if (cam != null)
             {
                 _defaultFarClip ??= cam.farClipPlane;
-                cam.farClipPlane = world.Game == GameType.KingOfTheHill ? KothFarClip : _defaultFarClip.Value;
+                cam.farClipPlane = world.Game == GameType.Koth ? KothFarClip : _defaultFarClip.Value;
             }
         }
 

@@ -94,7 +94,7 @@ namespace Code.Shared
                 itemFireElapsed = 1000000f,
                 dashDirection = Vector3.forward
             };
-            _rigAnimator.ApplyAnimation(_rigAnimator.CalculateAnimation(in input));
+            _rigAnimator.ApplyAnimation(_rigAnimator.CalculateAnimation(input));
         }
 
         private static void StripForPortrait(GameObject rig)

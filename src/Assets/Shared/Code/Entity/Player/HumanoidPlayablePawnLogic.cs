@@ -177,7 +177,7 @@ namespace Code.Shared
 						_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - SlideJumpTimerCost);
 					}
 					Jump(MaxSnapDistance);
-					PlayNetworkedSound(SoundEffect.Jump, _position.Value);
+					PlayNetworkedSound(SoundEffect.PlayerJump, _position.Value);
 				}
 			}
 			else
@@ -484,7 +484,7 @@ namespace Code.Shared
 
 		protected override void Die()
 		{
-			PlayNetworkedSound(SoundEffect.PawnDeath, _position.Value);
+			PlayNetworkedSound(SoundEffect.PlayerDeath, _position.Value);
 			base.Die();
 		}
 
@@ -561,7 +561,7 @@ namespace Code.Shared
 			else
 			{
 				_airDashSpent.Value = true;
-				PlayNetworkedSound(SoundEffect.Jump, _position.Value);
+				PlayNetworkedSound(SoundEffect.PlayerJump, _position.Value);
 			}
 			_dashTicksRemaining.Value = DashDurationTicks;
 

@@ -240,7 +240,7 @@ namespace Code.Shared.Climber
                 parts[ModularCentipedeBody.SocketSlot(0, borne)] =
                     preset.Arm(borne)
                         ? ClimberPartRegistry.PartFor(Model(), 2 + borne)
-                        : ItemType.None;
+                        : ItemType.Empty;
             }
         }
 

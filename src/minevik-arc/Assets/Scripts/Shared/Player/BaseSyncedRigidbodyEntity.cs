@@ -140,7 +140,7 @@ namespace Code.Shared
             float impactVelocity = ComputeImpactVelocity(collision, out Vector3 contactPoint);
             ImpactSoundProfile profile = ImpactSoundRegistry.Get(PhysicsMaterial);
             SoundEffect effect = profile.Classify(impactVelocity, out float volume);
-            if (effect == SoundEffect.NONE)
+            if (effect == SoundEffect.None)
             {
                 return;
             }

@@ -1,5 +1,4 @@
 using System;
-using Code.Shared.Player;
 using LiteEntitySystem;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using Code.Shared.Player;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 

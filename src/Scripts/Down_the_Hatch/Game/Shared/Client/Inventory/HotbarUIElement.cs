@@ -27,7 +27,7 @@ namespace Code.Shared
         private void Update()
         {
             BasePlayablePawnLogic pawn = LocalPawnEventDispatcher.CurrentPawn;
-            bool holding = pawn != null && pawn.HeldItemType != ItemType.None;
+            bool holding = pawn != null && pawn.HeldItemType != HeldItemType.None;
             
             if (_hotbarView != null) _hotbarView.SetHeld(holding ? pawn.HeldSlot : -1);
             if (_fadeGroup == null) return;

@@ -1,0 +1,62 @@
+// Stand-in for Unity's Addressables (UnityEngine.AddressableAssets, ResourceManagement): every key loads at once as a blank placeholder, the same one per key and type.
+using System;
+using System.Collections.Generic;
+using UnityEngine.ResourceManagement.AsyncOperations;
+
+namespace UnityEngine.AddressableAssets
+{
+    public static class Addressables
+    {
+        static readonly Dictionary<(string, Type), object> _loaded = new();
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            string name = key.ToString();
+            if (!_loaded.TryGetValue((name, typeof(TObject)), out object asset) || asset is Object o && o == null)
+                _loaded[(name, typeof(TObject))] = asset = Placeholder(typeof(TObject), name);
+            return new AsyncOperationHandle<TObject>((TObject)asset);
+        }
+
+        static object Placeholder(Type type, string name)
+        {
+            if (type == typeof(GameObject))
+            {
+                var go = new GameObject(name);
+                Object.DontDestroyOnLoad(go);
+                return go;
+            }
+            if (type == typeof(AudioClip)) return AudioClip.Create(name, 44100, 1, 44100, false);
+            if (type == typeof(Material)) return new Material((Shader)null) { name = name };
+            object asset = Activator.CreateInstance(type, true);
+            if (asset is Object obj) obj.name = name;
+            return asset;
+        }
+    }
+}
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus { None, Succeeded, Failed }
+
+    public struct AsyncOperationHandle<TObject>
+    {
+        internal AsyncOperationHandle(TObject result)
+        {
+            Result = result;
+            Task = System.Threading.Tasks.Task.FromResult(result);
+        }
+
+        public TObject Result { get; }
+        public System.Threading.Tasks.Task<TObject> Task { get; }
+        public bool IsDone => Task != null;
+        public AsyncOperationStatus Status => IsDone ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.None;
+        public bool IsValid() => Task != null;
+        public TObject WaitForCompletion() => Result;
+        public event Action<AsyncOperationHandle<TObject>> Completed { add => value(this); remove { } }
+    }
+}
+
+namespace UnityEngine.ResourceManagement.ResourceProviders
+{
+    internal static class ImportedOnly { }
+}
