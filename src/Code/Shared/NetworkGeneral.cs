@@ -69,7 +69,8 @@ namespace Code.Shared
                 .Register<Climber.ModularRagdollEntity>(GameEntities.ModularRagdoll,
                     e => new Climber.ModularRagdollEntity(e))
                 .Register<Climber.ObserverEntity>(GameEntities.Observer,
-                    e => new Climber.ObserverEntity(e));
+                    e => new Climber.ObserverEntity(e))
+                .Register<SwapPresentation>(GameEntities.SwapPresentation, e => new SwapPresentation(e));
         }
     }
 }

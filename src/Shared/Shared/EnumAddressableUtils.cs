@@ -295,6 +295,7 @@ namespace Code.Shared
         ClimberLimbSwing = 26,
         ModularRagdoll = 27,
         Observer = 28,
+        SwapPresentation = 29,
     }
 
     [FlagsAttribute] public enum GameKeys
