@@ -2,10 +2,10 @@
 // Usage: dotnet run --project stubs/GameServer [serverId]; heartbeats go to WW_REGISTRY_URL when set.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Stopwatch = System.Diagnostics.Stopwatch;
 using Code.Shared;
 using LiteEntitySystem;
 using LiteEntitySystem.Transport;
@@ -37,7 +37,6 @@ class World : INetEventListener
         _entry = entry;
         var root = new GameObject($"World_{entry.Game}");
         SceneManager.MoveGameObjectToScene(root, SceneManager.CreateScene(root.name, new CreateSceneParameters(LocalPhysicsMode.Physics3D)));
-        root.transform.position = ServerDirectory.SlotOf(entry.Id);
 
         EntityTypesMap<GameEntities> typesMap = NetworkGeneral.GetBaseEntityTypesMap(root.transform, entry.Id);
         _gameHash = typesMap.EvaluateEntityClassDataHash();
@@ -45,13 +44,16 @@ class World : INetEventListener
         _manager.AddSingleton<UnityPhysicsManager>();
         _manager.AddSingleton<InventoryAccessManager>();
         _manager.AddSingleton<ProjectileLagCompensationBatcher>();
+        _manager.AddSingleton<SwapPresentation>();
 
         _packetProcessor.SubscribeReusable<JoinPacket, NetPeer>(OnJoin);
-        _packetProcessor.SubscribeNetSerializable<PawnInputRelayPacket, NetPeer>(OnInputRelay);
+        _packetProcessor.SubscribeNetSerializable<PawnInputRelayPacket, NetPeer>(OnInputRelay, () => new PawnInputRelayPacket());
 
         _netManager = new NetManager(this) { AutoRecycle = true, IPv6Enabled = true };
-        _netManager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, entry.Port);
-        Debug.Log($"[S] {entry.Game} world {entry.Id} listening on port {entry.Port}");
+        if (_netManager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, entry.Port))
+            Debug.Log($"[S] {entry.Game} world {entry.Id} listening on port {entry.Port}");
+        else
+            Debug.LogError($"[S] {entry.Game} world {entry.Id} cannot listen on port {entry.Port}");
     }
 
     public void PollEvents() => _netManager.PollEvents();

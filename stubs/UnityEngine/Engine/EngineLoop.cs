@@ -1,11 +1,13 @@
 // The stand-in's own host entry (not a Unity API): the host calls EngineLoop.RunRuntimeInitializers at start-up and EngineLoop.Step once a frame;
 // it advances Time and sends MonoBehaviour messages as Unity's player loop does. Also Unity's Time (UnityEngine).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -19,11 +21,22 @@ namespace UnityEngine
         static readonly List<Action> _endOfFrameActions = new List<Action>();
         static readonly List<(Object obj, float time)> _timed = new List<(Object, float)>();
         static float _fixedAccumulator;
+        static readonly MainThreadContext _mainThread = new MainThreadContext();
+
+        // As Unity's UnitySynchronizationContext: an await begun on the main thread resumes there, in the player loop.
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly ConcurrentQueue<(SendOrPostCallback, object)> _queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue((d, state));
+            internal void Run() { while (_queue.TryDequeue(out var item)) item.Item1(item.Item2); }
+        }
 
         internal static bool InFrame { get; private set; }
+        internal static int InputFrame => InFrame ? Time.frameCount : Time.frameCount + 1;
 
         public static void RunRuntimeInitializers(params Assembly[] assemblies)
         {
+            SynchronizationContext.SetSynchronizationContext(_mainThread);
             var methods = assemblies.SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
@@ -60,6 +73,7 @@ namespace UnityEngine
             }
             Time.deltaTime = frameDelta;
             SendAll(Message.Update);
+            _mainThread.Run();
             SendAll(Message.LateUpdate);
             for (int i = _timed.Count - 1; i >= 0; i--)
                 if (_timed[i].time <= Time.time)

@@ -1,0 +1,80 @@
+// The host's part of the client, what Unity does to start it: the scenes' contents, the runtime initializers and the player loop.
+// Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber]; the registry comes from WW_REGISTRY_URL.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using System.Threading;
+using Stopwatch = System.Diagnostics.Stopwatch;
+using Code.Shared;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.SceneManagement;
+
+static class Program
+{
+    private const float FrameSeconds = 1f / 60f;
+
+    private static void Main(string[] args)
+    {
+        float seconds = float.PositiveInfinity;
+        GameType? startGame = null;
+        var heldKeys = new List<string>();
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            if (args[i] == "--seconds")
+                seconds = float.Parse(args[i + 1], CultureInfo.InvariantCulture);
+            else if (args[i] == "--hold")
+                heldKeys.Add(args[i + 1]);
+            else if (args[i] == "--game")
+                startGame = Enum.Parse<GameType>(args[i + 1], true);
+        }
+
+        SceneManager.Register("BootScene", () =>
+        {
+            // The scene's serialized values are set before Awake, as Unity loads them.
+            var sceneChanging = new GameObject("SceneChangingManager");
+            sceneChanging.SetActive(false);
+            var manager = sceneChanging.AddComponent<SceneChangingManager>();
+            if (startGame.HasValue)
+                typeof(SceneChangingManager).GetField("_startGame", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, startGame.Value);
+            sceneChanging.SetActive(true);
+            new GameObject("AddressableCache").AddComponent<AddressableCache>();
+        });
+        SceneManager.Register("MenuScene", () => { });
+        SceneManager.Register("ClientScene", () =>
+        {
+            new GameObject("ClientLogic").AddComponent<ClientLogic>();
+            new GameObject("UI").AddComponent<UIManager>();
+        });
+
+        EngineLoop.RunRuntimeInitializers(typeof(ClientLogic).Assembly);
+        SceneManager.LoadScene("BootScene");
+
+        var clock = Stopwatch.StartNew();
+        bool holding = false;
+        for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
+        {
+            EngineLoop.Step(FrameSeconds);
+            BasePlayablePawnLogic pawn = LocalPawnEventDispatcher.CurrentPawn;
+            if (pawn != null && !holding)
+            {
+                holding = true;
+                foreach (string key in heldKeys)
+                    ((ButtonControl)Keyboard.current[key]).SetPressed(true);
+                Debug.Log($"[Host] local pawn {pawn}, holding [{string.Join(", ", heldKeys)}]");
+            }
+            if (frame % 60 == 0)
+                Debug.Log(pawn != null
+                    ? $"[Host] local pawn {pawn} at {pawn.Position}"
+                    : $"[Host] {SceneManager.GetActiveScene().name}: no local pawn yet");
+            int ahead = (int)((frame * FrameSeconds - clock.Elapsed.TotalSeconds) * 1000);
+            if (ahead > 0)
+                Thread.Sleep(ahead);
+        }
+        // Quitting destroys the scene, so the worlds disconnect.
+        if (ClientLogic.Instance != null)
+            UnityEngine.Object.DestroyImmediate(ClientLogic.Instance.gameObject);
+    }
+}
