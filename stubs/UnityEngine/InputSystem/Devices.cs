@@ -1,6 +1,6 @@
 // Stand-in for Unity's input devices and controls (UnityEngine.InputSystem): one Keyboard and one Mouse, whose controls the host sets.
 // Host entry: Keyboard.current["w"] / escapeKey and Mouse.current["leftButton"] .SetPressed(bool); Mouse.current.delta / position / scroll .SetValue(Vector2).
-// delta and scroll read zero after the frame they were set in. A control's change goes to the actions whose effective binding path names it ("<Keyboard>/w"); a button press also ends a running interactive rebind.
+// delta and scroll read zero after the frame they were set in; a change between frames belongs to the next frame. A control's change goes to the actions whose effective binding path names it ("<Keyboard>/w"); a button press also ends a running interactive rebind.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -67,7 +67,7 @@ namespace UnityEngine.InputSystem.Controls
         public virtual void SetValue(TValue value)
         {
             _value = value;
-            _frame = Time.frameCount;
+            _frame = EngineLoop.InputFrame;
             InputAction.Route(path, value);
         }
     }
@@ -86,7 +86,7 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             base.SetValue(value);
             if (was || !isPressed) return;
-            _pressedFrame = Time.frameCount;
+            _pressedFrame = EngineLoop.InputFrame;
             InputActionRebindingExtensions.RebindingOperation.OnControlPressed(path);
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's InputAction, InputBinding and InputActionType (UnityEngine.InputSystem): actions hold a pressed state and a value.
 // Host entry: action.SetPressed(bool) and action.SetValue<T>(T) (or the device controls in Devices.cs, routed to the actions bound to them).
 // Only enabled actions take input; a press raises started and performed, a release or Disable raises canceled, a value raises performed.
-// Edges follow frames: WasPressedThisFrame is true in the frame (Time.frameCount) the action was pressed.
+// Edges follow frames: WasPressedThisFrame is true in the frame (Time.frameCount) the action was pressed (a press between frames, in the next one).
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -79,7 +79,7 @@ namespace UnityEngine.InputSystem
             _value = pressed ? 1f : 0f;
             if (pressed)
             {
-                _pressedFrame = Time.frameCount;
+                _pressedFrame = EngineLoop.InputFrame;
                 started?.Invoke(new CallbackContext(this));
                 performed?.Invoke(new CallbackContext(this));
             }

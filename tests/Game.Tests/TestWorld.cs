@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Code.Shared;
+using LiteEntitySystem;
+using LiteEntitySystem.Transport;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Game.Tests
+{
+    // One direction of an in-memory connection: what is sent waits here until the fixture hands it over.
+    public sealed class LoopbackPeer : AbstractNetPeer
+    {
+        public readonly Queue<byte[]> Sent = new Queue<byte[]>();
+
+        public override void TriggerSend()
+        {
+        }
+
+        public override void SendReliableOrdered(ReadOnlySpan<byte> data) => Sent.Enqueue(data.ToArray());
+        public override void SendUnreliable(ReadOnlySpan<byte> data) => Sent.Enqueue(data.ToArray());
+    }
+
+    // One game world as its server hosts it (stubs/GameServer) and one client joined to it by a loopback peer pair.
+    public sealed class TestWorld : IDisposable
+    {
+        public readonly ServerEntityManager Server;
+        public readonly ClientEntityManager Client;
+        public readonly NetPlayer Player;
+        public readonly Transform ServerRoot;
+        public readonly Transform ClientRoot;
+        private readonly LoopbackPeer _toServer = new LoopbackPeer();
+
+        static TestWorld()
+        {
+            EngineLoop.RunRuntimeInitializers(typeof(NetworkGeneral).Assembly);
+            NetworkGeneral.RegisterNetworkFieldTypes();
+        }
+
+        public TestWorld(byte serverId = 0)
+        {
+            ServerRoot = NewRoot(serverId, "Server");
+            ClientRoot = NewRoot(serverId, "Client");
+            Server = new ServerEntityManager(NetworkGeneral.GetBaseEntityTypesMap(ServerRoot, serverId),
+                (byte)PacketType.EntitySystem, NetworkGeneral.TicksPerSecond);
+            Server.AddSingleton<UnityPhysicsManager>();
+            Server.AddSingleton<InventoryAccessManager>();
+            Server.AddSingleton<ProjectileLagCompensationBatcher>();
+            Server.AddSingleton<SwapPresentation>();
+            Player = Server.AddPlayer(new LoopbackPeer());
+            Server.GetSingleton<InventoryAccessManager>().RegisterPlayer(Player);
+            Client = new ClientEntityManager(NetworkGeneral.GetBaseEntityTypesMap(ClientRoot, serverId), _toServer,
+                (byte)PacketType.EntitySystem, MaxHistorySize.Size32);
+        }
+
+        // One simulation tick of wall time: the engine frame, the server tick, its state to the client, the client's input back.
+        public void Tick(int ticks = 1)
+        {
+            var toClient = (LoopbackPeer)Player.Peer;
+            for (int i = 0; i < ticks; i++)
+            {
+                Thread.Sleep((int)(NetworkGeneral.SecondsPerTick * 1000) + 1);
+                EngineLoop.Step(NetworkGeneral.SecondsPerTick);
+                Server.Update();
+                while (toClient.Sent.Count > 0)
+                    Client.Deserialize(toClient.Sent.Dequeue());
+                Client.Update();
+                while (_toServer.Sent.Count > 0)
+                    Server.Deserialize(toClient, _toServer.Sent.Dequeue());
+            }
+        }
+
+        public void Dispose()
+        {
+            Client.Reset();
+            UnityEngine.Object.DestroyImmediate(ServerRoot.gameObject);
+            UnityEngine.Object.DestroyImmediate(ClientRoot.gameObject);
+        }
+
+        private static Transform NewRoot(byte serverId, string side)
+        {
+            var root = new GameObject($"World_{ServerDirectory.Get(serverId).Game}_{side}");
+            SceneManager.MoveGameObjectToScene(root, SceneManager.CreateScene(root.name,
+                new CreateSceneParameters(LocalPhysicsMode.Physics3D)));
+            root.transform.position = ServerDirectory.SlotOf(serverId);
+            return root.transform;
+        }
+    }
+}
