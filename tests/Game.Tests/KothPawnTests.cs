@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Code.Shared;
+using Code.Shared.Halls;
+using Code.Shared.Koth;
+using LiteEntitySystem;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class KothPawnTests
+    {
+        private static readonly Vector3 KothSpawnPoint = new Vector3(5, 33.4f, 565.44f);
+
+        // A joined player's controller on the Koth server, fed the way stubs/GameServer relays input.
+        private static BasePawnController NewController(TestWorld world, out Queue<PlayerInputPacket> relay)
+        {
+            BasePawnController controller = world.Server.AddController<BasePawnController>(world.Player);
+            relay = new Queue<PlayerInputPacket>();
+            controller.AttachInputRelay(relay);
+            return controller;
+        }
+
+        // Ticks the server alone until the pawn has taken every relayed input (ticks follow wall time).
+        private static void TickThrough(ServerEntityManager server, Queue<PlayerInputPacket> relay)
+        {
+            ushort start = server.Tick;
+            while (relay.Count > 0 || server.Tick == start)
+            {
+                Thread.Sleep(10);
+                server.Update();
+            }
+        }
+
+        private static void AssertKothKit(BasePlayablePawnLogic pawn)
+        {
+            InventoryEntity inventory = pawn.OwnInventory;
+            Assert.NotNull(inventory);
+            Assert.Equal(ItemType.KothShotgun, inventory.GetSlot(0).itemType);
+            Assert.Equal(ItemType.KothTestWand, inventory.GetSlot(1).itemType);
+            Assert.Equal(ItemType.KothHealthPotion, inventory.GetSlot(2).itemType);
+        }
+
+        [Fact]
+        public void SpawnGivesKothAndHallsPawnsTheKothKit()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            ServerEntityManager server = world.Server;
+
+            BasePlayablePawnLogic koth = PawnSpawner.Spawn(server, GameType.Koth);
+            Assert.Contains(PawnSpawner.KindOf(koth), PawnSpawner.KothPlayerKinds);
+            Assert.Equal(KothSpawnPoint, koth.RawPosition);
+            AssertKothKit(koth);
+
+            BasePlayablePawnLogic halls = PawnSpawner.Spawn(server, GameType.Halls);
+            Assert.IsType<HallsPlayerPawn>(halls);
+            AssertKothKit(halls);
+            Assert.Null(PawnSpawner.SpawnNextKothKind(server, halls));
+        }
+
+        [Fact]
+        public void DebugCycleKeySwapsThroughEveryKothKindInOrder()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            ServerEntityManager server = world.Server;
+            BasePawnController controller = NewController(world, out Queue<PlayerInputPacket> relay);
+            BasePlayablePawnLogic current = PawnSpawner.Spawn(server, GameType.Koth);
+            controller.ResumeControl(current);
+            int index = Array.IndexOf(PawnSpawner.KothPlayerKinds, PawnSpawner.KindOf(current));
+            for (int i = 0; i < 5; i++)
+                relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = GameKeys.Forward, look = current.RawLook });
+            TickThrough(server, relay);
+            Assert.NotEqual((KothSpawnPoint.x, KothSpawnPoint.z), (current.RawPosition.x, current.RawPosition.z));
+
+            for (int i = 1; i <= PawnSpawner.KothPlayerKinds.Length; i++)
+            {
+                Vector3 at = current.RawPosition;
+                relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.DebugCyclePawn });
+                TickThrough(server, relay);
+
+                BasePlayablePawnLogic next = controller.ControlledEntity;
+                Assert.Equal(PawnSpawner.KothPlayerKinds[(index + i) % PawnSpawner.KothPlayerKinds.Length], PawnSpawner.KindOf(next));
+                Assert.True(current.IsDestroyed);
+                Assert.Equal((at.x, at.z), (next.RawPosition.x, next.RawPosition.z));
+                AssertKothKit(next);
+                current = next;
+            }
+        }
+
+        [Fact]
+        public void FiringTheShotgunSpawnsEightPelletsThenWaitsOutItsCooldown()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            ServerEntityManager server = world.Server;
+            BasePawnController controller = NewController(world, out Queue<PlayerInputPacket> relay);
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
+            controller.ResumeControl(pawn);
+            ushort durability = pawn.OwnInventory.GetSlot(0).durability;
+
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item1 });
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
+            TickThrough(server, relay);
+
+            Assert.Equal(HeldItemType.Shotgun, pawn.HeldItemType);
+            Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
+            Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);
+
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
+            TickThrough(server, relay);
+
+            Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
+            Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);
+        }
+    }
+}
