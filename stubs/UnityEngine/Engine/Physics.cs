@@ -27,7 +27,7 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        static readonly uint[] _ignoreMatrix = new uint[32];
+        static uint[] _ignoreMatrix;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static SimulationMode simulationMode { get; set; }
@@ -36,15 +36,27 @@ namespace UnityEngine
         public static void Simulate(float step) => defaultPhysicsScene.Simulate(step);
         public static void SyncTransforms() { }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        // The project's layer collision matrix: ProjectSettings/DynamicsManager.txt lists the ignored pairs of layer names.
+        static uint[] IgnoreMatrix
         {
-            uint a = 1u << layer2, b = 1u << layer1;
-            _ignoreMatrix[layer1] = ignore ? _ignoreMatrix[layer1] | a : _ignoreMatrix[layer1] & ~a;
-            _ignoreMatrix[layer2] = ignore ? _ignoreMatrix[layer2] | b : _ignoreMatrix[layer2] & ~b;
+            get
+            {
+                if (_ignoreMatrix != null) return _ignoreMatrix;
+                var matrix = new uint[32];
+                foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "ProjectSettings", "DynamicsManager.txt")))
+                {
+                    var pair = line.Split(',');
+                    if (pair.Length != 2) continue;
+                    int a = LayerMask.NameToLayer(pair[0].Trim()), b = LayerMask.NameToLayer(pair[1].Trim());
+                    matrix[a] |= 1u << b;
+                    matrix[b] |= 1u << a;
+                }
+                return _ignoreMatrix = matrix;
+            }
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
-            layer1 >= 0 && layer1 < 32 && layer2 >= 0 && layer2 < 32 && (_ignoreMatrix[layer1] & (1u << layer2)) != 0;
+            layer1 >= 0 && layer1 < 32 && layer2 >= 0 && layer2 < 32 && (IgnoreMatrix[layer1] & (1u << layer2)) != 0;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
