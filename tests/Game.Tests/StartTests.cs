@@ -31,7 +31,7 @@ namespace Game.Tests
                     for (int i = 0; i < 100 && Listed(http, env["WW_REGISTRY_URL"]) is null or "[]"; i++)
                         Thread.Sleep(100);
 
-                using Process client = Start("ClientHost.dll", "--game Koth --hold w --seconds 10", env);
+                using Process client = Start("ClientHost.dll", "--game Koth --hold w --seconds 14", env);
                 string clientLog = client.StandardOutput.ReadToEnd();
                 client.WaitForExit();
 

@@ -502,7 +502,8 @@ namespace Code.Shared.Climber
             for (int torso = 0; torso < Torsos; torso++)
                 if (_torso[torso] != null)
                     for (int socket = 0; socket < 4; socket++)
-                        JointLimb(torso, ModularCentipedeBody.EffectorIndex(torso, socket));
+                        if (ModularCentipedeBody.SocketActive(torso, socket, Torsos))
+                            JointLimb(torso, ModularCentipedeBody.EffectorIndex(torso, socket));
         }
 
         private void JointLimb(int torso, int limb)
