@@ -223,8 +223,9 @@ namespace LiteEntitySystem
         private void WriteRecord(InternalEntity entity, NetPlayer player)
         {
             player.DisabledGroups.TryGetValue(entity.Id, out SyncGroup disabled);
-            var enabled = SyncGroup.All & ~disabled;
             bool isOwner = entity.InternalOwnerId == player.Id;
+            // Sync groups hide fields from the other players: an owner always reads its own entities (its own inventory).
+            var enabled = isOwner ? SyncGroup.All : SyncGroup.All & ~disabled;
             _record.Position = 0;
             _record.Put(entity.Id);
             _record.Put(entity.Version);

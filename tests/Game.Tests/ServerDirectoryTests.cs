@@ -55,6 +55,8 @@ namespace Game.Tests
             finally
             {
                 before.CopyTo(ServerDirectory.Servers, 0);
+                Environment.SetEnvironmentVariable("WW_REGISTRY_URL", null);
+                Environment.SetEnvironmentVariable("WW_SERVER_ID", null);
             }
         }
     }

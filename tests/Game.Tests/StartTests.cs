@@ -37,14 +37,15 @@ namespace Game.Tests
 
                 List<Vector3> seen = Positions(clientLog, @"\[Host\] local pawn \S+ at \(([^)]*)\)");
                 Assert.True(seen.Count >= 3, clientLog);
-                Vector3 moved = seen[^1] - seen[0];
-                Assert.True(new Vector2(moved.x, moved.z).magnitude > 2f, clientLog);
+                Assert.True(Flat(seen[^1] - seen[0]).magnitude > 2f, clientLog);
 
                 server.Kill();
                 string serverLog = server.StandardOutput.ReadToEnd();
                 Assert.Contains("got BasePawnController", serverLog);
                 List<Vector3> onServer = Positions(serverLog, @"\[S\] Koth: \S+ of player 1 at \(([^)]*)\)");
-                Assert.Contains(onServer, p => Vector3.Distance(new Vector3(p.x, 0f, p.z), new Vector3(seen[^1].x, 0f, seen[^1].z)) < 1f);
+                Assert.True(Flat(onServer[^1] - onServer[0]).magnitude > 2f, serverLog);
+                // Both sides log once a second, each on its own clock: the client's last place is near one of the server's.
+                Assert.Contains(onServer, p => Flat(p - seen[^1]).magnitude < 3f);
             }
             finally
             {
@@ -64,6 +65,8 @@ namespace Game.Tests
                 info.Environment[key] = value;
             return Process.Start(info);
         }
+
+        private static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.z);
 
         private static string Listed(HttpClient http, string registryUrl)
         {

@@ -49,6 +49,7 @@ namespace Code.Shared
                 return;
 
             _grants.RemoveAt(index);
+            SetReadsEnabled(inventory, false);
         }
 
         /// <summary>

@@ -367,7 +367,11 @@ namespace Code.Shared
 
             PlayNetworkedSound(SoundEffect.UiSelect, UnityObject.transform);
 
-            if (unequip) _heldItemType.Value = HeldItemType.None;
+            if (unequip)
+            {
+                _heldItemType.Value = HeldItemType.None;
+                _heldSlot.Value = -1;
+            }
             else
             {
                 _heldItemType.Value = definition.HeldItemType.Value;

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Code.Shared;
+using Code.Shared.Koth;
+using LiteEntitySystem;
+using LiteNetLib.Utils;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class PawnCombatTests
+    {
+        // Runs exactly the given number of server ticks (ticks follow wall time).
+        private static void TickServer(ServerEntityManager server, int ticks)
+        {
+            ushort start = server.Tick;
+            while ((ushort)(server.Tick - start) < ticks)
+            {
+                Thread.Sleep(10);
+                server.Update();
+            }
+        }
+
+        // A player's controller on the Koth server, controlling a seagull (its death needs no ragdoll art).
+        private static SeagullPawn NewControlledSeagull(TestWorld world, out BasePawnController controller)
+        {
+            controller = world.Server.AddController<BasePawnController>(world.Player);
+            controller.AttachInputRelay(new Queue<PlayerInputPacket>());
+            SeagullPawn gull = world.Server.AddEntity<SeagullPawn>(p => p.Spawn(new Vector3(0, 10, 0)));
+            controller.ResumeControl(gull);
+            return gull;
+        }
+
+        [Fact]
+        public void HurtboxHitsInjureByTypeUpToDeathThenTheControllerRespawnsAfterItsCountdown()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            SeagullPawn gull = NewControlledSeagull(world, out BasePawnController controller);
+            BasePlayablePawnLogic other = world.Server.AddEntity<BeholderPawn>(p => p.Spawn(Vector3.zero));
+
+            // A hurtbox collider under the pawn's body resolves to the pawn: its own shots pass, others' hit.
+            var box = new GameObject("Hurtbox") { layer = LayerMask.NameToLayer("Hurtbox") };
+            box.transform.SetParent(gull.CoreAddressable.GameObject.transform);
+            Collider hurtbox = box.AddComponent<BoxCollider>();
+            Assert.Equal(HitClassification.OwnerHurtbox, hurtbox.ClassifyHit(gull, out _));
+            Assert.Equal(HitClassification.NonOwnerHurtbox, hurtbox.ClassifyHit(other, out IHurtboxParent hit));
+            box.layer = 0;
+            Assert.Equal(HitClassification.NotHurtbox, hurtbox.ClassifyHit(other, out _));
+
+            // A non-lethal hit injures by its type and knocks back on the next tick.
+            hit.ModifyHealth(5, DamageType.Normal, null, Vector3.right);
+            Assert.Equal((5, 0, 15), (gull.NormalInjury, gull.BurnInjury, gull.RemainingHealth));
+            Assert.Equal(Vector3.zero, gull.RawVelocity);
+            world.Tick();
+            Assert.True(gull.RawVelocity.x > 0f);
+            BasePlayablePawnLogic seen = world.Client.GetEntities<SeagullPawn>().Single();
+            Assert.Equal((5, 15), (seen.NormalInjury, seen.RemainingHealth));
+            Assert.Same(seen, LocalPawnEventDispatcher.CurrentPawn);
+
+            // Damage past the remaining health is clamped, kills and frees the controller; the dead take no more.
+            hit.ModifyHealth(40, DamageType.Burn, null, Vector3.right);
+            Assert.Equal((15, 20, 0), (gull.BurnInjury, gull.TotalInjury, gull.RemainingHealth));
+            Assert.True(gull.IsDead);
+            Assert.True(gull.IsDestroyed);
+            hit.ModifyHealth(5, DamageType.Freeze, null);
+            Assert.Equal(0, gull.FreezeInjury);
+            Assert.Null(controller.ControlledEntity);
+            world.Tick();
+            Assert.Null(LocalPawnEventDispatcher.CurrentPawn);
+
+            // Three seconds (60 ticks) without a pawn, then a fresh Koth pawn with its kit.
+            TickServer(world.Server, 55);
+            Assert.Null(controller.ControlledEntity);
+            Assert.InRange(controller.RespawnTimer, 0.01f, 0.3f);
+            TickServer(world.Server, 7);
+            BasePlayablePawnLogic respawned = controller.ControlledEntity;
+            Assert.NotNull(respawned);
+            Assert.Contains(PawnSpawner.KindOf(respawned), PawnSpawner.KothPlayerKinds);
+            Assert.Equal(ItemType.KothShotgun, respawned.OwnInventory.GetSlot(0).itemType);
+            Assert.Equal(0f, controller.RespawnTimer);
+        }
+
+        [Fact]
+        public void PolledKeysKeepTapsAndHoldsApartAndSurviveTheRelayPacket()
+        {
+            var w = (ButtonControl)Keyboard.current["w"];
+            var space = (ButtonControl)Keyboard.current["space"];
+            var two = (ButtonControl)Keyboard.current["2"];
+            var three = (ButtonControl)Keyboard.current["3"];
+            InputReader.SetGameplayEnabled(true);
+            InputReader.PollGameKeys();
+            try
+            {
+                // W held across polls; space tapped (pressed and released) and 2 then 3 pressed between polls.
+                w.SetPressed(true);
+                space.SetPressed(true);
+                space.SetPressed(false);
+                three.SetPressed(true);
+                two.SetPressed(true);
+                PlayerInputPacket first = InputReader.PollGameKeys();
+                Assert.Equal(GameKeys.Forward | GameKeys.Jump | GameKeys.Item2 | GameKeys.Item3, first.clickedKeys);
+                Assert.Equal(GameKeys.Forward | GameKeys.Item2 | GameKeys.Item3, first.stickyHeldKeys);
+                Assert.Equal(2, first.GetItemEquippedIndex());
+                Assert.Equal(new Vector2(0, 1), first.GetMovementVector());
+
+                // Next poll: only what is still held; a key released meanwhile still counts once as held.
+                two.SetPressed(false);
+                three.SetPressed(false);
+                PlayerInputPacket second = InputReader.PollGameKeys();
+                Assert.Equal(GameKeys.None, second.clickedKeys);
+                Assert.Equal(GameKeys.Forward | GameKeys.Item2 | GameKeys.Item3, second.stickyHeldKeys);
+                w.SetPressed(false);
+                InputReader.PollGameKeys();
+                Assert.Equal(GameKeys.None, InputReader.PollGameKeys().stickyHeldKeys);
+
+                // The relay packet carries the keys over the wire and sanitizes the look and aim distance.
+                first.look = new Vector2(30f, 120f);
+                first.aimDistance = float.NaN;
+                first.bodyLowered = 200;
+                var writer = new NetDataWriter();
+                new PawnInputRelayPacket { Input = first }.Serialize(writer);
+                var received = new PawnInputRelayPacket();
+                received.Deserialize(new NetDataReader(writer.CopyData()));
+                Assert.Equal((first.stickyHeldKeys, first.clickedKeys, (byte)200),
+                    (received.Input.stickyHeldKeys, received.Input.clickedKeys, received.Input.bodyLowered));
+                Assert.Equal(new Vector2(30f, 89.9f), received.Input.look);
+                Assert.Equal(0f, received.Input.aimDistance);
+                first.look = new Vector2(float.PositiveInfinity, -10f);
+                writer.Reset();
+                new PawnInputRelayPacket { Input = first }.Serialize(writer);
+                received.Deserialize(new NetDataReader(writer.CopyData()));
+                Assert.Equal(new Vector2(0f, -10f), received.Input.look);
+            }
+            finally
+            {
+                foreach (ButtonControl key in new[] { w, space, two, three })
+                    key.SetPressed(false);
+                InputReader.PollGameKeys();
+                InputReader.PollGameKeys();
+            }
+        }
+
+        [Fact]
+        public void ProjectilesFlyByVelocityDragAndGravityUntilTheirLifeRunsOut()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            ServerEntityManager server = world.Server;
+            server.Update();
+            BasePawnController controller = server.AddController<BasePawnController>(world.Player);
+            var relay = new Queue<PlayerInputPacket>();
+            controller.AttachInputRelay(relay);
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
+            controller.ResumeControl(pawn);
+            float drag = Mathf.Pow(1f - BaseProjectileEntity.DefaultDragPerSecond, 0.05f);
+
+            // The player's wand bolt: speed 50, drag, no gravity, a step of velocity * tick per tick.
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item2 });
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire, aimDistance = 20f });
+            TickServer(server, 2);
+            TestWandProjectileEntity bolt = server.GetEntities<TestWandProjectileEntity>().Single();
+            Vector3 at = bolt.Position, velocity = bolt.Velocity;
+            Assert.Equal(50f, velocity.magnitude, 3);
+            TickServer(server, 1);
+            Assert.True(Vector3.Distance(at + velocity * 0.05f, bolt.Position) < 1e-3f);
+            Assert.True(Vector3.Distance(velocity * drag, bolt.Velocity) < 1e-3f);
+
+            // A server-owned pellet arriving with 0.3 s of life falls with gravity and is gone after 6 ticks.
+            var pellet = (ShotgunProjectileEntity)ProjectileSpawner.SpawnKind(server, GameEntities.ShotgunProjectile);
+            pellet.InitTransfer(new Vector3(0, 50, 0), new Vector3(0, 0, 10), 0.3f);
+            TickServer(server, 1);
+            Assert.True(Vector3.Distance(new Vector3(0, 50, 0.5f), pellet.Position) < 1e-3f);
+            Assert.Equal(10f * drag, pellet.Velocity.z, 3);
+            Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION_PER_TICK * 0.05f, pellet.Velocity.y, 3);
+            TickServer(server, 4);
+            Assert.False(pellet.IsDestroyed);
+            TickServer(server, 2);
+            Assert.True(pellet.IsDestroyed);
+            Assert.False(bolt.IsDestroyed);
+        }
+    }
+}
