@@ -11,24 +11,14 @@ namespace LiteEntitySystem
         LagCompensated = 2,
         OnlyForOwner = 4,
         OnlyForOtherPlayers = 8,
-        AlwaysRollback = 16,
-        NeverRollBack = 32,
         AlwaysPredict = 64,
-        SyncGroup1 = 128,
-        SyncGroup2 = 256,
-        SyncGroup3 = 512,
-        SyncGroup4 = 1024,
-        SyncGroup5 = 2048
+        SyncGroup1 = 128
     }
 
     [Flags]
     public enum SyncGroup : byte
     {
         SyncGroup1 = 1,
-        SyncGroup2 = 2,
-        SyncGroup3 = 4,
-        SyncGroup4 = 8,
-        SyncGroup5 = 16,
         All = 31
     }
 
@@ -58,17 +48,12 @@ namespace LiteEntitySystem
 
     public enum PlayerKind : byte
     {
-        Human,
-        Bot
+        Human
     }
 
     public enum MaxHistorySize : byte
     {
-        Size8 = 8,
-        Size16 = 16,
-        Size32 = 32,
-        Size64 = 64,
-        Size128 = 128
+        Size32 = 32
     }
 
     [AttributeUsage(AttributeTargets.Field)]

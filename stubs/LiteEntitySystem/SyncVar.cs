@@ -1,6 +1,5 @@
 // Working replacement for LiteEntitySystem's SyncVar, SyncableField and their change bindings, written from their callers.
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using LiteEntitySystem.Collections;
 using LiteEntitySystem.Internal;

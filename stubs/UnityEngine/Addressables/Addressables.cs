@@ -36,8 +36,6 @@ namespace UnityEngine.AddressableAssets
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         internal AsyncOperationHandle(TObject result)
@@ -48,11 +46,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public TObject Result { get; }
         public System.Threading.Tasks.Task<TObject> Task { get; }
-        public bool IsDone => Task != null;
-        public AsyncOperationStatus Status => IsDone ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.None;
-        public bool IsValid() => Task != null;
         public TObject WaitForCompletion() => Result;
-        public event Action<AsyncOperationHandle<TObject>> Completed { add => value(this); remove { } }
     }
 }
 

@@ -71,7 +71,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { Manual }
 
     internal sealed class PlayableNode
     {
@@ -132,7 +132,6 @@ namespace UnityEngine.Playables
         public bool IsValid() => _data != null && !_data.Destroyed;
         public void SetTimeUpdateMode(DirectorUpdateMode value) { }
         public void Play() => _data.Playing = true;
-        public void Stop() => _data.Playing = false;
 
         public void Evaluate(float deltaTime = 0f)
         {

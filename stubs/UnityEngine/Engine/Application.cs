@@ -1,11 +1,11 @@
-// Stand-in for Unity's Application, Debug, ILogger, Screen, Display info and Cursor (UnityEngine): paths and settings hold values, logs go to the console.
+// Stand-in for Unity's Application, Debug, Screen, Display info and Cursor (UnityEngine): paths and settings hold values, logs go to the console.
 using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     public static class Application
@@ -26,13 +26,6 @@ namespace UnityEngine
         }
 
         public static void Quit() => Environment.Exit(0);
-    }
-
-    public interface ILogger
-    {
-        void Log(object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
     }
 
     public static class Debug

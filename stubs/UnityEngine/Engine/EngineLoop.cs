@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -57,8 +56,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             InFrame = true;
-            Time.unscaledDeltaTime = deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.time += Time.deltaTime;
             Time.frameCount++;
             RunStarts();
@@ -160,14 +158,9 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly Stopwatch _clock = Stopwatch.StartNew();
-
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
     }
 }

@@ -6,23 +6,22 @@ using System.IO;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum SimulationMode { FixedUpdate, Update, Script }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic, ContinuousSpeculative }
+    public enum SimulationMode { FixedUpdate, Script }
+    public enum PhysicsMaterialCombine { Average, Minimum }
 
     [Flags]
     public enum RigidbodyConstraints
     {
         None = 0,
         FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezeRotation = 112
     }
 
     [Flags]
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum CollisionFlags { None = 0, Below = 4 }
 
     public static class Physics
     {
@@ -100,7 +99,6 @@ namespace UnityEngine
 
         internal PhysicsScene(int handle) => _handle = handle;
 
-        public bool IsValid() => true;
         public bool Equals(PhysicsScene other) => _handle == other._handle;
         public override bool Equals(object obj) => obj is PhysicsScene other && Equals(other);
         public override int GetHashCode() => _handle;
@@ -145,7 +143,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public struct LayerMask
@@ -173,7 +170,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => Names[layer] ?? "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -204,9 +200,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial material { get; set; }
-        public PhysicsMaterial sharedMaterial { get => material; set => material = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => position;
     }
 
@@ -241,12 +235,10 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
 
         public CollisionFlags Move(Vector3 motion)
         {
             transform.position += motion;
-            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
             isGrounded = motion.y < 0f;
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
@@ -254,11 +246,6 @@ namespace UnityEngine
 
     public class ControllerColliderHit
     {
-        public CharacterController controller { get; internal set; }
-        public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
-        public GameObject gameObject => collider == null ? null : collider.gameObject;
-        public Transform transform => collider == null ? null : collider.transform;
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
     }
@@ -266,7 +253,6 @@ namespace UnityEngine
     public struct ContactPoint
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
     }
 
     public class Collision
@@ -276,8 +262,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; internal set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
-        public GameObject gameObject => collider == null ? null : collider.gameObject;
-        public Transform transform => collider == null ? null : collider.transform;
         public int contactCount => _contacts.Length;
         public ContactPoint GetContact(int index) => _contacts[index];
     }
@@ -289,7 +273,6 @@ namespace UnityEngine
         public Rigidbody() => _all.Add(this);
 
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;

@@ -7,10 +7,10 @@ namespace UnityEngine
 {
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Point }
+    public enum LightShadows { None }
+    public enum FilterMode { Point, Bilinear }
 
     public struct RenderingLayerMask
     {
@@ -57,26 +57,20 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         protected override Object CloneObject() => new Material(this);
 
         T Get<T>(int id) => _values.TryGetValue(id, out var v) && v is T t ? t : default;
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Get<float>(nameID);
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => Get<Color>(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
         public void SetTextureOffset(int nameID, Vector2 value) => _values[-nameID] = value;
         public Vector2 GetTextureOffset(int nameID) => Get<Vector2>(-nameID);
         public void SetTextureScale(int nameID, Vector2 value) => _values[nameID << 16] = value;
@@ -131,10 +125,7 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
-    }
+    public class Sprite : Object { }
 
     public class Mesh : Object
     {
@@ -180,9 +171,7 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds
         {
             get
@@ -223,7 +212,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class LineRenderer : Renderer { }
@@ -233,7 +221,6 @@ namespace UnityEngine
         readonly List<Vector3> _positions = new List<Vector3>();
 
         public bool emitting { get; set; } = true;
-        public float time { get; set; } = 5f;
         public int positionCount => _positions.Count;
         public void Clear() => _positions.Clear();
         public void AddPositions(Vector3[] positions) => _positions.AddRange(positions);
@@ -262,8 +249,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main { get; set; }
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -312,8 +297,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1;
     }
 
     public class Skybox : Behaviour
@@ -357,9 +340,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Transparent = 3000 }
 
     public struct ScriptableRenderContext { }
 

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+    public enum LocalPhysicsMode { None = 0, Physics3D = 2 }
 
     public struct CreateSceneParameters
     {
@@ -24,8 +24,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => _handle == other._handle;
         public override bool Equals(object obj) => obj is Scene other && Equals(other);
         public override int GetHashCode() => _handle;
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
     }
 
     public static class SceneManager

@@ -10,13 +10,12 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string action { get; set; }
         public Guid id { get; set; }
         public string effectivePath => overridePath ?? path;
 
@@ -54,7 +53,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
-        public IReadOnlyList<InputBinding> bindings => _bindings;
         public bool enabled { get; private set; }
 
         public event Action<CallbackContext> started, performed, canceled;
@@ -86,8 +84,6 @@ namespace UnityEngine.InputSystem
             else canceled?.Invoke(new CallbackContext(this));
         }
 
-        public void SetValue<TValue>(TValue value) where TValue : struct => Set(value);
-
         void Set(object value)
         {
             if (!enabled) return;
@@ -103,7 +99,7 @@ namespace UnityEngine.InputSystem
         internal void AddBinding(string path)
         {
             byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes($"{name}/{_bindings.Count}"));
-            _bindings.Add(new InputBinding { path = path, action = name, id = new Guid(hash) });
+            _bindings.Add(new InputBinding { path = path, id = new Guid(hash) });
         }
 
         internal static void Route(string path, object value)

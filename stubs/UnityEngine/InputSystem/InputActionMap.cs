@@ -12,8 +12,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name = null) => this.name = name;
 
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
-        public IReadOnlyList<InputAction> actions => _actions;
         public bool enabled => _actions.Exists(a => a.enabled);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -33,28 +31,7 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputActionMap> _maps = new();
 
-        public IReadOnlyList<InputActionMap> actionMaps => _maps;
-
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
-        {
-            var map = _maps.Find(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase));
-            if (map == null && throwIfNotFound) throw new ArgumentException($"No action map '{nameOrId}' in asset '{name}'");
-            return map;
-        }
-
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            int slash = actionNameOrId.IndexOf('/');
-            InputAction action = null;
-            foreach (var map in _maps)
-                if (slash < 0 || string.Equals(map.name, actionNameOrId.Substring(0, slash), StringComparison.OrdinalIgnoreCase))
-                    action ??= map.FindAction(actionNameOrId.Substring(slash + 1));
-            if (action == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in asset '{name}'");
-            return action;
-        }
-
         public void Enable() => _maps.ForEach(m => m.Enable());
-        public void Disable() => _maps.ForEach(m => m.Disable());
 
         public IEnumerator<InputAction> GetEnumerator()
         {
@@ -70,7 +47,7 @@ namespace UnityEngine.InputSystem
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
-            var map = new InputActionMap(name) { asset = asset };
+            var map = new InputActionMap(name);
             asset._maps.Add(map);
             return map;
         }
@@ -81,7 +58,5 @@ namespace UnityEngine.InputSystem
             map._actions.Add(action);
             return action;
         }
-
-        public static void AddBinding(this InputAction action, string path) => action.AddBinding(path);
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity's Color and Color32 (UnityEngine): float and byte RGBA colours.
-using System;
 
 namespace UnityEngine
 {
@@ -43,10 +42,5 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-        private static byte ToByte(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
     }
 }

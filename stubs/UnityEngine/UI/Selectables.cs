@@ -4,10 +4,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : MonoBehaviour
-    {
-        [field: SerializeField] public bool interactable { get; set; } = true;
-    }
+    public class Selectable : MonoBehaviour { }
 
     public class Button : Selectable
     {
