@@ -55,20 +55,7 @@ namespace LiteEntitySystem
                 LogicTick();
             }
             else
-            {
-                Accumulator += elapsed;
-                int ticks = 0;
-                while (Accumulator >= DeltaTime)
-                {
-                    Accumulator -= DeltaTime;
-                    LogicTick();
-                    if (++ticks == 5)
-                    {
-                        Accumulator = 0;
-                        break;
-                    }
-                }
-            }
+                RunTicks(elapsed, LogicTick);
             LerpFactor = (float)Math.Clamp(Accumulator / DeltaTime, 0, 1);
             foreach (InternalEntity entity in EntitySnapshot())
                 if (!entity.IsDestroyed)

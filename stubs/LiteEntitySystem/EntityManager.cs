@@ -181,6 +181,23 @@ namespace LiteEntitySystem
 
         internal List<InternalEntity> EntitySnapshot() => new(Entities.Values);
 
+        // Runs the ticks that the elapsed time holds, at most five at once.
+        protected void RunTicks(double elapsed, Action logicTick)
+        {
+            Accumulator += elapsed;
+            int ticks = 0;
+            while (Accumulator >= DeltaTime)
+            {
+                Accumulator -= DeltaTime;
+                logicTick();
+                if (++ticks == 5)
+                {
+                    Accumulator = 0;
+                    break;
+                }
+            }
+        }
+
         protected double TakeElapsed()
         {
             double now = _stopwatch.Elapsed.TotalSeconds;

@@ -135,18 +135,7 @@ namespace LiteEntitySystem
 
         public override void Update()
         {
-            Accumulator += TakeElapsed();
-            int ticks = 0;
-            while (Accumulator >= DeltaTime)
-            {
-                Accumulator -= DeltaTime;
-                LogicTick();
-                if (++ticks == 5)
-                {
-                    Accumulator = 0;
-                    break;
-                }
-            }
+            RunTicks(TakeElapsed(), LogicTick);
         }
 
         private void LogicTick()
