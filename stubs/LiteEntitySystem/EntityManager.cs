@@ -196,6 +196,8 @@ namespace LiteEntitySystem
                     break;
                 }
             }
+            // The ticks' own work is not time that passed between updates.
+            _lastTime = _stopwatch.Elapsed.TotalSeconds;
         }
 
         protected double TakeElapsed()
