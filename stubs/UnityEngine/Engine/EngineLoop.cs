@@ -12,12 +12,13 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        internal enum Message { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, Count }
+        internal enum Message { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, OnTransformChildrenChanged, Count }
 
         static readonly Dictionary<Type, Action<MonoBehaviour>[]> _messages = new Dictionary<Type, Action<MonoBehaviour>[]>();
         static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         static readonly List<Object> _endOfFrame = new List<Object>();
         static readonly List<Action> _endOfFrameActions = new List<Action>();
+        static readonly List<Action> _inputUpdate = new List<Action>();
         static readonly List<(Object obj, float time)> _timed = new List<(Object, float)>();
         static float _fixedAccumulator;
         static readonly MainThreadContext _mainThread = new MainThreadContext();
@@ -59,6 +60,9 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += Time.deltaTime;
             Time.frameCount++;
+            var input = _inputUpdate.ToArray();
+            _inputUpdate.Clear();
+            foreach (var action in input) action();
             RunStarts();
             _fixedAccumulator += Time.deltaTime;
             var frameDelta = Time.deltaTime;
@@ -111,6 +115,8 @@ namespace UnityEngine
 
         internal static void DestroyAtEndOfFrame(Object obj) => _endOfFrame.Add(obj);
         internal static void AtEndOfFrame(Action action) => _endOfFrameActions.Add(action);
+        // Input handled between frames is handled in the next frame's input update, as Unity does before the frame's scripts.
+        internal static void AtInputUpdate(Action action) { if (InFrame) action(); else _inputUpdate.Add(action); }
         internal static void DestroyLater(Object obj, float delay) => _timed.Add((obj, Time.time + delay));
 
         internal static void Register(MonoBehaviour mb)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Transform and RectTransform (UnityEngine): parent/children and local/world position, rotation and scale.
+// Stand-in for Unity's Transform and RectTransform (UnityEngine): parent/children and local/world position, rotation and scale; a parent hears OnTransformChildrenChanged.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -93,9 +93,19 @@ namespace UnityEngine
 
         internal void SetParentRaw(Transform p)
         {
+            var old = _parent;
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
+            if (old == p) return;
+            old?.ChildrenChanged();
+            p?.ChildrenChanged();
+        }
+
+        void ChildrenChanged()
+        {
+            foreach (var c in gameObject._components.ToArray())
+                if (c is MonoBehaviour { _live: true } mb) EngineLoop.Send(mb, EngineLoop.Message.OnTransformChildrenChanged);
         }
 
         internal void CopyLocalFrom(Transform t)

@@ -1,6 +1,6 @@
 // Stand-in for Unity's input devices and controls (UnityEngine.InputSystem): one Keyboard and one Mouse, whose controls the host sets.
 // Host entry: Keyboard.current["w"] / escapeKey and Mouse.current["leftButton"] .SetPressed(bool); Mouse.current.delta / position / scroll .SetValue(Vector2).
-// delta and scroll read zero after the frame they were set in; a change between frames belongs to the next frame. A control's change goes to the actions whose effective binding path names it ("<Keyboard>/w"); a button press also ends a running interactive rebind.
+// delta and scroll read zero after the frame they were set in; a change between frames belongs to the next frame. A control's change goes to the actions whose effective binding path names it ("<Keyboard>/w"); a button press also ends a running interactive rebind, in the frame the press belongs to.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -87,7 +87,7 @@ namespace UnityEngine.InputSystem.Controls
             base.SetValue(value);
             if (was || !isPressed) return;
             _pressedFrame = EngineLoop.InputFrame;
-            InputActionRebindingExtensions.RebindingOperation.OnControlPressed(path);
+            EngineLoop.AtInputUpdate(() => InputActionRebindingExtensions.RebindingOperation.OnControlPressed(path));
         }
     }
 

@@ -54,6 +54,14 @@ namespace Code.Shared.Koth
                 PlayServerSound(GetAmbientSoundEffect(), _position.Value);
         }
 
+        // Motion drives the NPC's own animator (BeholderAnimator flaps faster when it flies fast).
+        protected override void SetAnimation()
+        {
+            NpcAnimator animator = CoreAddressable.GameObject.GetComponentInChildren<NpcAnimator>();
+            if (animator != null)
+                animator.Drive(_velocity.InterpolatedValue, _look.InterpolatedValue, Time.deltaTime);
+        }
+
         protected override void Die()
         {
             PlayNetworkedSound(GetDeathSoundEffect(), _position.Value);
