@@ -149,6 +149,9 @@ namespace Game.Tests
             chest.Interact(pawn);
             world.Tick(2);
             Assert.Equal(5, seen.GetSlot(0).stackSize);
+            // The opener's own client holds its grants: its UI opens on the chest's.
+            world.Client.TryGetEntityById(pawn, out BasePlayablePawnLogic ownView);
+            Assert.Equal(chest.InventoryRef, ownView.AccessibleInventories[^1].inventory);
             world.Client.TryGetEntityById(controller, out BasePawnController replica);
             var take = new TransferRequest { srcInventory = chest.InventoryRef, dstInventory = pawn.InventoryRef, srcSlot = 0, dstSlot = 9, count = 2 };
             replica.RequestTransfer(take);
@@ -161,6 +164,7 @@ namespace Game.Tests
             world.Tick(2);
             Assert.Equal(3, loot.GetSlot(0).stackSize);
             Assert.False(seen.IsSyncGroupEnabled(SyncGroup.SyncGroup1));
+            Assert.Single(ownView.AccessibleInventories);
 
             chest.Interact(pawn);
             Assert.Equal(2, pawn.AccessibleInventories.Count);

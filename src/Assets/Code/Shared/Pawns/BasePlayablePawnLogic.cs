@@ -54,7 +54,7 @@ namespace Code.Shared
         [SyncVarFlags(SyncFlags.SyncGroup1 | SyncFlags.LagCompensated)] protected SyncVar<byte> _fireCount;
         [SyncVarFlags(SyncFlags.SyncGroup1 | SyncFlags.LagCompensated)] protected SyncVar<byte> _fireCooldownTicksRemaining;
 
-        [SyncVarFlags(SyncFlags.OnlyForOtherPlayers)] private readonly SyncList<InventoryGrant> _accessibleInventories = new();
+        [SyncVarFlags(SyncFlags.OnlyForOwner)] private readonly SyncList<InventoryGrant> _accessibleInventories = new();
 
         // Set while the pawn is crossing a portal; the body stays hidden until it is cleared.
         private SyncVar<bool> _migrating;
