@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Code.Shared;
 using Code.Shared.Climber;
 using LiteEntitySystem;
@@ -14,9 +13,7 @@ namespace Game.Tests
         // A climber driven by relayed input, the server alone (the client's rig cannot pose the blank armature).
         private static ClimberPawn ControlledClimber(TestWorld world, out Queue<PlayerInputPacket> relay)
         {
-            var controller = world.Server.AddController<BasePawnController>(world.Player);
-            relay = new Queue<PlayerInputPacket>();
-            controller.AttachInputRelay(relay);
+            BasePawnController controller = world.RelayedController(out relay);
             var pawn = (ClimberPawn)PawnSpawner.Spawn(world.Server, GameType.Climber);
             controller.ResumeControl(pawn);
             return pawn;
@@ -27,13 +24,7 @@ namespace Game.Tests
         {
             foreach (PlayerInputPacket packet in packets)
                 relay.Enqueue(packet);
-            ushort start = world.Server.Tick;
-            while (relay.Count > 0 || world.Server.Tick == start)
-            {
-                Thread.Sleep(10);
-                EngineLoop.Step(0.01f);
-                world.Server.Update();
-            }
+            world.TickServer(1, relay);
         }
 
         private static PlayerInputPacket Click(GameKeys key) => new PlayerInputPacket { clickedKeys = key };

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using Code.Shared;
 using Code.Shared.Climber;
 using UnityEngine;
@@ -9,18 +8,6 @@ namespace Game.Tests
 {
     public class ClimberTests
     {
-        // The server alone: the client's ClimberRig cannot pose the blank armature placeholder.
-        private static void ServerTicks(TestWorld world, int ticks)
-        {
-            ushort start = world.Server.Tick;
-            while ((ushort)(world.Server.Tick - start) < ticks)
-            {
-                Thread.Sleep(10);
-                EngineLoop.Step(0.01f);
-                world.Server.Update();
-            }
-        }
-
         private static DroppedItemEntity[] Dropped(TestWorld world, ItemType type) =>
             world.Server.GetEntities<DroppedItemEntity>().Where(d => !d.IsDestroyed && d.ItemType == type).ToArray();
 
@@ -49,7 +36,7 @@ namespace Game.Tests
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
             var pawn = (ClimberPawn)PawnSpawner.Spawn(world.Server, GameType.Climber);
             InventoryEntity inventory = pawn.OwnInventory;
-            ServerTicks(world, 2);
+            world.TickServer(2);
             Assert.Equal(ItemType.ClimberKnightLeftArm, pawn.BodyPart(2));
             Assert.Equal(ItemType.ClimberKnightRightLeg, pawn.LimbPart(3));
 
@@ -68,7 +55,7 @@ namespace Game.Tests
 
             Assert.True(pawn.WearPart(0, ushort.MaxValue, Vector3.up));
             Assert.True(pawn.IsDead);
-            ServerTicks(world, 2);
+            world.TickServer(2);
             ModularRagdollEntity ragdoll = Assert.Single(Ragdolls(world));
             Assert.Equal(ItemType.Empty, ragdoll.Part(ModularCentipedeBody.Head));
             Assert.Equal(ItemType.ClimberKnightTorso, ragdoll.Part(ModularCentipedeBody.TorsoSlot(0)));
@@ -84,9 +71,9 @@ namespace Game.Tests
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
             var pawn = (ClimberPawn)PawnSpawner.Spawn(world.Server, GameType.Climber);
             InventoryEntity inventory = pawn.OwnInventory;
-            ServerTicks(world, 2);
+            world.TickServer(2);
             pawn.WearPart(0, ushort.MaxValue, Vector3.up);
-            ServerTicks(world, 2);
+            world.TickServer(2);
             ModularRagdollEntity ragdoll = Assert.Single(Ragdolls(world));
 
             // A right-arm pull short of the tear keeps it; past it the arm and its inventory slot go.
@@ -117,7 +104,7 @@ namespace Game.Tests
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
             ModularRagdollEntity ragdoll = CentipedeRagdoll(world, 3);
-            ServerTicks(world, 1);
+            world.TickServer(1);
 
             Transform[] pieces = world.ServerRoot.GetComponentsInChildren<Transform>(true);
             Transform lastTorso = pieces.Single(p => p.name == "Torso2");

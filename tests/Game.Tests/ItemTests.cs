@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Code.Shared;
 using Code.Shared.Koth;
 using LiteEntitySystem;
@@ -14,9 +13,7 @@ namespace Game.Tests
         // A Koth pawn controlled by the joined player, its input fed the way stubs/GameServer relays it.
         private static BasePlayablePawnLogic ControlledPawn(TestWorld world, out BasePawnController controller, out Queue<PlayerInputPacket> relay)
         {
-            controller = world.Server.AddController<BasePawnController>(world.Player);
-            relay = new Queue<PlayerInputPacket>();
-            controller.AttachInputRelay(relay);
+            controller = world.RelayedController(out relay);
             BasePlayablePawnLogic pawn = PawnSpawner.Spawn(world.Server, GameType.Koth);
             controller.ResumeControl(pawn);
             return pawn;
@@ -27,12 +24,7 @@ namespace Game.Tests
         {
             foreach (GameKeys key in keys)
                 relay.Enqueue(new PlayerInputPacket { clickedKeys = key });
-            ushort start = world.Server.Tick;
-            while (relay.Count > 0 || world.Server.Tick == start)
-            {
-                Thread.Sleep(10);
-                world.Server.Update();
-            }
+            world.TickServer(1, relay);
         }
 
         // The pawn goes, so the joined client stops publishing it as the local pawn to later tests.

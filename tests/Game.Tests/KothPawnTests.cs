@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Code.Shared;
 using Code.Shared.Halls;
 using Code.Shared.Koth;
@@ -14,26 +13,6 @@ namespace Game.Tests
     public class KothPawnTests
     {
         private static readonly Vector3 KothSpawnPoint = new Vector3(5, 33.4f, 565.44f);
-
-        // A joined player's controller on the Koth server, fed the way stubs/GameServer relays input.
-        private static BasePawnController NewController(TestWorld world, out Queue<PlayerInputPacket> relay)
-        {
-            BasePawnController controller = world.Server.AddController<BasePawnController>(world.Player);
-            relay = new Queue<PlayerInputPacket>();
-            controller.AttachInputRelay(relay);
-            return controller;
-        }
-
-        // Ticks the server alone until the pawn has taken every relayed input (ticks follow wall time).
-        private static void TickThrough(ServerEntityManager server, Queue<PlayerInputPacket> relay)
-        {
-            ushort start = server.Tick;
-            while (relay.Count > 0 || server.Tick == start)
-            {
-                Thread.Sleep(10);
-                server.Update();
-            }
-        }
 
         private static void AssertKothKit(BasePlayablePawnLogic pawn)
         {
@@ -66,20 +45,20 @@ namespace Game.Tests
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             ServerEntityManager server = world.Server;
-            BasePawnController controller = NewController(world, out Queue<PlayerInputPacket> relay);
+            BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
             BasePlayablePawnLogic current = PawnSpawner.Spawn(server, GameType.Koth);
             controller.ResumeControl(current);
             int index = Array.IndexOf(PawnSpawner.KothPlayerKinds, PawnSpawner.KindOf(current));
             for (int i = 0; i < 5; i++)
                 relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = GameKeys.Forward, look = current.RawLook });
-            TickThrough(server, relay);
+            world.TickServer(1, relay);
             Assert.NotEqual((KothSpawnPoint.x, KothSpawnPoint.z), (current.RawPosition.x, current.RawPosition.z));
 
             for (int i = 1; i <= PawnSpawner.KothPlayerKinds.Length; i++)
             {
                 Vector3 at = current.RawPosition;
                 relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.DebugCyclePawn });
-                TickThrough(server, relay);
+                world.TickServer(1, relay);
 
                 BasePlayablePawnLogic next = controller.ControlledEntity;
                 Assert.Equal(PawnSpawner.KothPlayerKinds[(index + i) % PawnSpawner.KothPlayerKinds.Length], PawnSpawner.KindOf(next));
@@ -95,21 +74,21 @@ namespace Game.Tests
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             ServerEntityManager server = world.Server;
-            BasePawnController controller = NewController(world, out Queue<PlayerInputPacket> relay);
+            BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
             BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
             controller.ResumeControl(pawn);
             ushort durability = pawn.OwnInventory.GetSlot(0).durability;
 
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item1 });
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
-            TickThrough(server, relay);
+            world.TickServer(1, relay);
 
             Assert.Equal(HeldItemType.Shotgun, pawn.HeldItemType);
             Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
             Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);
 
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
-            TickThrough(server, relay);
+            world.TickServer(1, relay);
 
             Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
             Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);

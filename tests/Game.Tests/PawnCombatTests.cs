@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Code.Shared;
 using Code.Shared.Koth;
 using LiteEntitySystem;
@@ -15,22 +14,10 @@ namespace Game.Tests
 {
     public class PawnCombatTests
     {
-        // Runs exactly the given number of server ticks (ticks follow wall time).
-        private static void TickServer(ServerEntityManager server, int ticks)
-        {
-            ushort start = server.Tick;
-            while ((ushort)(server.Tick - start) < ticks)
-            {
-                Thread.Sleep(10);
-                server.Update();
-            }
-        }
-
         // A player's controller on the Koth server, controlling a seagull (its death needs no ragdoll art).
         private static SeagullPawn NewControlledSeagull(TestWorld world, out BasePawnController controller)
         {
-            controller = world.Server.AddController<BasePawnController>(world.Player);
-            controller.AttachInputRelay(new Queue<PlayerInputPacket>());
+            controller = world.RelayedController(out _);
             SeagullPawn gull = world.Server.AddEntity<SeagullPawn>(p => p.Spawn(new Vector3(0, 10, 0)));
             controller.ResumeControl(gull);
             return gull;
@@ -74,10 +61,10 @@ namespace Game.Tests
             Assert.Null(LocalPawnEventDispatcher.CurrentPawn);
 
             // Three seconds (60 ticks) without a pawn, then a fresh Koth pawn with its kit.
-            TickServer(world.Server, 55);
+            world.TickServer(55);
             Assert.Null(controller.ControlledEntity);
             Assert.InRange(controller.RespawnTimer, 0.01f, 0.3f);
-            TickServer(world.Server, 7);
+            world.TickServer(7);
             BasePlayablePawnLogic respawned = controller.ControlledEntity;
             Assert.NotNull(respawned);
             Assert.Contains(PawnSpawner.KindOf(respawned), PawnSpawner.KothPlayerKinds);
@@ -151,9 +138,7 @@ namespace Game.Tests
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             ServerEntityManager server = world.Server;
             server.Update();
-            BasePawnController controller = server.AddController<BasePawnController>(world.Player);
-            var relay = new Queue<PlayerInputPacket>();
-            controller.AttachInputRelay(relay);
+            BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
             BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
             controller.ResumeControl(pawn);
             float drag = Mathf.Pow(1f - BaseProjectileEntity.DefaultDragPerSecond, 0.05f);
@@ -161,24 +146,24 @@ namespace Game.Tests
             // The player's wand bolt: speed 50, drag, no gravity, a step of velocity * tick per tick.
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item2 });
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire, aimDistance = 20f });
-            TickServer(server, 2);
+            world.TickServer(2);
             TestWandProjectileEntity bolt = server.GetEntities<TestWandProjectileEntity>().Single();
             Vector3 at = bolt.Position, velocity = bolt.Velocity;
             Assert.Equal(50f, velocity.magnitude, 3);
-            TickServer(server, 1);
+            world.TickServer(1);
             Assert.True(Vector3.Distance(at + velocity * 0.05f, bolt.Position) < 1e-3f);
             Assert.True(Vector3.Distance(velocity * drag, bolt.Velocity) < 1e-3f);
 
             // A server-owned pellet arriving with 0.3 s of life falls with gravity and is gone after 6 ticks.
             var pellet = (ShotgunProjectileEntity)ProjectileSpawner.SpawnKind(server, GameEntities.ShotgunProjectile);
             pellet.InitTransfer(new Vector3(0, 50, 0), new Vector3(0, 0, 10), 0.3f);
-            TickServer(server, 1);
+            world.TickServer(1);
             Assert.True(Vector3.Distance(new Vector3(0, 50, 0.5f), pellet.Position) < 1e-3f);
             Assert.Equal(10f * drag, pellet.Velocity.z, 3);
             Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION_PER_TICK * 0.05f, pellet.Velocity.y, 3);
-            TickServer(server, 4);
+            world.TickServer(4);
             Assert.False(pellet.IsDestroyed);
-            TickServer(server, 2);
+            world.TickServer(2);
             Assert.True(pellet.IsDestroyed);
             Assert.False(bolt.IsDestroyed);
         }

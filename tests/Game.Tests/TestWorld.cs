@@ -71,6 +71,27 @@ namespace Game.Tests
             }
         }
 
+        // A controller for the joined player, its input fed the way stubs/GameServer relays it.
+        public BasePawnController RelayedController(out Queue<PlayerInputPacket> relay)
+        {
+            BasePawnController controller = Server.AddController<BasePawnController>(Player);
+            relay = new Queue<PlayerInputPacket>();
+            controller.AttachInputRelay(relay);
+            return controller;
+        }
+
+        // The server alone (ticks follow wall time) until at least the given ticks ran and the relay is drained.
+        public void TickServer(int ticks = 1, Queue<PlayerInputPacket> relay = null)
+        {
+            ushort start = Server.Tick;
+            while ((ushort)(Server.Tick - start) < ticks || relay?.Count > 0)
+            {
+                Thread.Sleep(10);
+                EngineLoop.Step(0.01f);
+                Server.Update();
+            }
+        }
+
         public void Dispose()
         {
             Client.Reset();
