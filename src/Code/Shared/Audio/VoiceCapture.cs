@@ -3,12 +3,10 @@ using UnityEngine;
 
 namespace Code.Shared
 {
-    // Reads the microphone in codec frames and sends the voiced ones to the primary world's server as
+    // Reads the microphone in codec frames and, while push-to-talk is held, sends them to the primary world's server as
     // [encoder cookie][opus frame]; the server relays them as [cookie][speaker player id][opus frame].
     public class VoiceCapture : MonoBehaviour
     {
-        private const float GateRms = 0.01f;
-        private const int GateHangFrames = 15;
         private const int RecentSampleCount = 16384;
 
         public static VoiceCapture Instance { get; private set; }
@@ -24,7 +22,6 @@ namespace Code.Shared
         private string _device;
         private int _readPosition;
         private byte _cookie;
-        private int _hangFrames;
 
         private void Awake()
         {
@@ -42,7 +39,6 @@ namespace Code.Shared
             _packet = new byte[_codec.MaxEncodedBytes + 1];
             _cookie++;
             _readPosition = 0;
-            _hangFrames = 0;
             _device = string.IsNullOrEmpty(device) ? null : device;
             _microphone = Microphone.devices.Length > 0 ? Microphone.Start(_device, true, 1, _codec.SampleRate) : null;
         }
@@ -72,21 +68,16 @@ namespace Code.Shared
 
         private void SendFrame()
         {
-            float energy = 0f;
             for (int i = 0; i < _frame.Length; i++)
             {
                 float sample = _frame[i];
                 _recent[_recentHead] = sample;
                 _recentHead = (_recentHead + 1) % RecentSampleCount;
-                energy += sample * sample;
                 _pcm[i] = (short)(Mathf.Clamp(sample, -1f, 1f) * short.MaxValue);
             }
-            if (Mathf.Sqrt(energy / _frame.Length) >= GateRms) _hangFrames = GateHangFrames;
-            else if (_hangFrames > 0) _hangFrames--;
-            else return;
 
             WorldClient world = ClientLogic.Primary;
-            if (world == null || !world.IsConnected) return;
+            if (!InputReader.PushToTalkHeld || world == null || !world.IsConnected) return;
             int size = _codec.Encode(_pcm, _encoded);
             _packet[0] = _cookie;
             Buffer.BlockCopy(_encoded, 0, _packet, 1, size);
