@@ -95,6 +95,15 @@ class World : INetEventListener
             return;
         client.Controller = _manager.AddController<BasePawnController>(client.Player);
         Debug.Log($"[S] {_entry.Game}: player {client.Player.Id} got {client.Controller}");
+        PlayGlobalSound(SoundEffect.PlayerConnect, peer);
+    }
+
+    // The others hear a player come and go (WorldClient plays a GlobalSoundPacket at the camera).
+    private void PlayGlobalSound(SoundEffect sound, NetPeer except)
+    {
+        foreach (NetPeer other in _clients.Keys)
+            if (other != except)
+                NetSend.Send(_writer, _packetProcessor, other, new GlobalSoundPacket { SoundEffect = (byte)sound }, DeliveryMethod.ReliableOrdered);
     }
 
     private void OnInputRelay(PawnInputRelayPacket packet, NetPeer peer)
@@ -116,6 +125,8 @@ class World : INetEventListener
             return;
         _manager.GetSingleton<InventoryAccessManager>().UnregisterPlayer(client.Player.Peer);
         _manager.RemovePlayer(client.Player);
+        if (client.Controller != null)
+            PlayGlobalSound(SoundEffect.PlayerDisconnect, peer);
     }
 
     void INetEventListener.OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod deliveryMethod)

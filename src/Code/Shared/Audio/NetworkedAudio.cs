@@ -32,8 +32,7 @@ namespace Code.Shared
         {
             EntityManager manager = entity.EntityManager;
             if (!manager.IsClient || manager.InRollBackState || sound == SoundEffect.None) return;
-            GameType game = ServerDirectory.Get(manager.GetSingleton<UnityPhysicsManager>().ServerId).Game;
-            AudioEventManager.PlaySoundEffect(sound, worldPosition, volume, followTarget, game);
+            AudioEventManager.PlaySoundEffect(sound, worldPosition, volume, followTarget, ((IHasGameType)entity).Game);
         }
     }
 }

@@ -49,12 +49,8 @@ namespace Code.Shared
             float reach = hitGeometry ? hit.distance : distance;
             Vector3 from = physics.ToLocal(origin);
             Vector3 to = from + direction * reach;
-            float nearest = float.MaxValue;
-            foreach (PortalEntity portal in pawn.EntityManager.GetEntities<PortalEntity>())
-                if (portal.IsActive && portal.SegmentCrosses(from, to, out float t) && t < nearest)
-                    nearest = t;
-            return nearest <= 1f
-                ? new PortalRaycastHit { Hopped = true, Distance = nearest * reach }
+            return PortalEntity.TryFindCrossing(pawn.EntityManager, from, to, out _, out float t)
+                ? new PortalRaycastHit { Hopped = true, Distance = t * reach }
                 : new PortalRaycastHit { HitGeometry = hitGeometry, Distance = reach };
         }
     }
