@@ -50,6 +50,9 @@ namespace LiteEntitySystem.Internal
         internal void CallConstructed()
         {
             Constructed = true;
+            // Interpolation starts from the first values, not from the defaults.
+            foreach (ISyncMember member in SyncMembers)
+                member.SavePrevious();
             OnConstructed();
         }
 

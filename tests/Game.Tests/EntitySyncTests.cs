@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using Code.Shared;
 using LiteEntitySystem;
+using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace Game.Tests
@@ -48,6 +50,58 @@ namespace Game.Tests
             world.Tick(2);
             Assert.Equal(InventoryPresetType.KothChest, replica.Preset);
             Assert.Equal(ItemType.KothShotgun, replica.GetSlot(0).itemType);
+        }
+
+        [Fact]
+        public void PawnIsDrawnOnTheJoiningClientWhereTheServerPutIt()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(world.Server, GameType.Koth);
+            world.Tick();
+
+            Assert.True(world.Client.TryGetEntityById(pawn, out BasePlayablePawnLogic replica));
+            Assert.Equal(pawn.RawPosition, replica.Position);
+        }
+
+        [Fact]
+        public void NoclipToggledOnTheServerStartsTheNoclipMusicSourceOnTheClientsPawn()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(world.Server, GameType.Koth);
+            controller.ResumeControl(pawn);
+            world.Tick(2);
+            Assert.True(world.Client.TryGetEntityById(pawn, out BasePlayablePawnLogic replica));
+            Assert.Null(replica.UnityObject.GetComponent<AudioSource>());
+
+            relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Noclip, look = pawn.RawLook });
+            world.TickServer(1, relay);
+            world.Tick(2);
+            Assert.NotNull(replica.UnityObject.GetComponent<AudioSource>());
+            pawn.Destroy();
+            world.Tick(2);
+        }
+
+        [Fact]
+        public void ImpactMarkReachesTheClientOnlyWhenItDidNotPlaceItItself()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(world.Server, GameType.Koth);
+            HeldItemEntity item = world.Server.AddEntity<HeldItemEntity>(pawn, h => h.SetInitialHeldItemType(HeldItemType.Shotgun));
+            world.Tick(2);
+
+            item.PlaceNetworkedMark(SurfaceMark.BulletHole, new Vector3(1, 2, 3), Vector3.up);
+            world.Tick(2);
+            DecalProjector mark = Assert.Single(world.ClientRoot.GetComponentsInChildren<DecalProjector>());
+            Assert.Equal(world.ClientRoot.position + new Vector3(1, 2.15f, 3), mark.transform.position);
+
+            world.RelayedController(out _).ResumeControl(pawn);
+            world.Tick(2);
+            item.PlaceNetworkedMark(SurfaceMark.BulletHole, new Vector3(4, 2, 3), Vector3.up);
+            world.Tick(2);
+            Assert.Single(world.ClientRoot.GetComponentsInChildren<DecalProjector>());
+            pawn.Destroy();
+            world.Tick(2);
         }
     }
 }
