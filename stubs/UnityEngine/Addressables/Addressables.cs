@@ -1,4 +1,5 @@
-// Stand-in for Unity's Addressables (UnityEngine.AddressableAssets, ResourceManagement): every key loads at once as a blank placeholder, the same one per key and type.
+// Stand-in for Unity's Addressables (UnityEngine.AddressableAssets, ResourceManagement): every key loads at once, built from its
+// prefab description where one ships (PrefabDescriptions), else as a blank placeholder, the same one per key and type.
 using System;
 using System.Collections.Generic;
 using UnityEngine.ResourceManagement.AsyncOperations;
@@ -13,7 +14,7 @@ namespace UnityEngine.AddressableAssets
         {
             string name = key.ToString();
             if (!_loaded.TryGetValue((name, typeof(TObject)), out object asset) || asset is Object o && o == null)
-                _loaded[(name, typeof(TObject))] = asset = Placeholder(typeof(TObject), name);
+                _loaded[(name, typeof(TObject))] = asset = PrefabDescriptions.Load(name, typeof(TObject)) ?? Placeholder(typeof(TObject), name);
             return new AsyncOperationHandle<TObject>((TObject)asset);
         }
 

@@ -62,10 +62,13 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        public Avatar avatar { get; set; }
+        [field: SerializeField] public Avatar avatar { get; set; }
         public bool isHuman => avatar != null && avatar.isHuman;
 
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+        // The humanoid bone map, set from the prefab description.
+        [SerializeField] internal Transform[] _bones = new Transform[(int)HumanBodyBones.LastBone];
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => _bones[(int)humanBoneId];
     }
 }
 

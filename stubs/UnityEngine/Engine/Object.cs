@@ -66,7 +66,9 @@ namespace UnityEngine
 
         static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(source.name) { layer = source.layer, hideFlags = source.hideFlags };
+            var clone = source.transform is RectTransform ? new GameObject(source.name, typeof(RectTransform)) : new GameObject(source.name);
+            clone.layer = source.layer;
+            clone.hideFlags = source.hideFlags;
             clone._activeSelf = source._activeSelf;
             map[source] = clone;
             var st = source.transform;
@@ -118,6 +120,13 @@ namespace UnityEngine
                     var newList = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list) newList.Add(Remap(item, map));
                     return newList;
+                case ValueType when value.GetType().IsPrimitive || value.GetType().IsEnum || value.GetType().Namespace == "UnityEngine":
+                    return value;
+                case ValueType:
+                    object boxed = value;
+                    foreach (var f in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        f.SetValue(boxed, Remap(f.GetValue(boxed), map));
+                    return boxed;
                 default:
                     return value;
             }

@@ -113,6 +113,8 @@ namespace UnityEngine
             _localPosition = t._localPosition;
             _localRotation = t._localRotation;
             _localScale = t._localScale;
+            if (this is RectTransform r && t is RectTransform s)
+                (r.anchorMax, r.anchoredPosition, r.sizeDelta, r.pivot) = (s.anchorMax, s.anchoredPosition, s.sizeDelta, s.pivot);
         }
 
         public Transform Find(string path)
