@@ -2,6 +2,7 @@
 // Usage: dotnet run --project stubs/GameServer [serverId]; heartbeats go to WW_REGISTRY_URL when set.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -12,19 +13,21 @@ using LiteEntitySystem.Transport;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
-class World : INetEventListener
+public partial class World : INetEventListener, IDisposable
 {
     private class Client
     {
         public NetPlayer Player;
+        public JoinMode Mode;
+        public ulong SessionId;
         public BasePawnController Controller;
         public BasePlayablePawnLogic Pawn;
         public readonly Queue<PlayerInputPacket> Relay = new Queue<PlayerInputPacket>();
     }
 
     private readonly ServerDirectory.Entry _entry;
+    private readonly Transform _root;
     private readonly ServerEntityManager _manager;
     private readonly ulong _gameHash;
     private readonly NetManager _netManager;
@@ -35,28 +38,42 @@ class World : INetEventListener
     public World(ServerDirectory.Entry entry)
     {
         _entry = entry;
-        var root = new GameObject($"World_{entry.Game}");
-        SceneManager.MoveGameObjectToScene(root, SceneManager.CreateScene(root.name, new CreateSceneParameters(LocalPhysicsMode.Physics3D)));
+        // The world stands in the default scene at its slot, where the scripts' static physics queries see it.
+        _root = new GameObject($"World_{entry.Game}").transform;
+        _root.position = ServerDirectory.SlotOf(entry.Id);
+        AddressableCache.InstantiateAssetSync(AddressableNames.WorldOf(entry.Game), _root);
 
-        EntityTypesMap<GameEntities> typesMap = NetworkGeneral.GetBaseEntityTypesMap(root.transform, entry.Id);
+        EntityTypesMap<GameEntities> typesMap = NetworkGeneral.GetBaseEntityTypesMap(_root, entry.Id);
         _gameHash = typesMap.EvaluateEntityClassDataHash();
         _manager = new ServerEntityManager(typesMap, (byte)PacketType.EntitySystem, NetworkGeneral.TicksPerSecond);
         _manager.AddSingleton<UnityPhysicsManager>();
         _manager.AddSingleton<InventoryAccessManager>();
         _manager.AddSingleton<ProjectileLagCompensationBatcher>();
         _manager.AddSingleton<SwapPresentation>();
+        SpawnWorldEntities();
 
         _packetProcessor.SubscribeReusable<JoinPacket, NetPeer>(OnJoin);
         _packetProcessor.SubscribeNetSerializable<PawnInputRelayPacket, NetPeer>(OnInputRelay, () => new PawnInputRelayPacket());
+        _packetProcessor.SubscribeReusable<ServerHelloPacket, NetPeer>(OnServerHello);
+        _packetProcessor.SubscribeNetSerializable<EntityTransferPacket, NetPeer>(OnEntityTransfer, () => new EntityTransferPacket());
+        _packetProcessor.SubscribeReusable<TransferAckPacket, NetPeer>(OnTransferAck);
 
         _netManager = new NetManager(this) { AutoRecycle = true, IPv6Enabled = true };
         if (_netManager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, entry.Port))
             Debug.Log($"[S] {entry.Game} world {entry.Id} listening on port {entry.Port}");
         else
             Debug.LogError($"[S] {entry.Game} world {entry.Id} cannot listen on port {entry.Port}");
+        StartLinks();
     }
 
-    public void PollEvents() => _netManager.PollEvents();
+    public byte Id => _entry.Id;
+    public ServerEntityManager Manager => _manager;
+
+    public void PollEvents()
+    {
+        _netManager.PollEvents();
+        _linkManager.PollEvents();
+    }
 
     public void Update()
     {
@@ -71,12 +88,21 @@ class World : INetEventListener
                 ? $"[S] {_entry.Game}: player {client.Player.Id} controls {pawn} at {pawn.RawPosition}"
                 : $"[S] {_entry.Game}: player {client.Player.Id} has no pawn");
         }
+        SpawnNpcs();
+        UpdateLinks();
     }
 
     public void LogPawns()
     {
         foreach (BasePlayablePawnLogic pawn in _manager.GetEntities<BasePlayablePawnLogic>())
             Debug.Log($"[S] {_entry.Game}: {pawn} of player {pawn.OwnerId} at {pawn.RawPosition}");
+    }
+
+    public void Dispose()
+    {
+        StopLinks();
+        _netManager.Stop();
+        UnityEngine.Object.DestroyImmediate(_root.gameObject);
     }
 
     private void OnJoin(JoinPacket packet, NetPeer peer)
@@ -87,15 +113,20 @@ class World : INetEventListener
             peer.Disconnect();
             return;
         }
-        var client = new Client { Player = _manager.AddPlayer(new LiteNetLibNetPeer(peer, true)) };
+        var client = new Client
+        {
+            Player = _manager.AddPlayer(new LiteNetLibNetPeer(peer, true)), Mode = (JoinMode)packet.Mode, SessionId = packet.SessionId,
+        };
         _clients[peer] = client;
         _manager.GetSingleton<InventoryAccessManager>().RegisterPlayer(client.Player);
-        Debug.Log($"[S] {_entry.Game}: {peer} joined as player {client.Player.Id} ({(JoinMode)packet.Mode}, session {packet.SessionId})");
-        if ((JoinMode)packet.Mode != JoinMode.Play)
-            return;
+        Debug.Log($"[S] {_entry.Game}: {peer} joined as player {client.Player.Id} ({client.Mode}, session {packet.SessionId})");
         client.Controller = _manager.AddController<BasePawnController>(client.Player);
+        // A spectator of a world within portal distance waits for its pawn to come through a portal, with no respawn.
+        if (client.Mode != JoinMode.Play)
+            client.Controller.CompleteHandoff();
         Debug.Log($"[S] {_entry.Game}: player {client.Player.Id} got {client.Controller}");
-        PlayGlobalSound(SoundEffect.PlayerConnect, peer);
+        if (client.Mode == JoinMode.Play)
+            PlayGlobalSound(SoundEffect.PlayerConnect, peer);
     }
 
     // The others hear a player come and go (WorldClient plays a GlobalSoundPacket at the camera).
@@ -108,7 +139,7 @@ class World : INetEventListener
 
     private void OnInputRelay(PawnInputRelayPacket packet, NetPeer peer)
     {
-        if (!_clients.TryGetValue(peer, out Client client) || client.Controller == null)
+        if (!_clients.TryGetValue(peer, out Client client))
             return;
         client.Relay.Enqueue(packet.Input);
         client.Controller.AttachInputRelay(client.Relay);
@@ -121,11 +152,12 @@ class World : INetEventListener
     void INetEventListener.OnPeerDisconnected(NetPeer peer, DisconnectInfo disconnectInfo)
     {
         Debug.Log($"[S] {_entry.Game}: {peer} disconnected: {disconnectInfo.Reason}");
+        _serverPeers.Remove(peer);
         if (!_clients.Remove(peer, out Client client))
             return;
         _manager.GetSingleton<InventoryAccessManager>().UnregisterPlayer(client.Player.Peer);
         _manager.RemovePlayer(client.Player);
-        if (client.Controller != null)
+        if (client.Mode == JoinMode.Play)
             PlayGlobalSound(SoundEffect.PlayerDisconnect, peer);
     }
 
@@ -189,8 +221,9 @@ static class Program
         foreach (ServerDirectory.Entry entry in ServerDirectory.Servers)
             if (args.Length == 0 || entry.Id == byte.Parse(args[0]))
                 worlds.Add(new World(entry));
-        if (args.Length > 0 && Environment.GetEnvironmentVariable("WW_SERVER_ID") == null)
-            Environment.SetEnvironmentVariable("WW_SERVER_ID", args[0]);
+        // Every hosted world heartbeats, so that a client finds each one live.
+        if (Environment.GetEnvironmentVariable("WW_SERVER_ID") == null)
+            Environment.SetEnvironmentVariable("WW_SERVER_ID", string.Join(",", worlds.Select(w => w.Id)));
         ServerRegistryClient.StartHeartbeatIfServerEnvConfigured();
 
         var clock = Stopwatch.StartNew();

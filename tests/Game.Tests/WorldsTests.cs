@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Code.Shared;
+using Code.Shared.Koth;
 using LiteEntitySystem;
+using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -14,68 +20,115 @@ namespace Game.Tests
         private static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
             Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
 
-        private static GameObject Anchor(Transform world, Vector3 localPosition, float yaw)
+        static WorldsTests() => RuntimeHelpers.RunClassConstructor(typeof(TestWorld).TypeHandle);
+
+        // A player's connection to a world as WorldClient opens it (its join packet and session); the world's state goes unread.
+        private static NetManager Join(byte serverId, JoinMode mode, ulong session)
         {
-            var anchor = new GameObject("PortalAnchor_0");
-            anchor.transform.SetParent(world, false);
-            anchor.transform.localPosition = localPosition;
-            anchor.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
-            anchor.AddComponent<PortalAnchor>();
-            return anchor;
+            var listener = new EventBasedNetListener();
+            var join = new JoinPacket
+            {
+                GameHash = NetworkGeneral.GetBaseEntityTypesMap(null, serverId).EvaluateEntityClassDataHash(), Mode = (byte)mode, SessionId = session,
+            };
+            listener.PeerConnectedEvent += peer =>
+                NetSend.Send(new NetDataWriter(), new NetPacketProcessor(), peer, join, DeliveryMethod.ReliableOrdered);
+            var client = new NetManager(listener) { AutoRecycle = true, IPv6Enabled = true };
+            client.Start();
+            client.Connect(ServerDirectory.Get(serverId).Address, ServerDirectory.Get(serverId).Port, NetworkGeneral.CurrentGameKey);
+            return client;
         }
 
-        // Portal 0 joins Koth and Halls: a Koth pawn that has just walked through the entry (facing +z, entered along -z)
-        // is carried to Halls by the transfer packet and steps out of the exit (facing +x) on its front side.
-        [Fact]
-        public void PawnThroughAPortalArrivesOutOfTheExitByTheTransferPacket()
+        // The server program's loop for its worlds until the condition holds, the players' connections polled alongside.
+        private static void Run(Func<bool> until, World[] worlds, NetManager[] clients)
         {
-            using var koth = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
-            using var halls = new TestWorld(ServerDirectory.IdOf(GameType.Halls));
-            GameObject entry = Anchor(koth.ServerRoot, new Vector3(5f, 33.4f, 566f), 0f);
-            GameObject exit = Anchor(AddressableCache.GetAssetSync(AddressableNames.WorldOf(GameType.Halls)).transform,
-                new Vector3(100f, 10f, -50f), 90f);
+            for (int i = 0; i < 500 && !until(); i++)
+            {
+                Thread.Sleep(10);
+                foreach (World world in worlds)
+                    world.PollEvents();
+                EngineLoop.Step(0.01f);
+                foreach (World world in worlds)
+                    world.Update();
+                foreach (NetManager client in clients)
+                    client.PollEvents();
+            }
+            Assert.True(until());
+        }
+
+        // Portal 0 joins Koth and Halls. Two Koth players walk through it; the Halls server takes the pawn of the one whose
+        // session spectates Halls (within portal distance), which steps out of the Halls exit with its inventory under that
+        // player's Halls controller, and refuses the other, whose pawn stands back where it stood before the crossing.
+        // Dropped items and projectiles cross the same way, the Koth copies gone.
+        [Fact]
+        public void PawnsItemsAndProjectilesCrossToTheNextWorldsServerAndARefusedPawnStandsWhereItStood()
+        {
+            ServerDirectory.Entry[] directory = (ServerDirectory.Entry[])ServerDirectory.Servers.Clone();
+            ServerDirectory.Servers[0].Port = 9360;
+            ServerDirectory.Servers[1].Port = 9361;
+            var worlds = new[] { new World(ServerDirectory.Get(0)), new World(ServerDirectory.Get(1)) };
+            var (koth, halls) = (worlds[0].Manager, worlds[1].Manager);
+            var clients = new List<NetManager> { Join(0, JoinMode.Play, 7) };
+            var relays = new Dictionary<BasePlayablePawnLogic, Queue<PlayerInputPacket>>();
+            var stood = new Dictionary<BasePlayablePawnLogic, Vector3>();
+            Action<BasePlayablePawnLogic, PortalEntity, Vector3> crossed = (pawn, _, at) => { stood[pawn] = at; relays[pawn].Clear(); };
+            BasePlayablePawnLogic.ServerPortalCrossed += crossed;
             try
             {
-                BasePlayablePawnLogic pawn = PawnSpawner.Spawn(koth.Server, GameType.Koth);
-                InventoryEntity inventory = pawn.OwnInventory;
-                inventory.SetSlot(2, new ItemStack(ItemType.KothHealthPotion, 5, 3));
-                PortalEntity portal = koth.Server.AddEntity<PortalEntity>(p => p.Initialize(0));
-                Assert.Equal(ServerDirectory.IdOf(GameType.Halls), portal.DestServerId);
+                Run(() => koth.GetEntities<BasePawnController>().Any(), worlds, clients.ToArray());
+                BasePawnController spectating = koth.GetEntities<BasePawnController>().Single();
+                clients.Add(Join(0, JoinMode.Play, 8));
+                clients.Add(Join(1, JoinMode.Spectate, 7));
+                Run(() => koth.GetEntities<BasePawnController>().Count() == 2 && halls.GetEntities<BasePawnController>().Any(),
+                    worlds, clients.ToArray());
+                BasePawnController alone = koth.GetEntities<BasePawnController>().Single(c => c != spectating);
+                BasePawnController hallsController = halls.GetEntities<BasePawnController>().Single();
 
-                Vector3 stood = pawn.RawPosition + Vector3.forward;
-                Assert.True(PortalEntity.TryFindCrossing(koth.Server, stood, pawn.RawPosition, out PortalEntity crossed, out float t));
-                Assert.Same(portal, crossed);
-                Assert.Equal(0.44f, t, 3);
-                Assert.False(PortalEntity.TryFindCrossing(koth.Server, stood + Vector3.right * 3f, pawn.RawPosition + Vector3.right * 3f, out _, out _));
-
-                PawnCrossSnapshot snapshot = pawn.CaptureCrossSnapshot(portal, new Vector2(180f, 10f));
-                var sent = new EntityTransferPacket
+                PortalEntity entry = koth.GetEntities<PortalEntity>().Single(p => p.PortalId == 0);
+                Vector3 front = entry.Position + entry.FrontNormal * 0.3f + Vector3.down * 1.5f;
+                var forward = new PlayerInputPacket { stickyHeldKeys = GameKeys.Forward, look = new Vector2(entry.Yaw + 180f, 0f) };
+                BasePlayablePawnLogic Walk(BasePawnController controller, float aside)
                 {
-                    Token = 42, EntityKind = (ushort)PawnSpawner.KindOf(pawn), SessionId = 7,
-                    Position = snapshot.Position, Velocity = snapshot.Velocity, Look = snapshot.Look, YawDelta = snapshot.YawDelta,
-                    State = snapshot.State,
-                    Slots = Enumerable.Range(0, inventory.SlotCount).Select(inventory.GetSlot).ToArray(),
-                };
-                var writer = new NetDataWriter();
-                sent.Serialize(writer);
-                var received = new EntityTransferPacket();
-                received.Deserialize(new NetDataReader(writer.CopyData()));
-                Assert.Equal((42ul, 7ul), (received.Token, received.SessionId));
+                    BasePlayablePawnLogic pawn = PawnSpawner.Spawn(koth, GameType.Koth);
+                    pawn.Spawn(front + Quaternion.Euler(0f, entry.Yaw, 0f) * Vector3.right * aside);
+                    controller.ResumeControl(pawn);
+                    controller.AttachInputRelay(relays[pawn] = new Queue<PlayerInputPacket>(Enumerable.Repeat(forward, 20)));
+                    return pawn;
+                }
+                BasePlayablePawnLogic handed = Walk(spectating, -0.7f), refused = Walk(alone, 0.7f);
+                handed.OwnInventory.SetSlot(2, new ItemStack(ItemType.KothHealthPotion, 5, 3));
+                Run(() => hallsController.ControlledEntity != null && stood.ContainsKey(refused) && !refused.IsMigrating,
+                    worlds, clients.ToArray());
 
-                BasePlayablePawnLogic arrived = PawnSpawner.SpawnKind(halls.Server, (GameEntities)received.EntityKind);
-                arrived.ApplyTransfer(received);
-                Assert.IsType(pawn.GetType(), arrived);
-                AssertNear(new Vector3(100.56f, 10.05f, -50f), arrived.RawPosition);
-                Assert.Equal(0f, Mathf.DeltaAngle(90f, arrived.RawLook.x), 3);
-                Assert.Equal(10f, arrived.RawLook.y, 3);
+                Assert.Same(refused, alone.ControlledEntity);
+                Assert.Equal((stood[refused].x, stood[refused].z), (refused.RawPosition.x, refused.RawPosition.z));
+                BasePlayablePawnLogic arrived = hallsController.ControlledEntity;
+                PortalEntity exit = halls.GetEntities<PortalEntity>().Single(p => p.PortalId == 0);
+                Assert.IsType(handed.GetType(), arrived);
+                Assert.InRange(exit.SideOf(arrived.RawPosition), 0f, 1f);
+                Assert.Equal(0f, Mathf.DeltaAngle(exit.Yaw, arrived.RawLook.x), 3);
                 ItemStack potion = arrived.OwnInventory.GetSlot(2);
                 Assert.Equal((ItemType.KothHealthPotion, (ushort)5, (ushort)3), (potion.itemType, potion.stackSize, potion.durability));
-                Assert.Equal(ItemType.KothShotgun, arrived.OwnInventory.GetSlot(0).itemType);
+                Assert.True(handed.IsDestroyed);
+                Assert.Null(spectating.ControlledEntity);
+
+                Vector3 into = -entry.FrontNormal;
+                DroppedItemEntity item = koth.AddEntity<DroppedItemEntity>(i =>
+                    i.Initialize(front + Vector3.up, new ItemStack(ItemType.KothHealthPotion, 2, 1), into * 10f));
+                BaseProjectileEntity pellet = koth.AddEntity<ShotgunProjectileEntity>(p =>
+                    p.Init(new ProjectileInitParams(front + Vector3.up * 1.5f, into, default)));
+                Run(() => halls.GetEntities<DroppedItemEntity>().Any() && halls.GetEntities<ShotgunProjectileEntity>().Any() && item.IsDestroyed,
+                    worlds, clients.ToArray());
+                Assert.Equal(new ItemStack(ItemType.KothHealthPotion, 2, 1), halls.GetEntities<DroppedItemEntity>().Single().Stack);
+                Assert.True(exit.SideOf(halls.GetEntities<ShotgunProjectileEntity>().Single().Position) > 0f);
+                Assert.True(pellet.IsDestroyed);
             }
             finally
             {
-                Object.DestroyImmediate(entry);
-                Object.DestroyImmediate(exit);
+                BasePlayablePawnLogic.ServerPortalCrossed -= crossed;
+                clients.ForEach(c => c.Stop());
+                foreach (World world in worlds)
+                    world.Dispose();
+                directory.CopyTo(ServerDirectory.Servers, 0);
             }
         }
 

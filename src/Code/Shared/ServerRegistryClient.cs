@@ -22,13 +22,21 @@ namespace Code.Shared
 
         public record ServerRecord(byte Id, string Address, ushort Port);
 
+        // WW_SERVER_ID names the hosted world, or several separated by commas (one process hosting them all).
         public static void StartHeartbeatIfServerEnvConfigured()
         {
-            if (string.IsNullOrEmpty(RegistryUrl) || !byte.TryParse(Environment.GetEnvironmentVariable("WW_SERVER_ID"), out byte id))
+            string ids = Environment.GetEnvironmentVariable("WW_SERVER_ID");
+            if (string.IsNullOrEmpty(RegistryUrl) || string.IsNullOrEmpty(ids))
                 return;
-            ServerDirectory.Entry entry = ServerDirectory.Get(id);
-            var record = new ServerRecord(id, entry.Address, entry.Port);
-            _heartbeat = new Timer(_ => SendHeartbeat(record), null, TimeSpan.Zero, TimeSpan.FromSeconds(HeartbeatSeconds));
+            var records = new List<ServerRecord>();
+            foreach (string part in ids.Split(','))
+            {
+                if (!byte.TryParse(part, out byte id))
+                    return;
+                ServerDirectory.Entry entry = ServerDirectory.Get(id);
+                records.Add(new ServerRecord(id, entry.Address, entry.Port));
+            }
+            _heartbeat = new Timer(_ => records.ForEach(SendHeartbeat), null, TimeSpan.Zero, TimeSpan.FromSeconds(HeartbeatSeconds));
         }
 
         private static async void SendHeartbeat(ServerRecord record)
