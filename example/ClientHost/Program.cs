@@ -1,5 +1,7 @@
 // The host's part of the client, what Unity does to start it: the scenes' contents, the runtime initializers and the player loop.
-// Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber]; the registry comes from WW_REGISTRY_URL.
+// Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber] [--look YAW,PITCH] [--tap KEY]...;
+// the registry comes from WW_REGISTRY_URL. --look turns the camera (the player's mouse) when the local pawn appears, --tap presses a key
+// once a second later (e to interact).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,6 +23,8 @@ static class Program
         float seconds = float.PositiveInfinity;
         GameType? startGame = null;
         var heldKeys = new List<string>();
+        var tappedKeys = new List<string>();
+        Vector2? look = null;
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--seconds")
@@ -29,6 +33,11 @@ static class Program
                 heldKeys.Add(args[i + 1]);
             else if (args[i] == "--game")
                 startGame = Enum.Parse<GameType>(args[i + 1], true);
+            else if (args[i] == "--look")
+                look = new Vector2(float.Parse(args[i + 1].Split(',')[0], CultureInfo.InvariantCulture),
+                    float.Parse(args[i + 1].Split(',')[1], CultureInfo.InvariantCulture));
+            else if (args[i] == "--tap")
+                tappedKeys.Add(args[i + 1]);
         }
 
         SceneManager.Register("BootScene", () =>
@@ -54,6 +63,7 @@ static class Program
 
         var clock = Stopwatch.StartNew();
         bool holding = false;
+        int tapFrame = -1;
         for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
         {
             EngineLoop.Step(FrameSeconds);
@@ -63,8 +73,20 @@ static class Program
                 holding = true;
                 foreach (string key in heldKeys)
                     ((ButtonControl)Keyboard.current[key]).SetPressed(true);
+                if (look.HasValue)
+                {
+                    pawn.View.CurrentLook = look.Value;
+                    pawn.View.ApplyLookNow();
+                }
+                tapFrame = frame + 60;
+                BasePlayablePawnLogic watched = pawn;
+                watched.OnAccessibleInventoriesChanged += () =>
+                    Debug.Log($"[Host] local pawn {watched} reaches {watched.AccessibleInventories.Count} inventories");
                 Debug.Log($"[Host] local pawn {pawn}, holding [{string.Join(", ", heldKeys)}]");
             }
+            if (frame == tapFrame || frame == tapFrame + 1)
+                foreach (string key in tappedKeys)
+                    ((ButtonControl)Keyboard.current[key]).SetPressed(frame == tapFrame);
             if (frame % 60 == 0)
                 Debug.Log(pawn != null
                     ? $"[Host] local pawn {pawn} at {pawn.Position}"
