@@ -69,6 +69,8 @@ static class Program
                 Debug.Log(pawn != null
                     ? $"[Host] local pawn {pawn} at {pawn.Position}"
                     : $"[Host] {SceneManager.GetActiveScene().name}: no local pawn yet");
+            if (frame % 60 == 0)
+                LogVoices();
             int ahead = (int)((frame * FrameSeconds - clock.Elapsed.TotalSeconds) * 1000);
             if (ahead > 0)
                 Thread.Sleep(ahead);
@@ -76,5 +78,24 @@ static class Program
         // Quitting destroys the scene, so the worlds disconnect.
         if (ClientLogic.Instance != null)
             UnityEngine.Object.DestroyImmediate(ClientLogic.Instance.gameObject);
+    }
+
+    // The voices VoiceManager plays on the other players' pawns, with the loudest sample decoded into each.
+    private static void LogVoices()
+    {
+        if (ClientLogic.Primary?.Manager == null)
+            return;
+        foreach (BasePlayablePawnLogic pawn in ClientLogic.Primary.Manager.GetEntities<BasePlayablePawnLogic>())
+        {
+            AudioSource voice = pawn.UnityObject?.transform.Find("Voice")?.GetComponent<AudioSource>();
+            if (voice == null)
+                continue;
+            var samples = new float[voice.clip.samples];
+            voice.clip.GetData(samples, 0);
+            float peak = 0f;
+            foreach (float sample in samples)
+                peak = Mathf.Max(peak, Mathf.Abs(sample));
+            Debug.Log($"[Host] voice of player {pawn.OwnerId} on {pawn}: {(voice.isPlaying ? "playing" : "stopped")}, peak {peak:0.00}");
+        }
     }
 }
