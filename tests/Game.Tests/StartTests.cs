@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
@@ -13,9 +15,10 @@ namespace Game.Tests
 {
     public class StartTests
     {
-        // The README's start: the registry, the Koth world server and the client host holding Forward, as processes.
+        // The README's start: the registry, the Koth world server and the client host holding Forward, as processes; the
+        // client also speaks into a WAV microphone holding push-to-talk, and a second client joined later hears it.
         [Fact]
-        public void ClientJoinsTheWorldAndItsForwardKeyMovesThePawnOnBothSides()
+        public void ClientJoinsTheWorldAndItsForwardKeyMovesThePawnOnBothSidesAndAnotherHearsItsVoice()
         {
             const string registryPort = "9191";
             var env = new Dictionary<string, string>
@@ -23,6 +26,7 @@ namespace Game.Tests
                 ["WW_REGISTRY_URL"] = "http://127.0.0.1:" + registryPort,
                 ["WW_BASE_PORT"] = "9350",
             };
+            string wav = WriteToneWav();
             using Process registry = Start("ServerRegistry.dll", registryPort, env);
             using Process server = Start("GameServer.dll", "0", env);
             try
@@ -31,9 +35,18 @@ namespace Game.Tests
                     for (int i = 0; i < 100 && Listed(http, env["WW_REGISTRY_URL"]) is null or "[]"; i++)
                         Thread.Sleep(100);
 
-                using Process client = Start("ClientHost.dll", "--game Koth --hold w --seconds 14", env);
-                string clientLog = client.StandardOutput.ReadToEnd();
+                using Process client = Start("ClientHost.dll", "--game Koth --hold w --hold v --seconds 14",
+                    new Dictionary<string, string>(env) { ["WW_MICROPHONE_WAV"] = wav });
+                var log = new StringBuilder();
+                string line;
+                do log.AppendLine(line = client.StandardOutput.ReadLine());
+                while (line != null && !line.StartsWith("[Host] local pawn"));
+                using Process listener = Start("ClientHost.dll", "--game Koth --seconds 8", env);
+                string clientLog = log + client.StandardOutput.ReadToEnd();
                 client.WaitForExit();
+                string listenerLog = listener.StandardOutput.ReadToEnd();
+                // The tone's frames, decoded, fill the speaker pawn's voice clip to about its amplitude.
+                Assert.Matches(@"\[Host\] voice of player 1 on \S+: playing, peak 0\.[3-6]", listenerLog);
 
                 List<Vector3> seen = Positions(clientLog, @"\[Host\] local pawn \S+ at \(([^)]*)\)");
                 Assert.True(seen.Count >= 3, clientLog);
@@ -51,7 +64,31 @@ namespace Game.Tests
             {
                 if (!server.HasExited) server.Kill();
                 registry.Kill();
+                File.Delete(wav);
             }
+        }
+
+        // Half a second of a 440 Hz tone at half amplitude, 16-bit mono PCM at 16 kHz.
+        private static string WriteToneWav()
+        {
+            const int rate = 16000, count = rate / 2;
+            string path = Path.Combine(Path.GetTempPath(), "ww-voice-" + Guid.NewGuid().ToString("N") + ".wav");
+            using var writer = new BinaryWriter(File.Create(path));
+            writer.Write("RIFF"u8);
+            writer.Write(36 + count * 2);
+            writer.Write("WAVEfmt "u8);
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)1);
+            writer.Write(rate);
+            writer.Write(rate * 2);
+            writer.Write((short)2);
+            writer.Write((short)16);
+            writer.Write("data"u8);
+            writer.Write(count * 2);
+            for (int i = 0; i < count; i++)
+                writer.Write((short)(0.5 * Math.Sin(2 * Math.PI * 440 * i / rate) * short.MaxValue));
+            return path;
         }
 
         private static Process Start(string dll, string args, Dictionary<string, string> env)
