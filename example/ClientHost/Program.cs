@@ -3,10 +3,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using Code.Shared;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -54,6 +56,7 @@ static class Program
 
         var clock = Stopwatch.StartNew();
         bool holding = false;
+        string shownUI = null;
         for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
         {
             EngineLoop.Step(FrameSeconds);
@@ -69,6 +72,9 @@ static class Program
                 Debug.Log(pawn != null
                     ? $"[Host] local pawn {pawn} at {pawn.Position}"
                     : $"[Host] {SceneManager.GetActiveScene().name}: no local pawn yet");
+            string ui = frame % 60 == 0 && UIManager.Instance != null ? DescribeUI(UIManager.Instance.transform, pawn) : shownUI;
+            if (ui != shownUI)
+                Debug.Log($"[Host] UI {shownUI = ui}");
             int ahead = (int)((frame * FrameSeconds - clock.Elapsed.TotalSeconds) * 1000);
             if (ahead > 0)
                 Thread.Sleep(ahead);
@@ -76,5 +82,21 @@ static class Program
         // Quitting destroys the scene, so the worlds disconnect.
         if (ClientLogic.Instance != null)
             UnityEngine.Object.DestroyImmediate(ClientLogic.Instance.gameObject);
+    }
+
+    // Logged when it changes: the open layers and what their views show: the crosshair, each shown slot (index, icon key, count; * when not
+    // the local pawn's), the escape menu's open tab and its binding rows.
+    private static string DescribeUI(Transform ui, BasePlayablePawnLogic pawn)
+    {
+        string Slots(Component view) => string.Join(" ", view.GetComponentsInChildren<BaseInventorySlotUI>().Select(s =>
+            $"{s.InventoryIndex}{(pawn != null && s.InventoryReference == pawn.InventoryRef ? "" : "*")}:{s.IconSprite?.name} {s.GetComponentInChildren<TMP_Text>()?.text}".TrimEnd()));
+        var parts = new List<string> { "open [" + string.Join(", ", Enum.GetValues<UILayerName>().Where(UIManager.GetLayerEnabled)) + "]" };
+        parts.AddRange(ui.GetComponentsInChildren<CrosshairUI>().Select(c => "crosshair"));
+        parts.AddRange(ui.GetComponentsInChildren<HotbarUIElement>().Select(h => $"hotbar [{Slots(h)}]"));
+        parts.AddRange(ui.GetComponentsInChildren<InventoryPanel>().Select(p => $"panel {p.name} [{Slots(p)}]"));
+        parts.AddRange(ui.GetComponentsInChildren<EscapeMenu>().Select(m =>
+            $"escape tab {m.transform.Cast<Transform>().First(t => t.gameObject.activeSelf && t.childCount > 0).name} rows [" +
+            string.Join(", ", m.GetComponentsInChildren<BindingRowUI>(true).Select(r => $"{r.name}={r.GetComponentsInChildren<TMP_Text>(true)[1].text}")) + "]"));
+        return string.Join("; ", parts);
     }
 }
