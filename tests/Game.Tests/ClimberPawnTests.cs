@@ -10,7 +10,7 @@ namespace Game.Tests
 {
     public class ClimberPawnTests
     {
-        // A climber driven by relayed input, the server alone (the client's rig cannot pose the blank armature).
+        // A climber driven by relayed input.
         private static ClimberPawn ControlledClimber(TestWorld world, out Queue<PlayerInputPacket> relay)
         {
             BasePawnController controller = world.RelayedController(out relay);
@@ -58,6 +58,29 @@ namespace Game.Tests
             // The holding arm gone too, nothing can be held.
             Assert.True(pawn.WearPart(2, ushort.MaxValue, Vector3.up));
             Assert.False(pawn.Holding);
+        }
+
+        [Fact]
+        public void ASpareLimbIsHeldByItsGripPointInTheHandSocketOfTheClientsRig()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
+            ClimberPawn pawn = ControlledClimber(world, out Queue<PlayerInputPacket> relay);
+            pawn.OwnInventory.SetSlot(6, new ItemStack(ItemType.ClimberSkeletonRightArm, 1));
+            Feed(world, relay, new PlayerInputPacket(), Click(GameKeys.Item1));
+            world.Tick(3);
+
+            Assert.True(world.Client.TryGetEntityById(pawn, out ClimberPawn replica));
+            Transform[] pieces = replica.UnityObject.GetComponentsInChildren<Transform>(true);
+            Transform socket = pieces.Single(p => p.name == "RightHandGripSocket" && p.GetComponentInParent<Animator>() == null);
+            Transform grip = Assert.Single(replica.UnityObject.GetComponentsInChildren<GripPoint>(true)).transform;
+            Assert.True(Vector3.Distance(socket.position, grip.position) < 1e-3f);
+            Assert.True(Quaternion.Angle(socket.rotation, grip.rotation) < 0.5f);
+
+            // The limb's visual skins the bones of its core.
+            Transform core = grip.parent;
+            SkinnedMeshRenderer visual = core.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            Assert.Equal(new[] { "mixamorig:RightArm", "mixamorig:RightForeArm", "mixamorig:RightHand" }, visual.bones.Select(b => b.name));
+            Assert.All(visual.bones, b => Assert.Contains(b, core.GetComponentsInChildren<Transform>(true)));
         }
 
         [Fact]

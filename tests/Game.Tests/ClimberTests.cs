@@ -30,6 +30,55 @@ namespace Game.Tests
             return world.Server.AddEntity<ModularRagdollEntity>(r => r.Initialize(seed));
         }
 
+        // The client rig's skinned part visuals, each bound to bones of the rig named by the object the rig builds.
+        private static SkinnedMeshRenderer[] BoundVisuals(GameObject owner, string rigName)
+        {
+            Transform rig = owner.GetComponentsInChildren<Transform>(true).Single(t => t.name == rigName);
+            Transform[] bones = rig.GetComponentsInChildren<Transform>(true);
+            SkinnedMeshRenderer[] visuals = rig.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            foreach (SkinnedMeshRenderer visual in visuals)
+            {
+                Assert.NotEmpty(visual.bones);
+                Assert.All(visual.bones.Append(visual.rootBone), bone => Assert.Contains(bone, bones));
+            }
+            return visuals;
+        }
+
+        [Fact]
+        public void ClientBuildsTheClimberFromTheArmatureAndItsPartsAndPosesItOnThePawn()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
+            var pawn = (ClimberPawn)PawnSpawner.Spawn(world.Server, GameType.Climber);
+            world.Tick(3);
+            Assert.True(world.Client.TryGetEntityById(pawn, out ClimberPawn replica));
+            Assert.Equal(6, BoundVisuals(replica.UnityObject, "ClimberRig").Length);
+
+            // The hips ride at the torso's height above the pawn, and stay there as it falls (no ground yet).
+            Transform body = replica.UnityObject.transform;
+            Transform hips = body.GetComponentsInChildren<Transform>(true).Single(t => t.name == "mixamorig:Hips");
+            Vector3 start = body.position, offset = hips.position - body.position;
+            Assert.True(offset.y > 0.8f && new Vector2(offset.x, offset.z).magnitude < 0.1f);
+            world.Tick(10);
+            Assert.True((body.position - start).magnitude > 1f);
+            Assert.True(Vector3.Distance(offset, hips.position - body.position) < 0.05f);
+        }
+
+        [Fact]
+        public void CorpsesAndCentipedesWearTheirPartsOnTheClient()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Climber));
+            ModularRagdollEntity ragdoll = CentipedeRagdoll(world, 3);
+            var centipede = world.Server.AddEntity<ModularCentipedePawn>();
+            ModularCentipedeLoadout.Fill(centipede.OwnInventory, 2);
+            centipede.SpawnAt(new Vector3(0f, 1f, 5f));
+            world.Tick(3);
+
+            int Worn(System.Func<int, ItemType> part) => Enumerable.Range(0, ModularCentipedeBody.SlotCount).Count(s => part(s) != ItemType.Empty);
+            Assert.True(world.Client.TryGetEntityById(centipede, out ModularCentipedePawn replica));
+            Assert.Equal(Worn(centipede.BodyPart), BoundVisuals(replica.UnityObject, "ModularCentipedeRig").Length);
+            Assert.Equal(Worn(ragdoll.Part), BoundVisuals(world.ClientRoot.gameObject, "ModularRagdollRig").Length);
+        }
+
         [Fact]
         public void WornPartsComeOffAsItemsAndALostHeadLeavesARagdollOfWhatIsLeft()
         {

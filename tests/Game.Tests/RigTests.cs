@@ -1,6 +1,7 @@
 using System;
 using Code.Shared;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -8,31 +9,24 @@ namespace Game.Tests
 {
     public class RigTests : IDisposable
     {
+        private readonly Animator _rig;
         private readonly Transform _upperArm, _lowerArm, _hand, _fist, _grip;
 
+        // The left arm of the shipped humanoid armature, its fist frame attached as a pawn's animator attaches it.
         public RigTests()
         {
-            _upperArm = new GameObject("LeftUpperArm").transform;
-            _upperArm.position = new Vector3(0f, 1.5f, 0f);
-            _lowerArm = Bone("LeftLowerArm", _upperArm, new Vector3(0.3f, -0.02f, 0.05f));
-            _hand = Bone("LeftHand", _lowerArm, new Vector3(0.28f, 0f, 0f));
-            _fist = Bone("LeftFist", _hand, new Vector3(0.06f, 0f, 0.02f));
-            _fist.localRotation = Quaternion.Euler(0f, 30f, 0f);
+            _rig = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>(AddressableNames.ToPath(AddressableName.Climber__Parts__Armature)).Result).GetComponent<Animator>();
+            _upperArm = _rig.GetBoneTransform(HumanBodyBones.LeftUpperArm);
+            _lowerArm = _rig.GetBoneTransform(HumanBodyBones.LeftLowerArm);
+            _hand = _rig.GetBoneTransform(HumanBodyBones.LeftHand);
+            _fist = FistFrame.Attach(_rig, true);
             _grip = new GameObject("GripTarget").transform;
         }
 
         public void Dispose()
         {
-            Object.DestroyImmediate(_upperArm.gameObject);
+            Object.DestroyImmediate(_rig.gameObject);
             Object.DestroyImmediate(_grip.gameObject);
-        }
-
-        private static Transform Bone(string name, Transform parent, Vector3 localPosition)
-        {
-            Transform bone = new GameObject(name).transform;
-            bone.SetParent(parent, false);
-            bone.localPosition = localPosition;
-            return bone;
         }
 
         [Fact]
@@ -41,7 +35,7 @@ namespace Game.Tests
             Vector3 shoulder = _upperArm.position;
             Vector3 handInForearm = _hand.localPosition;
             Vector3 elbowBefore = _lowerArm.position;
-            _grip.SetPositionAndRotation(new Vector3(0.25f, 1.3f, 0.2f), Quaternion.Euler(10f, 45f, 0f));
+            _grip.SetPositionAndRotation(new Vector3(-0.25f, 1.3f, 0.2f), Quaternion.Euler(10f, 45f, 0f));
             HeldItemPlacement.ResolveLeftGrip(_hand, _fist, out Vector3 palmOffset, out Quaternion handRebase);
 
             HeldItemPlacement.ApplyLeftHandIK(_upperArm, _lowerArm, _hand, _grip, palmOffset, handRebase);
