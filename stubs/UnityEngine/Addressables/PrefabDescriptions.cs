@@ -90,7 +90,7 @@ namespace UnityEngine.AddressableAssets
         {
             if (_types.TryGetValue(name, out Type found)) return found;
             var matches = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-                .Where(t => t.FullName == name || t.Name == name && !name.Contains('.')).Distinct().ToArray();
+                .Where(t => (t.FullName == name || t.Name == name && !name.Contains('.')) && (typeof(Object).IsAssignableFrom(t) || t.IsValueType)).Distinct().ToArray();
             if (matches.Length != 1)
                 throw new InvalidOperationException($"Prefab description: type '{name}' matches {matches.Length} types");
             return _types[name] = matches[0];
