@@ -4,6 +4,7 @@ using System.Reflection;
 using Code.Shared;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using Xunit;
 using A = Code.Shared.AddressableName;
@@ -104,17 +105,8 @@ namespace Game.Tests
         {
             ClientSettings settings = ClientSettings.Current;
             float savedSfx = settings.sfxVolume;
-            GameObject menuObject = new GameObject("EscapeMenu");
-            EscapeMenu menu = menuObject.AddComponent<EscapeMenu>();
-            foreach (FieldInfo field in typeof(EscapeMenu).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-            {
-                if (!field.IsDefined(typeof(SerializeField)) || field.FieldType == typeof(BindingRowUI)) continue;
-                GameObject child = new GameObject(field.Name, typeof(RectTransform));
-                child.transform.SetParent(menuObject.transform, false);
-                field.SetValue(menu, field.FieldType == typeof(GameObject) ? child
-                    : field.FieldType == typeof(RectTransform) ? child.transform
-                    : child.AddComponent(field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType));
-            }
+            EscapeMenu menu = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("Koth/UI/Escape").Result).GetComponent<EscapeMenu>();
+            GameObject menuObject = menu.gameObject;
             T Field<T>(string name) => (T)typeof(EscapeMenu).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
             try
             {
