@@ -143,6 +143,33 @@ namespace UnityEngine
             }
         }
 
+        static readonly Dictionary<(Type, string), MethodInfo> _argMessages = new Dictionary<(Type, string), MethodInfo>();
+
+        // A message with an argument (a collision, a controller hit) to every script on the object, disabled ones too, as Unity sends it.
+        internal static void Send<T>(GameObject go, string message, T arg)
+        {
+            foreach (var c in go._components.ToArray())
+            {
+                if (!(c is MonoBehaviour mb) || mb._destroyed) continue;
+                var key = (mb.GetType(), message);
+                if (!_argMessages.TryGetValue(key, out var method))
+                {
+                    for (var t = key.Item1; method == null && t != typeof(MonoBehaviour); t = t.BaseType)
+                        method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                            null, new[] { typeof(T) }, null);
+                    _argMessages[key] = method;
+                }
+                try
+                {
+                    method?.Invoke(mb, new object[] { arg });
+                }
+                catch (TargetInvocationException e)
+                {
+                    Console.Error.WriteLine(e.InnerException);
+                }
+            }
+        }
+
         static Action<MonoBehaviour>[] BuildTable(Type type)
         {
             var table = new Action<MonoBehaviour>[(int)Message.Count];
