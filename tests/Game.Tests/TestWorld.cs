@@ -40,8 +40,8 @@ namespace Game.Tests
 
         public TestWorld(byte serverId = 0)
         {
-            ServerRoot = NewRoot(serverId, "Server");
-            ClientRoot = NewRoot(serverId, "Client");
+            ServerRoot = NewRoot(serverId, "Server", false);
+            ClientRoot = NewRoot(serverId, "Client", true);
             Server = new ServerEntityManager(NetworkGeneral.GetBaseEntityTypesMap(ServerRoot, serverId),
                 (byte)PacketType.EntitySystem, NetworkGeneral.TicksPerSecond);
             Server.AddSingleton<UnityPhysicsManager>();
@@ -99,11 +99,14 @@ namespace Game.Tests
             UnityEngine.Object.DestroyImmediate(ClientRoot.gameObject);
         }
 
-        private static Transform NewRoot(byte serverId, string side)
+        // The server's world stands in the default physics scene, where the scripts' static Physics queries look (as on a
+        // one-world server); the client's in a physics scene of its own.
+        private static Transform NewRoot(byte serverId, string side, bool ownPhysics)
         {
             var root = new GameObject($"World_{ServerDirectory.Get(serverId).Game}_{side}");
-            SceneManager.MoveGameObjectToScene(root, SceneManager.CreateScene(root.name,
-                new CreateSceneParameters(LocalPhysicsMode.Physics3D)));
+            if (ownPhysics)
+                SceneManager.MoveGameObjectToScene(root, SceneManager.CreateScene(root.name,
+                    new CreateSceneParameters(LocalPhysicsMode.Physics3D)));
             root.transform.position = ServerDirectory.SlotOf(serverId);
             return root.transform;
         }
