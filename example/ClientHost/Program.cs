@@ -89,7 +89,7 @@ static class Program
                     ((ButtonControl)Keyboard.current[key]).SetPressed(frame == tapFrame);
             if (frame % 60 == 0)
                 Debug.Log(pawn != null
-                    ? $"[Host] local pawn {pawn} at {pawn.Position}"
+                    ? $"[Host] local pawn {pawn} at {pawn.Position}, primary world {ClientLogic.Primary?.Game}"
                     : $"[Host] {SceneManager.GetActiveScene().name}: no local pawn yet");
             if (frame % 60 == 0)
                 LogVoices();

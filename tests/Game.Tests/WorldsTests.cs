@@ -84,7 +84,7 @@ namespace Game.Tests
                 BasePawnController hallsController = halls.GetEntities<BasePawnController>().Single();
 
                 PortalEntity entry = koth.GetEntities<PortalEntity>().Single(p => p.PortalId == 0);
-                Vector3 front = entry.Position + entry.FrontNormal * 0.3f + Vector3.down * 1.5f;
+                Vector3 front = entry.Position + entry.FrontNormal * 0.15f + Vector3.down * 1.5f;
                 var forward = new PlayerInputPacket { stickyHeldKeys = GameKeys.Forward, look = new Vector2(entry.Yaw + 180f, 0f) };
                 BasePlayablePawnLogic Walk(BasePawnController controller, float aside)
                 {
