@@ -254,9 +254,9 @@ namespace UnityEngine
 
         public Collider() => _all.Add(this);
 
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public PhysicsMaterial material { get; set; }
+        [field: SerializeField] public bool enabled { get; set; } = true;
+        [field: SerializeField] public bool isTrigger { get; set; }
+        [field: SerializeField] public PhysicsMaterial material { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         public Vector3 ClosestPoint(Vector3 position)
@@ -283,8 +283,8 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        [field: SerializeField] public Vector3 center { get; set; }
+        [field: SerializeField] public Vector3 size { get; set; } = Vector3.one;
 
         internal override bool TryShape(Vector3 position, Quaternion rotation, out Shape shape)
         {
@@ -295,8 +295,8 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        [field: SerializeField] public Vector3 center { get; set; }
+        [field: SerializeField] public float radius { get; set; } = 0.5f;
 
         internal override bool TryShape(Vector3 position, Quaternion rotation, out Shape shape)
         {
@@ -308,9 +308,9 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        [field: SerializeField] public Vector3 center { get; set; }
+        [field: SerializeField] public float radius { get; set; } = 0.5f;
+        [field: SerializeField] public float height { get; set; } = 2f;
 
         internal override bool TryShape(Vector3 position, Quaternion rotation, out Shape shape)
         {
@@ -323,7 +323,7 @@ namespace UnityEngine
     // A mesh collider stands as its mesh's bounds.
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
 
         internal override bool TryShape(Vector3 position, Quaternion rotation, out Shape shape)
         {
@@ -335,10 +335,10 @@ namespace UnityEngine
 
     public class CharacterController : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float skinWidth { get; set; } = 0.08f;
+        [field: SerializeField] public Vector3 center { get; set; }
+        [field: SerializeField] public float radius { get; set; } = 0.5f;
+        [field: SerializeField] public float height { get; set; } = 2f;
+        [field: SerializeField] public float skinWidth { get; set; } = 0.08f;
         public bool isGrounded { get; private set; }
 
         // An upright capsule.
@@ -417,16 +417,16 @@ namespace UnityEngine
 
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public Vector3 centerOfMass { get; set; }
+        [field: SerializeField] public bool isKinematic { get; set; }
+        [field: SerializeField] public bool useGravity { get; set; } = true;
+        [field: SerializeField] public float mass { get; set; } = 1f;
+        [field: SerializeField] public float linearDamping { get; set; }
+        [field: SerializeField] public float angularDamping { get; set; } = 0.05f;
+        [field: SerializeField] public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public RigidbodyInterpolation interpolation { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        [field: SerializeField] public RigidbodyInterpolation interpolation { get; set; }
+        [field: SerializeField] public RigidbodyConstraints constraints { get; set; }
+        [field: SerializeField] public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -520,18 +520,18 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
+        [field: SerializeField] public Rigidbody connectedBody { get; set; }
+        [field: SerializeField] public Vector3 anchor { get; set; }
+        [field: SerializeField] public Vector3 axis { get; set; } = Vector3.right;
     }
 
     public class CharacterJoint : Joint
     {
-        public Vector3 swingAxis { get; set; } = Vector3.up;
-        public SoftJointLimit lowTwistLimit { get; set; }
-        public SoftJointLimit highTwistLimit { get; set; }
-        public SoftJointLimit swing1Limit { get; set; }
-        public SoftJointLimit swing2Limit { get; set; }
-        public bool enableProjection { get; set; }
+        [field: SerializeField] public Vector3 swingAxis { get; set; } = Vector3.up;
+        [field: SerializeField] public SoftJointLimit lowTwistLimit { get; set; }
+        [field: SerializeField] public SoftJointLimit highTwistLimit { get; set; }
+        [field: SerializeField] public SoftJointLimit swing1Limit { get; set; }
+        [field: SerializeField] public SoftJointLimit swing2Limit { get; set; }
+        [field: SerializeField] public bool enableProjection { get; set; }
     }
 }
