@@ -211,7 +211,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
     }
 
     public class LineRenderer : Renderer { }
