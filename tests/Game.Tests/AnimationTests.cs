@@ -15,26 +15,33 @@ namespace Game.Tests
         private readonly HumanoidLocomotionSet _set;
         private readonly List<AnimationClip> _clips;
 
-        // A pawn core as its prefab holds it: a PawnAnimator whose serialized locomotion set is in place before Awake.
+        // The Knight's shipped core; its placeholder clips get lengths while the test runs.
         public AnimationTests()
         {
-            var core = new GameObject("PawnCore");
-            core.SetActive(false);
-            _animator = core.AddComponent<PawnAnimator>();
-            _set = ScriptableObject.CreateInstance<HumanoidLocomotionSet>();
+            _animator = AddressableCache.InstantiateAssetSync(AddressableName.Koth__Pawns__Knight_Core, null).GetComponent<PawnAnimator>();
+            _set = (HumanoidLocomotionSet)typeof(PawnAnimator).GetField("_locomotionSet", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_animator);
             float length = 1.2f;
-            foreach (FieldInfo field in typeof(HumanoidLocomotionSet).GetFields())
-                field.SetValue(_set, new AnimationClip { name = field.Name, length = length += 0.1f });
+            foreach (AnimationClip clip in Clips(_set))
+                clip.length = length += 0.1f;
             _set.idleClip.length = 2f;
             _set.groundDashClip.length = 2f;
             _set.airDashForwardClip.length = _set.airDashBackClip.length = 0.5f;
             _set.airDashLeftClip.length = _set.airDashRightClip.length = 0.5f;
-            typeof(PawnAnimator).GetField("_locomotionSet", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_animator, _set);
-            core.SetActive(true);
             _clips = (List<AnimationClip>)typeof(PawnAnimator).GetField("_clips", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_animator);
         }
 
-        public void Dispose() => Object.DestroyImmediate(_animator.gameObject);
+        private static IEnumerable<AnimationClip> Clips(HumanoidLocomotionSet set)
+        {
+            foreach (FieldInfo field in typeof(HumanoidLocomotionSet).GetFields())
+                yield return (AnimationClip)field.GetValue(set);
+        }
+
+        public void Dispose()
+        {
+            foreach (AnimationClip clip in Clips(_set))
+                clip.length = 0f;
+            Object.DestroyImmediate(_animator.gameObject);
+        }
 
         private static PawnAnimationInput Input(float lookYaw, float moveYaw, float speed) => new PawnAnimationInput
         {
@@ -161,25 +168,21 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void HeldItemSitsOnItsGripPointAtItsAuthoredScaleEveryPose()
+        public void HeldItemSitsOnItsGripPointInTheRightFistAtItsAuthoredScaleEveryPose()
         {
-            var hand = new GameObject("Hand").transform;
-            hand.SetPositionAndRotation(new Vector3(1f, 2f, 3f), Quaternion.Euler(10f, 20f, 30f));
-            hand.localScale = Vector3.one * 2f;
-            var item = new GameObject("Item").transform;
-            item.SetParent(hand, false);
-            var grip = new GameObject("Grip").AddComponent<GripPoint>().transform;
-            grip.SetParent(item, false);
-            grip.localPosition = new Vector3(0.1f, -0.2f, 0.3f);
-            grip.localRotation = Quaternion.Euler(0f, 90f, 45f);
-            var authored = new Vector3(0.5f, 1f, 1.5f);
             IHeldItemRig rig = _animator;
+            Transform fist = rig.HolderTransform;
+            Transform hand = _animator.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.RightHand);
+            Assert.Same(hand, fist.parent);
+            Transform item = AddressableCache.InstantiateAssetSync(AddressableName.Koth__Items__Shotgun_Core, fist).transform;
+            Transform grip = item.GetComponentInChildren<GripPoint>().transform;
+            var authored = new Vector3(0.5f, 1f, 1.5f);
 
             rig.SetHeldItemLocalTransform(item, authored);
             void AssertSeated()
             {
-                Assert.True(Vector3.Distance(hand.position, grip.position) < 1e-4f);
-                Assert.True(Quaternion.Angle(hand.rotation, grip.rotation) < 0.05f);
+                Assert.True(Vector3.Distance(fist.position, grip.position) < 1e-4f);
+                Assert.True(Quaternion.Angle(fist.rotation, grip.rotation) < 0.05f);
                 Assert.True(Vector3.Distance(authored, item.lossyScale) < 1e-4f);
             }
             AssertSeated();
@@ -196,7 +199,6 @@ namespace Game.Tests
             item.localPosition = Vector3.one;
             _animator.ApplyAnimation(_animator.CalculateAnimation(Input(0f, 0f, 0f)));
             Assert.Equal(Vector3.one, item.localPosition);
-            Object.DestroyImmediate(hand.gameObject);
         }
 
         [Fact]

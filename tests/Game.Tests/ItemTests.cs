@@ -49,6 +49,10 @@ namespace Game.Tests
             Assert.Equal((HeldItemType.TestWand, 1), (pawn.HeldItemType, pawn.HeldSlot));
             Press(world, relay, GameKeys.Item1);
             Assert.Equal((HeldItemType.Shotgun, 0), (pawn.HeldItemType, pawn.HeldSlot));
+            // In the pawn's right fist, held at its grip, muzzle and all.
+            Transform fist = pawn.HeldItemRig.HolderTransform, muzzle = world.Server.GetEntities<HeldItemEntity>().Single().MuzzleTransform;
+            Assert.Same(fist, muzzle.parent.parent);
+            Assert.True(Vector3.Distance(fist.position, muzzle.parent.GetComponentInChildren<GripPoint>().transform.position) < 1e-4f);
 
             Press(world, relay, GameKeys.Item1);
             Assert.Equal(HeldItemType.None, pawn.HeldItemType);

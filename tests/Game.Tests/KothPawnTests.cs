@@ -70,6 +70,36 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EachKothKindKilledThroughItsHurtboxLeavesItsPosedRagdollHoldingItsKit()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            ServerEntityManager server = world.Server;
+            BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
+            for (int i = 0; i < PawnSpawner.KothPlayerKinds.Length; i++)
+            {
+                BasePlayablePawnLogic next = PawnSpawner.SpawnNextKothKind(server, pawn);
+                world.Tick();
+                Animator body = pawn.CoreAddressable.GameObject.GetComponent<Animator>();
+                Vector3 hips = body.GetBoneTransform(HumanBodyBones.Hips).position;
+                Collider head = body.GetBoneTransform(HumanBodyBones.Head).GetComponent<Collider>();
+                Assert.Equal(HitClassification.NonOwnerHurtbox, head.ClassifyHit(null, out IHurtboxParent hit));
+                hit.ModifyHealth(200, DamageType.Normal, null, Vector3.forward, head.transform.position, head);
+                Assert.True(pawn.IsDestroyed);
+
+                // The body falls where it stood, in the pawn's pose, and holds the pawn's grid.
+                var ragdoll = server.GetEntities<BaseHumanoidRagdollEntity>().Single(r => r.InventoryRef == pawn.InventoryRef);
+                Assert.True(Vector3.Distance(hips, ragdoll.PartTransform(0).position) < 1e-4f);
+                Assert.True(ragdoll.PartTransform((byte)HumanoidBone.Head).position.y > hips.y + 0.4f);
+                world.Tick(2);
+                Assert.True(world.Client.TryGetEntityById(ragdoll, out BaseHumanoidRagdollEntity seen));
+                Assert.NotNull(seen.PartTransform((byte)HumanoidBone.Head));
+                Assert.True(server.TryGetEntityById(ragdoll.InventoryRef, out InventoryEntity kit));
+                Assert.Equal(ItemType.KothShotgun, kit.GetSlot(0).itemType);
+                pawn = next;
+            }
+        }
+
+        [Fact]
         public void FiringTheShotgunSpawnsEightPelletsThenWaitsOutItsCooldown()
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
@@ -86,6 +116,10 @@ namespace Game.Tests
             Assert.Equal(HeldItemType.Shotgun, pawn.HeldItemType);
             Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
             Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);
+            world.Tick();
+            ShotgunProjectileEntity[] seen = world.Client.GetEntities<ShotgunProjectileEntity>().ToArray();
+            Assert.Equal(8, seen.Length);
+            Assert.All(seen, p => Assert.True(p.Visual.GameObject.GetComponent<TrailRenderer>().enabled));
 
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
             world.TickServer(1, relay);

@@ -30,13 +30,11 @@ namespace Game.Tests
             SeagullPawn gull = NewControlledSeagull(world, out BasePawnController controller);
             BasePlayablePawnLogic other = world.Server.AddEntity<BeholderPawn>(p => p.Spawn(Vector3.zero));
 
-            // A hurtbox collider under the pawn's body resolves to the pawn: its own shots pass, others' hit.
-            var box = new GameObject("Hurtbox") { layer = LayerMask.NameToLayer("Hurtbox") };
-            box.transform.SetParent(gull.CoreAddressable.GameObject.transform);
-            Collider hurtbox = box.AddComponent<BoxCollider>();
+            // The hurtbox collider of the pawn's body resolves to the pawn: its own shots pass, others' hit.
+            Collider hurtbox = gull.CoreAddressable.GameObject.GetComponent<Collider>();
             Assert.Equal(HitClassification.OwnerHurtbox, hurtbox.ClassifyHit(gull, out _));
             Assert.Equal(HitClassification.NonOwnerHurtbox, hurtbox.ClassifyHit(other, out IHurtboxParent hit));
-            box.layer = 0;
+            hurtbox.gameObject.layer = 0;
             Assert.Equal(HitClassification.NotHurtbox, hurtbox.ClassifyHit(other, out _));
 
             // A non-lethal hit injures by its type and knocks back on the next tick.
@@ -44,13 +42,14 @@ namespace Game.Tests
             Assert.Equal((5, 0, 15), (gull.NormalInjury, gull.BurnInjury, gull.RemainingHealth));
             Assert.Equal(Vector3.zero, gull.RawVelocity);
             world.Tick();
-            Assert.True(gull.RawVelocity.x > 0f);
+            Assert.True(gull.RawPosition.x > 0f);
             BasePlayablePawnLogic seen = world.Client.GetEntities<SeagullPawn>().Single();
             Assert.Equal((5, 15), (seen.NormalInjury, seen.RemainingHealth));
             Assert.Same(seen, LocalPawnEventDispatcher.CurrentPawn);
 
             // Damage past the remaining health is clamped, kills and frees the controller; the dead take no more.
             hit.ModifyHealth(40, DamageType.Burn, null, Vector3.right);
+            ushort died = world.Server.Tick;
             Assert.Equal((15, 20, 0), (gull.BurnInjury, gull.TotalInjury, gull.RemainingHealth));
             Assert.True(gull.IsDead);
             Assert.True(gull.IsDestroyed);
@@ -63,7 +62,7 @@ namespace Game.Tests
             // Three seconds (60 ticks) without a pawn, then a fresh Koth pawn with its kit.
             world.TickServer(55);
             Assert.Null(controller.ControlledEntity);
-            Assert.InRange(controller.RespawnTimer, 0.01f, 0.3f);
+            Assert.Equal(3f - (ushort)(world.Server.Tick - died) * 0.05f, controller.RespawnTimer, 3);
             world.TickServer(7);
             BasePlayablePawnLogic respawned = controller.ControlledEntity;
             Assert.NotNull(respawned);
@@ -145,8 +144,9 @@ namespace Game.Tests
 
             // The player's wand bolt: speed 50, drag, no gravity, a step of velocity * tick per tick.
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item2 });
+            world.TickServer(2, relay);
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire, aimDistance = 20f });
-            world.TickServer(2);
+            world.TickServer(1, relay);
             TestWandProjectileEntity bolt = server.GetEntities<TestWandProjectileEntity>().Single();
             Vector3 at = bolt.Position, velocity = bolt.Velocity;
             Assert.Equal(50f, velocity.magnitude, 3);
