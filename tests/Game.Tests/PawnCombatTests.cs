@@ -36,7 +36,7 @@ namespace Game.Tests
             Assert.Equal(HitClassification.NonOwnerHurtbox, hurtbox.ClassifyHit(other, out IHurtboxParent hit));
             hurtbox.gameObject.layer = 0;
             Assert.Equal(HitClassification.NotHurtbox, hurtbox.ClassifyHit(other, out _));
-            box.layer = LayerMask.NameToLayer("Hurtbox");
+            hurtbox.gameObject.layer = LayerMask.NameToLayer("Hurtbox");
 
             // A non-lethal hit injures by its type and knocks back on the next tick.
             hit.ModifyHealth(5, DamageType.Normal, null, Vector3.right);
