@@ -100,7 +100,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FiringTheShotgunSpawnsEightPelletsThenWaitsOutItsCooldown()
+        public void FiringTheShotgunSpawnsEightPelletsThatStrikeTheKnightInFrontThenWaitsOutItsCooldown()
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             ServerEntityManager server = world.Server;
@@ -108,6 +108,7 @@ namespace Game.Tests
             BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
             controller.ResumeControl(pawn);
             ushort durability = pawn.OwnInventory.GetSlot(0).durability;
+            KnightPawn target = server.AddEntity<KnightPawn>(p => p.Spawn(pawn.RawPosition + Vector3.forward * 4f));
 
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item1 });
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Fire });
@@ -126,6 +127,8 @@ namespace Game.Tests
 
             Assert.Equal(8, server.GetEntities<ShotgunProjectileEntity>().Count());
             Assert.Equal(durability - 1, pawn.OwnInventory.GetSlot(0).durability);
+            world.TickServer(4);
+            Assert.True(target.NormalInjury > 0, "no pellet struck the knight in front");
         }
     }
 }

@@ -64,6 +64,7 @@ namespace Game.Tests
         [Fact]
         public void QueriesKeepToLayerMasksTheCollisionMatrixTriggersAndStartOverlaps()
         {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             BoxCollider ledge = Box(null, new Vector3(-500f, 0.5f, -498f), new Vector3(2f, 1f, 2f));
             try
             {
@@ -82,10 +83,9 @@ namespace Game.Tests
                 Object.DestroyImmediate(ledge.gameObject);
             }
 
-            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             SeagullPawn gull = world.Server.AddEntity<SeagullPawn>(p => p.Spawn(new Vector3(0, 10, 0)));
             Vector3 at = world.ServerRoot.position + new Vector3(0, 10.5f, 0);
-            Box(gull.CoreAddressable.GameObject.transform, at, Vector3.one, "Hurtbox", true);
+            gull.CoreAddressable.GameObject.GetComponent<Collider>().isTrigger = true;
             Box(world.ServerRoot, at + Vector3.back * 2f, Vector3.one);
             var pellet = (ShotgunProjectileEntity)ProjectileSpawner.SpawnKind(world.Server, GameEntities.ShotgunProjectile);
             pellet.InitTransfer(new Vector3(0, 10.5f, -2f), new Vector3(0, 0, 40f), 1f);
