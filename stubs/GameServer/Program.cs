@@ -95,7 +95,8 @@ public partial class World : INetEventListener, IDisposable
     public void LogPawns()
     {
         foreach (BasePlayablePawnLogic pawn in _manager.GetEntities<BasePlayablePawnLogic>())
-            Debug.Log($"[S] {_entry.Game}: {pawn} of player {pawn.OwnerId} at {pawn.RawPosition}");
+            if (pawn.OwnerId != EntityManager.ServerPlayerId)
+                Debug.Log($"[S] {_entry.Game}: {pawn} of player {pawn.OwnerId} at {pawn.RawPosition}");
     }
 
     public void Dispose()
