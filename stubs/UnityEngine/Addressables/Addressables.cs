@@ -10,12 +10,14 @@ namespace UnityEngine.AddressableAssets
     {
         static readonly Dictionary<(string, Type), object> _loaded = new();
 
-        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) =>
+            new AsyncOperationHandle<TObject>((TObject)Load(key.ToString(), typeof(TObject)));
+
+        internal static object Load(string name, Type type)
         {
-            string name = key.ToString();
-            if (!_loaded.TryGetValue((name, typeof(TObject)), out object asset) || asset is Object o && o == null)
-                _loaded[(name, typeof(TObject))] = asset = PrefabDescriptions.Load(name, typeof(TObject)) ?? Placeholder(typeof(TObject), name);
-            return new AsyncOperationHandle<TObject>((TObject)asset);
+            if (!_loaded.TryGetValue((name, type), out object asset) || asset is Object o && o == null)
+                _loaded[(name, type)] = asset = PrefabDescriptions.Load(name, type) ?? Placeholder(type, name);
+            return asset;
         }
 
         static object Placeholder(Type type, string name)

@@ -55,7 +55,7 @@ namespace UnityEngine.AddressableAssets
             GameObject go;
             if (e.TryGetProperty("prefab", out JsonElement nested))
             {
-                go = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>(nested.GetString()).Result, parent);
+                go = Object.Instantiate((GameObject)Addressables.Load(nested.GetString(), typeof(GameObject)), parent);
                 go.name = nested.GetString().Split('/').Last();
             }
             else
@@ -163,9 +163,7 @@ namespace UnityEngine.AddressableAssets
             if (v.TryGetProperty("key", out JsonElement key))
             {
                 bool onObject = type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) || type.IsInterface;
-                var load = typeof(Addressables).GetMethod(nameof(Addressables.LoadAssetAsync)).MakeGenericMethod(onObject ? typeof(GameObject) : type);
-                object handle = load.Invoke(null, new object[] { key.GetString() });
-                object asset = handle.GetType().GetProperty("Result").GetValue(handle);
+                object asset = Addressables.Load(key.GetString(), onObject ? typeof(GameObject) : type);
                 return onObject && type != typeof(GameObject) ? ((GameObject)asset).GetComponent(type) : asset;
             }
             if (typeof(Object).IsAssignableFrom(type)) return NewAsset(type, v, root);
