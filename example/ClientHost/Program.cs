@@ -1,7 +1,7 @@
 // The host's part of the client, what Unity does to start it: the scenes' contents, the runtime initializers and the player loop.
 // Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber] [--look YAW,PITCH] [--tap KEY]...;
 // the registry comes from WW_REGISTRY_URL. --look turns the camera (the player's mouse) when the local pawn appears, --tap presses a key
-// once a second later (e to interact).
+// once a second later (e to interact). --hold and --tap also take the mouse's buttons (leftButton, rightButton).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -75,7 +75,7 @@ static class Program
             {
                 holding = true;
                 foreach (string key in heldKeys)
-                    ((ButtonControl)Keyboard.current[key]).SetPressed(true);
+                    Button(key).SetPressed(true);
                 if (look.HasValue)
                 {
                     pawn.View.CurrentLook = look.Value;
@@ -86,7 +86,7 @@ static class Program
             }
             if (frame == tapFrame || frame == tapFrame + 1)
                 foreach (string key in tappedKeys)
-                    ((ButtonControl)Keyboard.current[key]).SetPressed(frame == tapFrame);
+                    Button(key).SetPressed(frame == tapFrame);
             if (frame % 60 == 0)
                 Debug.Log(pawn != null
                     ? $"[Host] local pawn {pawn} at {pawn.Position}, primary world {ClientLogic.Primary?.Game}"
@@ -104,6 +104,10 @@ static class Program
         if (ClientLogic.Instance != null)
             UnityEngine.Object.DestroyImmediate(ClientLogic.Instance.gameObject);
     }
+
+    // A key, or one of the mouse's buttons by its control name.
+    private static ButtonControl Button(string name) =>
+        (ButtonControl)(name.EndsWith("Button") ? Mouse.current[name] : Keyboard.current[name]);
 
     // The voices VoiceManager plays on the other players' pawns, with the loudest sample decoded into each.
     private static void LogVoices()
