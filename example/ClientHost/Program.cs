@@ -1,7 +1,8 @@
 // The host's part of the client, what Unity does to start it: the scenes' contents, the runtime initializers and the player loop.
-// Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber] [--look YAW,PITCH] [--tap KEY]...;
-// the registry comes from WW_REGISTRY_URL. --look turns the camera (the player's mouse) when the local pawn appears, --tap presses a key
-// once a second later (e to interact). --hold and --tap also take the mouse's buttons (leftButton, rightButton).
+// Usage: dotnet run --project example/ClientHost [--seconds N] [--hold KEY]... [--game Koth|Halls|Climber] [--look YAW,PITCH]
+// [--tap KEY | --click PATH[=VALUE] | --drag PANEL:INDEX,[PANEL:INDEX]]...; the registry comes from WW_REGISTRY_URL. --look turns the
+// camera (the player's mouse) when the local pawn appears; the taps (e to interact), clicks and drags follow in their order, one a second,
+// the first a second later. --hold and --tap also take the mouse's buttons (leftButton, rightButton).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,9 +13,11 @@ using Stopwatch = System.Diagnostics.Stopwatch;
 using Code.Shared;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 static class Program
 {
@@ -25,7 +28,7 @@ static class Program
         float seconds = float.PositiveInfinity;
         GameType? startGame = null;
         var heldKeys = new List<string>();
-        var tappedKeys = new List<string>();
+        var steps = new List<(string Option, string Value)>();
         Vector2? look = null;
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
@@ -38,8 +41,8 @@ static class Program
             else if (args[i] == "--look")
                 look = new Vector2(float.Parse(args[i + 1].Split(',')[0], CultureInfo.InvariantCulture),
                     float.Parse(args[i + 1].Split(',')[1], CultureInfo.InvariantCulture));
-            else if (args[i] == "--tap")
-                tappedKeys.Add(args[i + 1]);
+            else if (args[i] == "--tap" || args[i] == "--click" || args[i] == "--drag")
+                steps.Add((args[i], args[i + 1]));
         }
 
         SceneManager.Register("BootScene", () =>
@@ -65,7 +68,7 @@ static class Program
 
         var clock = Stopwatch.StartNew();
         bool holding = false;
-        int tapFrame = -1;
+        int firstStepFrame = -1;
         string shownUI = null;
         for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
         {
@@ -81,12 +84,20 @@ static class Program
                     pawn.View.CurrentLook = look.Value;
                     pawn.View.ApplyLookNow();
                 }
-                tapFrame = frame + 60;
+                firstStepFrame = frame + 60;
                 Debug.Log($"[Host] local pawn {pawn}, holding [{string.Join(", ", heldKeys)}]");
             }
-            if (frame == tapFrame || frame == tapFrame + 1)
-                foreach (string key in tappedKeys)
-                    Button(key).SetPressed(frame == tapFrame);
+            int step = frame - firstStepFrame;
+            if (firstStepFrame > 0 && step >= 0 && step / 60 < steps.Count && step % 60 <= 1)
+            {
+                (string option, string value) = steps[step / 60];
+                if (option == "--tap")
+                    Button(value).SetPressed(step % 60 == 0);
+                else if (step % 60 == 0 && option == "--click")
+                    Click(value);
+                else if (step % 60 == 0)
+                    Drag(value);
+            }
             if (frame % 60 == 0)
                 Debug.Log(pawn != null
                     ? $"[Host] local pawn {pawn} at {pawn.Position}, primary world {ClientLogic.Primary?.Game}"
@@ -108,6 +119,45 @@ static class Program
     // A key, or one of the mouse's buttons by its control name.
     private static ButtonControl Button(string name) =>
         (ButtonControl)(name.EndsWith("Button") ? Mouse.current[name] : Keyboard.current[name]);
+
+    // What the EventSystem does when the player clicks the shown control whose path under the UI ends with PATH: a button's onClick,
+    // a slider's or dropdown's value set to VALUE, a toggle flipped.
+    private static void Click(string target)
+    {
+        string[] pathValue = target.Split('=');
+        Selectable control = UIManager.Instance.GetComponentsInChildren<Selectable>().FirstOrDefault(c => PathUnderUI(c.transform).EndsWith("/" + pathValue[0]));
+        Debug.Log($"[Host] click {target}{(control == null ? ": no shown control" : "")}");
+        if (control is Button button)
+            button.onClick.Invoke();
+        else if (control is Slider slider)
+            slider.value = float.Parse(pathValue[1], CultureInfo.InvariantCulture);
+        else if (control is TMP_Dropdown dropdown)
+            dropdown.value = int.Parse(pathValue[1]);
+        else if (control is Toggle toggle)
+            toggle.isOn = !toggle.isOn;
+    }
+
+    private static string PathUnderUI(Transform t) => t == UIManager.Instance.transform ? "" : PathUnderUI(t.parent) + "/" + t.name;
+
+    // What the EventSystem does when the player drags one shown slot (PANEL:INDEX) onto another, or out of every panel when TO is empty.
+    private static void Drag(string fromTo)
+    {
+        string[] ends = fromTo.Split(',');
+        BaseInventorySlotUI from = Slot(ends[0]), to = ends[1] == "" ? null : Slot(ends[1]);
+        bool missing = from == null || to == null && ends[1] != "";
+        Debug.Log($"[Host] drag {fromTo}{(missing ? ": no shown slot" : "")}");
+        if (missing)
+            return;
+        var pointer = new PointerEventData { pointerCurrentRaycast = new RaycastResult { gameObject = to?.gameObject } };
+        from.OnBeginDrag(pointer);
+        to?.OnDrop(pointer);
+        from.OnEndDrag(pointer);
+    }
+
+    private static BaseInventorySlotUI Slot(string panelIndex) => UIManager.Instance.GetComponentsInChildren<InventoryPanel>()
+        .Where(p => p.name.Replace("(Clone)", "") == panelIndex.Split(':')[0])
+        .SelectMany(p => p.GetComponentsInChildren<BaseInventorySlotUI>())
+        .FirstOrDefault(s => s.InventoryIndex.ToString() == panelIndex.Split(':')[1]);
 
     // The voices VoiceManager plays on the other players' pawns, with the loudest sample decoded into each.
     private static void LogVoices()
@@ -133,7 +183,7 @@ static class Program
     private static string DescribeUI(Transform ui, BasePlayablePawnLogic pawn)
     {
         string Slots(Component view) => string.Join(" ", view.GetComponentsInChildren<BaseInventorySlotUI>().Select(s =>
-            $"{s.InventoryIndex}{(pawn != null && s.InventoryReference == pawn.InventoryRef ? "" : "*")}:{s.IconSprite?.name} {s.GetComponentInChildren<TMP_Text>()?.text}".TrimEnd()));
+            $"{s.InventoryIndex}{(pawn != null && s.InventoryReference == pawn.InventoryRef ? "" : "*")}:{(s.transform.Find("Icon").GetComponent<Image>().enabled ? s.IconSprite?.name : "")} {s.GetComponentInChildren<TMP_Text>()?.text}".TrimEnd()));
         var parts = new List<string> { "open [" + string.Join(", ", Enum.GetValues<UILayerName>().Where(UIManager.GetLayerEnabled)) + "]" };
         parts.AddRange(ui.GetComponentsInChildren<CrosshairUI>().Select(c => "crosshair"));
         parts.AddRange(ui.GetComponentsInChildren<HotbarUIElement>().Select(h => $"hotbar [{Slots(h)}]"));

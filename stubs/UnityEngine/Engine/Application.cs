@@ -63,7 +63,7 @@ namespace UnityEngine
 
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static Resolution[] resolutions => new[] { new Resolution { width = _display.width, height = _display.height } };
         public static DisplayInfo mainWindowDisplayInfo => _display;
 
