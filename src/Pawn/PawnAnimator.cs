@@ -76,6 +76,7 @@ namespace Code.Shared
         AnimationLayerMixerPlayable _layerMixer;
         AnimationMixerPlayable[] _layerMixers;
         AnimationClipPlayable[][] _clipPlayables;
+        AvatarMask _upperBodyMask, _leftArmMask;
         Animator _animator;
         readonly List<AnimationClip> _clips = new List<AnimationClip>();
         bool _initialized;
@@ -242,8 +243,8 @@ namespace Code.Shared
 
             // Layer 0 = full body. Layer 1 = upper body item pose. Layer 2 = left arm
             // item pose.
-            AvatarMask upperBodyMask = CreateUpperBodyMask();
-            AvatarMask leftArmMask = CreateLeftArmMask();
+            _upperBodyMask = CreateUpperBodyMask();
+            _leftArmMask = CreateLeftArmMask();
 
             for (int i = 0; i < LAYER_COUNT; i++)
             {
@@ -253,9 +254,9 @@ namespace Code.Shared
                 _layerMixer.SetInputWeight(i, 1f);
 
                 if (i == 1)
-                    _layerMixer.SetLayerMaskFromAvatarMask((uint)i, upperBodyMask);
+                    _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _upperBodyMask);
                 else if (i == 2)
-                    _layerMixer.SetLayerMaskFromAvatarMask((uint)i, leftArmMask);
+                    _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _leftArmMask);
 
                 _clipPlayables[i] = new AnimationClipPlayable[clipCount];
                 for (int j = 0; j < clipCount; j++)
@@ -868,6 +869,8 @@ namespace Code.Shared
         void OnDestroy()
         {
             if (_graph.IsValid()) _graph.Destroy();
+            Destroy(_upperBodyMask);
+            Destroy(_leftArmMask);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Code.Shared;
 using Code.Shared.Climber;
 using UnityEngine;
@@ -13,6 +14,9 @@ namespace Game.Tests
 
         private static ModularRagdollEntity[] Ragdolls(TestWorld world) =>
             world.Server.GetEntities<ModularRagdollEntity>().Where(r => !r.IsDestroyed).ToArray();
+
+        private static ushort MaxHealth(ModularRagdollEntity ragdoll) => ((Health)typeof(BaseRagdollEntity)
+            .GetField("_health", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ragdoll)).MaxHealth;
 
         private static ModularRagdollEntity CentipedeRagdoll(TestWorld world, int torsos)
         {
@@ -178,6 +182,15 @@ namespace Game.Tests
             Assert.Equal(ItemType.ClimberSkeletonLeftLeg, tail.Part(ModularCentipedeBody.SocketSlot(0, 2)));
             Assert.Equal(ItemType.ClimberSkeletonRightLeg, tail.Part(ModularCentipedeBody.SocketSlot(0, 3)));
             Assert.Equal(ItemType.Empty, tail.Part(ModularCentipedeBody.Head));
+            Assert.Equal(100, MaxHealth(ragdoll));
+
+            // A bare last torso bursts with nothing beyond it to split off; the health cap still drops to the torsos left.
+            ModularRagdollEntity whole = CentipedeRagdoll(world, 3);
+            world.TickServer(1);
+            for (int socket = 0; socket < 4; socket++)
+                whole.Strain((byte)(ModularCentipedeBody.SocketSlot(2, socket) * 2), 1000f);
+            Assert.Equal(ItemType.Empty, whole.Part(ModularCentipedeBody.TorsoSlot(2)));
+            Assert.Equal(200, MaxHealth(whole));
         }
     }
 }

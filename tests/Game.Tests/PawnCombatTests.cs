@@ -29,6 +29,9 @@ namespace Game.Tests
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             SeagullPawn gull = NewControlledSeagull(world, out BasePawnController controller);
             BasePlayablePawnLogic other = world.Server.AddEntity<BeholderPawn>(p => p.Spawn(Vector3.zero));
+            var entered = new List<GameType>();
+            Action<GameType> onEntered = entered.Add;
+            LocalPawnEventDispatcher.OnGameTypeChanged += onEntered;
 
             // The hurtbox collider of the pawn's body resolves to the pawn: its own shots pass, others' hit.
             Collider hurtbox = gull.CoreAddressable.GameObject.GetComponent<Collider>();
@@ -70,6 +73,12 @@ namespace Game.Tests
             Assert.Contains(PawnSpawner.KindOf(respawned), PawnSpawner.KothPlayerKinds);
             Assert.Equal(ItemType.KothShotgun, respawned.OwnInventory.GetSlot(0).itemType);
             Assert.Equal(0f, controller.RespawnTimer);
+
+            // The respawned pawn enters the client's game afresh, as the first did.
+            world.Tick();
+            LocalPawnEventDispatcher.OnGameTypeChanged -= onEntered;
+            Assert.Equal(respawned.Id, LocalPawnEventDispatcher.CurrentPawn.Id);
+            Assert.Equal(new[] { GameType.Koth, GameType.Koth }, entered);
         }
 
         [Fact]

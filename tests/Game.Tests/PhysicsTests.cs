@@ -59,6 +59,22 @@ namespace Game.Tests
             Assert.Equal((KothSpawnPoint.x, KothSpawnPoint.z), (pawn.RawPosition.x, pawn.RawPosition.z));
         }
 
+        // A Halls pawn spawned at its coordinates stands on the ground its world has below them; with none there, it starts at
+        // them at the world's base height, not at the scene's origin.
+        [Fact]
+        public void PawnSpawnedByCoordinatesStandsOnTheGroundBelowThemOrStartsAtThemWithNone()
+        {
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Halls));
+            BasePlayablePawnLogic falling = PawnSpawner.Spawn(world.Server, GameType.Halls);
+            Assert.InRange(falling.RawPosition.x, -25f, 25f);
+            Assert.Equal((0f, 0f), (falling.RawPosition.y, falling.RawPosition.z));
+
+            Box(world.ServerRoot, world.ServerRoot.position + new Vector3(0f, 1.5f, 0f), new Vector3(60f, 1f, 4f));
+            BasePlayablePawnLogic standing = PawnSpawner.Spawn(world.Server, GameType.Halls);
+            Assert.InRange(standing.RawPosition.x, -25f, 25f);
+            Assert.Equal(2f, standing.RawPosition.y, 3);
+        }
+
         // Grab edges come from the ground layers only, with triggers ignored; a shot passes out of what it starts in and
         // past the controller layer, and lands on a trigger hurtbox.
         [Fact]

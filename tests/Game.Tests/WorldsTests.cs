@@ -151,6 +151,26 @@ namespace Game.Tests
             AssertNear(world.ClientRoot.position + replica.InterpolatedPosition, replica.UnityObject.transform.position);
         }
 
+        // A world the client drops goes from its scene with its light.
+        [Fact]
+        public void DroppedWorldClientTakesItsWorldAndItsLightFromTheScene()
+        {
+            var client = new GameObject("ClientLogic");
+            try
+            {
+                var world = new WorldClient(ServerDirectory.Get(ServerDirectory.IdOf(GameType.Halls)), client.transform, false);
+                Light sun = world.Sun;
+                Assert.False(sun == null);
+                world.Destroy();
+                Assert.True(world.Root == null);
+                Assert.True(sun == null);
+            }
+            finally
+            {
+                Object.DestroyImmediate(client);
+            }
+        }
+
         // The cursor is free while any unlocking screen is open: the main menu, the inventory, the escape menu.
         [Fact]
         public void CursorStaysFreeUntilTheLastUnlockingScreenCloses()

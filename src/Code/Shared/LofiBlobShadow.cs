@@ -50,6 +50,12 @@ namespace Code.Shared
             _mpb = new MaterialPropertyBlock();
         }
 
+        private void OnDisable()
+        {
+            if (_renderer != null)
+                _renderer.enabled = false;
+        }
+
         private void OnDestroy()
         {
             if (_blob != null)

@@ -22,7 +22,7 @@ namespace Code.Shared
             if (itemRoot == null || gripPoint == null) return;
             itemRoot.localPosition = Vector3.zero;
             itemRoot.localRotation = Quaternion.identity;
-            Vector3 gripLocalPos = itemRoot.InverseTransformPoint(gripPoint.position);
+            Vector3 gripLocalPos = Vector3.Scale(itemRoot.InverseTransformPoint(gripPoint.position), itemRoot.localScale);
             Quaternion gripLocalRot = Quaternion.Inverse(itemRoot.rotation) * gripPoint.rotation;
 
             GripAlignmentResult result = AlignItemToHandMath(gripLocalPos, gripLocalRot);

@@ -673,7 +673,6 @@ namespace Code.Shared.Climber
         {
             int count = 0;
             for (int t = first; t < Torsos; t++) if (_torso[t] != null) count = t - first + 1;
-            if (count == 0) return;
 
             ModularRagdollSeed seed = new ModularRagdollSeed { Layout = Layout, Torsos = count, Game = _gameType.Value };
             for (int t = first; t < first + count; t++)
@@ -706,7 +705,7 @@ namespace Code.Shared.Climber
             int remaining = 0;
             for (int t = 0; t < Torsos; t++) if (_body.TorsoAttached(t)) remaining++;
             _health.SetMaxHealth((ushort)(base.DefaultMaxHealth * Mathf.Max(1, remaining)));
-            ServerManager.AddEntity<ModularRagdollEntity>(r => r.Initialize(seed));
+            if (count > 0) ServerManager.AddEntity<ModularRagdollEntity>(r => r.Initialize(seed));
         }
 
         private void MoveSlot(int from, int to, ModularRagdollSeed seed)

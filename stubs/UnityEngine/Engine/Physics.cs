@@ -184,6 +184,10 @@ namespace UnityEngine
             int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Physics.Fill(Physics.Cast(_handle, Shape.Segment(origin, origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
 
+        public bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation,
+            float maxDistance = float.PositiveInfinity, int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Physics.Nearest(Physics.Cast(_handle, Shape.Cuboid(center, orientation, halfExtents), direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+
         public int OverlapSphere(Vector3 position, float radius, Collider[] results, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction) =>
             Physics.Fill(Physics.Overlap(_handle, Shape.Segment(position, position, radius), layerMask, queryTriggerInteraction), results);

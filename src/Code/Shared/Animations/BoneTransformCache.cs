@@ -18,6 +18,7 @@ namespace Code.Shared
             _animator = pawnAnimator;
             _boneReferences = CollectHumanoidBones(animator);
             _lastBones = new (Vector3, Quaternion)[_boneReferences.Length];
+            _hasLast = false;
         }
         
         public void SetAnimation(PawnAnimationInput input)

@@ -22,6 +22,7 @@ namespace Code.Shared
             public IVoiceCodec Codec;
             public byte Cookie;
             public AudioSource Source;
+            public AudioClip Clip;
             public int WritePosition;
             public int BufferedFrames;
             public float LastFrameTime;
@@ -46,6 +47,7 @@ namespace Code.Shared
             if (!_speakers.TryGetValue(key, out Speaker speaker) || speaker.Pawn != pawn || speaker.Source == null)
             {
                 if (speaker?.Source != null) Destroy(speaker.Source.gameObject);
+                if (speaker != null) Destroy(speaker.Clip);
                 _speakers[key] = speaker = CreateSpeaker(pawn, game, cookie);
             }
             if (speaker.Cookie != cookie)
@@ -76,6 +78,7 @@ namespace Code.Shared
                 if (speaker.Source == null || speaker.Pawn.IsDestroyed)
                 {
                     if (speaker.Source != null) Destroy(speaker.Source.gameObject);
+                    Destroy(speaker.Clip);
                     _gone.Add(key);
                     continue;
                 }
@@ -113,7 +116,7 @@ namespace Code.Shared
             source.outputAudioMixerGroup = AudioEventManager.GroupFor(game, AudioCategory.Voice);
             source.volume = AudioEventManager.VolumeOf(AudioCategory.Voice);
             source.clip = AudioClip.Create("Voice", codec.SampleRate * BufferSeconds, 1, codec.SampleRate, false);
-            return new Speaker { Pawn = pawn, Codec = codec, Cookie = cookie, Source = source };
+            return new Speaker { Pawn = pawn, Codec = codec, Cookie = cookie, Source = source, Clip = source.clip };
         }
     }
 }

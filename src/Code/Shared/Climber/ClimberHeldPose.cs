@@ -206,9 +206,9 @@ namespace Code.Shared.Climber
                 {
                     ClimberPose.SecondaryGripFrame(
                         P(_rightSocket), R(_rightSocket),
-                        itemRoot.InverseTransformPoint(gripPoint.position),
+                        Vector3.Scale(itemRoot.InverseTransformPoint(gripPoint.position), itemRoot.localScale),
                         Quaternion.Inverse(itemRoot.rotation) * gripPoint.rotation,
-                        itemRoot.InverseTransformPoint(secondaryGrip.position),
+                        Vector3.Scale(itemRoot.InverseTransformPoint(secondaryGrip.position), itemRoot.localScale),
                         Quaternion.Inverse(itemRoot.rotation) * secondaryGrip.rotation,
                         out Vector3 socketPosition, out Quaternion socketRotation);
                     ClimberPose.WristFromSocketTarget(socketPosition, socketRotation,

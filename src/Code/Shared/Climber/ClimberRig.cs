@@ -235,7 +235,7 @@ namespace Code.Shared.Climber
                 var heelHeight = inputs.Foot(side).y - inputs.BaseWorld.y;
                 var flat = Mathf.Max(Mathf.Clamp01(heelHeight / FootFlatHeight), Mathf.Clamp01(inputs.Airborne));
                 // Feet yaw outward with the crouch, around the pelvis-local vertical.
-                var yawLead = Quaternion.AngleAxis((side == 0 ? -1f : 1f) * FootSmoothingPerSecond * ClimberPose.CrouchFraction(inputs.TorsoY),
+                var yawLead = Quaternion.AngleAxis((side == 0 ? -1f : 1f) * ClimberPose.CrouchToeOutDegrees * ClimberPose.CrouchFraction(inputs.TorsoY),
                                                    pose.TorsoRotation * Vector3.up);
                 _footBones[side].rotation = yawLead * Quaternion.Slerp(restWorld, releasedWorld, flat);
             }

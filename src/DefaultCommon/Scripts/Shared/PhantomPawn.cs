@@ -134,7 +134,7 @@ namespace Code.Shared
             BasePlayablePawnLogic phantom = _phantom;
             BasePlayablePawnLogic sourcePawn = _sourcePawn;
             WorldClient sourceWorld = _sourceWorld;
-            Vector2 phantomLook = phantom is { IsDestroyed: false } ? phantom.View.CurrentLook : default;
+            Vector2? phantomLook = phantom is { IsDestroyed: false } ? phantom.View.CurrentLook : null;
             Clear();
 
             if (phantom is { IsDestroyed: false })
@@ -145,7 +145,8 @@ namespace Code.Shared
                 return;
 
             sourcePawn.SetPhantomHidden(false);
-            sourcePawn.View.CurrentLook = phantomLook - new Vector2(_yawDelta, 0f);
+            if (phantomLook.HasValue)
+                sourcePawn.View.CurrentLook = phantomLook.Value - new Vector2(_yawDelta, 0f);
             sourcePawn.View.ApplyLookNow();
             PersistentCameraController.SetTarget(sourcePawn.View.transform, !sourcePawn.FirstPerson);
             ClientLogic.PromoteFor(sourcePawn.EntityManager);

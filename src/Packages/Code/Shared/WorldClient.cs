@@ -105,6 +105,9 @@ namespace Code.Shared
         public void Destroy()
         {
             _netManager.Stop();
+            Manager?.Reset();
+            Manager = null;
+            Object.Destroy(Root.gameObject);
         }
 
         public void SendVoice(byte[] data, int length)

@@ -96,6 +96,8 @@ namespace Code.Shared
                         // Swap first, then the edge — the mirror of the attach order above.
                         EntityManager.GetSingleton<SwapPresentation>().AttachForCurrent();
                         LocalPawnEventDispatcher.NotifyPlayerDeleted();
+                        // The next local pawn enters afresh.
+                        _previousGameType = null;
                     }
                 }
             }

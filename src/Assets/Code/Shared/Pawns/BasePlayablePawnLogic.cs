@@ -397,8 +397,8 @@ namespace Code.Shared
                     desired = definition.HeldItemType.Value;
             }
 
-            // A stack this pawn type may not hold leaves the hand empty.
-            if (desired != HeldItemType.None && !CanHold(desired))
+            // No holdable stack left, or one this pawn type may not hold, leaves the hand empty.
+            if (desired == HeldItemType.None || !CanHold(desired))
             {
                 desired = HeldItemType.None;
                 _heldSlot.Value = -1;
@@ -876,14 +876,19 @@ namespace Code.Shared
             UnityPhysicsManager unityPhys = EntityManager.GetSingleton<UnityPhysicsManager>();
 
             float maxHeight = 10000f;
-            Physics.BoxCast(
+            if (!unityPhys.PhysicsScene.BoxCast(
                 unityPhys.ToWorld(new Vector3(coordinates.x, maxHeight, coordinates.y)),
                 ColliderDimensions / 2,
                 Vector3.down,
                 out var hit,
                 Quaternion.identity,
                 maxHeight
-            );
+            ))
+            {
+                // No ground under the coordinates: start there at the world's base height and fall.
+                Spawn(new Vector3(coordinates.x, 0f, coordinates.y));
+                return;
+            }
 
             _position.Value = unityPhys.ToLocal(hit.point);
             _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, AltLookYawDegrees));

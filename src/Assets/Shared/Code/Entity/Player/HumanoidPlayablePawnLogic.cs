@@ -292,6 +292,7 @@ namespace Code.Shared
 			{
 				_cumulativeHorizontalMovement.Value = 0;
 				_velocity.Value = Vector3.zero;
+				_position.Value = _unityPhys.ToLocal(UnityObject.transform.position);
 				return;
 			}
 

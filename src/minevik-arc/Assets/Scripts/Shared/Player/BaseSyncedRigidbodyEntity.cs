@@ -74,7 +74,7 @@ namespace Code.Shared
 
         public Quaternion Rotation
         {
-            get => _rotation.Value == default ? Quaternion.identity : _rotation.Value;
+            get => _rotation.Value.Equals(default) ? Quaternion.identity : _rotation.Value;
             set => _rotation.Value = value;
         }
 

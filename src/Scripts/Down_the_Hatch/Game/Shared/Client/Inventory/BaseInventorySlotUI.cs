@@ -25,6 +25,7 @@ namespace Code.Shared
         [SerializeField] protected Image       _durabilityFill;
         private Color _restColor;
         private bool  _held;
+        private AddressableName _requestedSprite;
 
         public static Action<BaseInventorySlotUI> StartDragSlot;
         public static Action<BaseInventorySlotUI> DropDragSlot;
@@ -91,6 +92,7 @@ namespace Code.Shared
         
         private async void LoadSprite(AddressableName name)
         {
+            _requestedSprite = name;
             if (_spriteCache.TryGetValue(name, out Sprite cached))
             {
                 if (_iconImage != null) _iconImage.sprite = cached;
@@ -100,7 +102,7 @@ namespace Code.Shared
             AsyncOperationHandle<Sprite> op = Addressables.LoadAssetAsync<Sprite>(AddressableNames.ToPath(name));
             Sprite sprite = await op.Task;
             _spriteCache[name] = sprite;
-            if (_iconImage != null && sprite != null) _iconImage.sprite = sprite;
+            if (_iconImage != null && sprite != null && _requestedSprite == name) _iconImage.sprite = sprite;
         }
 
         public void OnPointerDown(PointerEventData eventData) { }
