@@ -70,7 +70,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void VoiceFrameEncodedAsCapturedDecodesToPcmOfTheSameLength()
+        public void VoiceFramesDecodeToPcmOfTheSameLengthAndPlayOnTheSpeakersPawnWithSilenceAhead()
         {
             IVoiceCodec capture = new OpusVoiceCodec();
             IVoiceCodec playback = new OpusVoiceCodec();
@@ -98,6 +98,38 @@ namespace Game.Tests
                 }
             }
             Assert.InRange(receivedEnergy / sentEnergy, 0.5, 2.0);
+
+            // Relayed to a listener's VoiceManager, the frames play on the speaker's pawn; after a pause, the buffer past the
+            // newest frame holds silence, not the earlier speech that the looping clip would play out.
+            using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
+            world.RelayedController(out _).ResumeControl(PawnSpawner.Spawn(world.Server, GameType.Koth));
+            world.Tick(3);
+            var voices = new GameObject("Voices").AddComponent<VoiceManager>();
+            void Say(int frames)
+            {
+                for (int frame = 0; frame < frames; frame++)
+                {
+                    int size = capture.Encode(pcm, encoded);
+                    relayed[0] = (byte)world.Player.Id;
+                    Buffer.BlockCopy(encoded, 0, relayed, 1, size);
+                    voices.OnVoiceFrame(world.Player.Id, GameType.Koth, 1, relayed.AsSpan(0, size + 1), world.Client);
+                }
+            }
+            try
+            {
+                Say(60);
+                EngineLoop.Step(0.5f);
+                Say(1);
+                AudioSource voice = Assert.Single(world.Client.GetEntities<BasePlayablePawnLogic>()).UnityObject.transform
+                    .Find("Voice").GetComponent<AudioSource>();
+                var ahead = new float[playback.SampleRate / 4];
+                voice.clip.GetData(ahead, playback.FrameSamples);
+                Assert.All(ahead, sample => Assert.Equal(0f, sample));
+            }
+            finally
+            {
+                Object.DestroyImmediate(voices.gameObject);
+            }
         }
 
         [Fact]

@@ -32,13 +32,14 @@ namespace Game.Tests
         }
 
         // A Koth pawn falls through a trigger and an Interactable box (the layer collision matrix leaves them out of its
-        // controller's and its ground check's layers), lands on the ground box, jumps and lands on it again.
+        // controller's and its ground check's layers), lands on the ground box, jumps and lands on it again; a slide that
+        // ends under a low ceiling leaves it crouched on the ground.
         [Fact]
         public void HumanoidPawnStandsJumpsAndLandsOnABoxCollider()
         {
             using var world = new TestWorld(ServerDirectory.IdOf(GameType.Koth));
             Vector3 top = world.ServerRoot.position + KothSpawnPoint - Vector3.up;
-            Box(world.ServerRoot, top - Vector3.up * 0.5f, new Vector3(10f, 1f, 10f));
+            Box(world.ServerRoot, top - Vector3.up * 0.5f, new Vector3(20f, 1f, 20f));
             Box(world.ServerRoot, top + Vector3.up * 0.7f, new Vector3(4f, 0.2f, 4f), trigger: true);
             Box(world.ServerRoot, top + Vector3.up * 0.3f, new Vector3(4f, 0.2f, 4f), "Interactable");
             BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
@@ -57,6 +58,19 @@ namespace Game.Tests
             Assert.InRange(pawn.RawPosition.y, top.y, top.y + 0.1f);
             Assert.Equal(0f, pawn.RawVelocity.y);
             Assert.Equal((KothSpawnPoint.x, KothSpawnPoint.z), (pawn.RawPosition.x, pawn.RawPosition.z));
+
+            // Jump, air-dash along -x and land sliding (crouch held) under a ceiling too low to stand in, then let go of crouch.
+            Box(world.ServerRoot, top + new Vector3(-8f, 1.75f, 0f), new Vector3(8f, 0.2f, 8f));
+            var look = new Vector2(270f, 0f);
+            const GameKeys sliding = GameKeys.Forward | GameKeys.Crouch;
+            relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = sliding, clickedKeys = GameKeys.Jump, look = look });
+            relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = sliding, look = look });
+            relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = sliding, clickedKeys = GameKeys.Dash, look = look });
+            for (int i = 0; i < 14; i++)
+                relay.Enqueue(new PlayerInputPacket { stickyHeldKeys = i < 8 ? sliding : GameKeys.Forward, look = look });
+            world.TickServer(17, relay);
+            Assert.InRange(pawn.RawPosition.y, top.y, top.y + 0.1f);
+            Assert.True(pawn.UnityObject.GetComponent<CharacterController>().height < 2f);
         }
 
         // A Halls pawn spawned at its coordinates stands on the ground its world has below them; with none there, it starts at

@@ -21,9 +21,11 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
 
+        // Past the clip's end the write wraps around to its start, as Unity's does.
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            for (int i = 0; i < data.Length; i++)
+                _data[(offsetSamples * channels + i) % _data.Length] = data[i];
             return true;
         }
 

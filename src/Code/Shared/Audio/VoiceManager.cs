@@ -32,6 +32,7 @@ namespace Code.Shared
         private readonly List<(byte, byte)> _gone = new();
         private short[] _pcm;
         private float[] _samples;
+        private float[] _silence;
 
         private void Awake()
         {
@@ -64,6 +65,8 @@ namespace Code.Shared
             AudioClip clip = speaker.Source.clip;
             clip.SetData(_samples, speaker.WritePosition);
             speaker.WritePosition = (speaker.WritePosition + _samples.Length) % clip.samples;
+            // Silence ahead of the newest frame: a pause plays out no older speech from the looping buffer.
+            clip.SetData(_silence ??= new float[(int)(speaker.Codec.SampleRate * SilenceSeconds)], speaker.WritePosition);
             speaker.BufferedFrames++;
             speaker.LastFrameTime = Time.time;
             if (!speaker.Source.isPlaying && speaker.BufferedFrames >= StartFrames)

@@ -340,6 +340,7 @@ namespace Code.Shared
 		private void UpdateCrouchAndSlide(bool snappedToGround, RaycastHit groundHit)
 		{
 			var crouchStickyHeld = _currentInput.stickyHeldKeys.HasFlag(GameKeys.Crouch);
+			var wasSliding = _isSliding.Value;
 			var planarVelocityNow = new Vector3(_velocity.Value.x, 0f, _velocity.Value.z);
 			var onSteepSlope = snappedToGround && Vector3.Angle(Vector3.up, groundHit.normal) > SlideSlopeAngleDegrees
 				&& Vector3.Dot(planarVelocityNow, Vector3.ProjectOnPlane(Vector3.down, groundHit.normal)) > 0f;
@@ -372,7 +373,7 @@ namespace Code.Shared
 				_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - (_isSliding.Value ? 1f : SlideTimerDrainNotSliding) * 0.05f);
 			}
 
-			var previousCrouching = _isCrouching.Value || _isSliding.Value;
+			var previousCrouching = _isCrouching.Value || wasSliding;
 			if (_isSliding.Value)
 			{
 				_isCrouching.Value = false;

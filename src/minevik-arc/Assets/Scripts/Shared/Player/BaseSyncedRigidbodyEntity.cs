@@ -148,7 +148,7 @@ namespace Code.Shared
             ExecuteRPC(ref _collisionSoundRPC, new NetworkedAudio.PlaySoundData
             {
                 soundEffect = (byte)effect,
-                position = contactPoint,
+                position = _physicsManager.ToLocal(contactPoint),
                 volume = volume
             });
         }
@@ -165,7 +165,7 @@ namespace Code.Shared
             int count = collision.contactCount;
             if (count == 0)
             {
-                contactPoint = _position.Value;
+                contactPoint = _physicsManager.ToWorld(_position.Value);
                 return collision.relativeVelocity.magnitude;
             }
             Rigidbody otherBody = collision.rigidbody;
