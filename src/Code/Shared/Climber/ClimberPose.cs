@@ -232,7 +232,7 @@ namespace Code.Shared.Climber
             }
 
             float armedAirborne = Mathf.Clamp01(input.Airborne);
-            float chestYaw = Mathf.Clamp(20f * (footFore1 - footFore0), ArmForwardRestDegrees, -ArmForwardRestDegrees) * (1f - armedAirborne);
+            float chestYaw = Mathf.Clamp(ChestCounterGainDegrees * (footFore1 - footFore0), -ChestYawMaxDegrees, ChestYawMaxDegrees) * (1f - armedAirborne);
             pose.ChestRotation = torso * Quaternion.Euler(0f, chestYaw, 0f);
 
             Vector3 gripPivot = pose.TorsoCenter + torso * input.Hold.Pivot;
@@ -247,7 +247,7 @@ namespace Code.Shared.Climber
                 pose.TorsoPosed = true;
             }
 
-            pose.HeadPivot = pose.TorsoCenter + torso * new Vector3(0f, 0.459f, 0f);
+            pose.HeadPivot = pose.TorsoCenter + torso * new Vector3(0f, ClimberPartRegistry.HeadPivotY, 0f);
             pose.HeadRotation = IsProne(input) ? torso * Quaternion.Euler(-ProneHeadLift, 0f, 0f) : input.Yaw * Quaternion.Euler(-(input.LookPitch + input.HeadLookOffset.y), input.HeadLookOffset.x, 0f);
 
             for (int limb = 0; limb < Limbs; limb++)
@@ -279,7 +279,7 @@ namespace Code.Shared.Climber
                 if (isArm && input.Hold.Active && input.Hold.OffHandIK && limb == 0)
                 {
                     Vector3 wrist = gripPivot + torso * input.Hold.WristL;
-                    float pull = 0.267f;
+                    float pull = ClimberPartRegistry.ArmForearmLength;
                     float reach = definition.UpperLength + pull;
                     float scale = Mathf.Max(1f, (wrist - shoulder).magnitude / reach);
                     Vector3 elbow = SolveElbow(shoulder, wrist, definition.UpperLength * scale, pull * scale, gripPivot + torso * input.Hold.ElbowL - shoulder, torso * Vector3.right);
@@ -379,7 +379,7 @@ namespace Code.Shared.Climber
 
         public static float SwingSeconds(float legReach, float froude)
         {
-            return Mathf.PI * 0.5f * Mathf.Sqrt(Mathf.Max(0.1f, legReach) / (2f * Gravity)) * (1f + RunSwingStretch * RunBlend(froude));
+            return Mathf.PI * SwingPendulumFactor * Mathf.Sqrt(Mathf.Max(0.1f, legReach) / (2f * Gravity)) * (1f + RunSwingStretch * RunBlend(froude));
         }
 
         public static float SwingFraction(float froude) => 0.35f + 0.35f * RunBlend(froude);
@@ -434,7 +434,7 @@ namespace Code.Shared.Climber
 
         public static float StanceSpread(float walking, float torsoY) => 2f * Mathf.Lerp(StanceHalfWidth + CrouchStanceWiden * CrouchFraction(torsoY), WalkStanceHalfWidth, walking);
 
-        public static float CrouchFraction(float torsoY) => Mathf.InverseLerp(1.34f, 0.56f, torsoY);
+        public static float CrouchFraction(float torsoY) => Mathf.InverseLerp(ClimberPartRegistry.TorsoCenterStanding, ClimberPartRegistry.TorsoCenterFloor, torsoY);
 
         public static Vector3 StanceFootLocal(int foot, float torsoY, float walking = 0f)
         {
@@ -458,8 +458,7 @@ namespace Code.Shared.Climber
         public static Quaternion LeanRotation(Vector3 leanAccel)
         {
             Vector3 lean = new Vector3(leanAccel.x, 0f, leanAccel.z);
-            float maxLean = Gravity * Mathf.Tan(MaxLeanDegrees * Mathf.Deg2Rad);
-            lean = Vector3.ClampMagnitude(lean, maxLean);
+            lean = Vector3.ClampMagnitude(lean, MaxLeanAccel);
             return Quaternion.FromToRotation(Vector3.up, (Vector3.up * Gravity + lean).normalized);
         }
 
@@ -540,13 +539,13 @@ namespace Code.Shared.Climber
                 return floor.point;
             }
 
-            float flick = Mathf.Clamp01(verticalVelocity / 4f);
-            float dip = Mathf.Clamp01(-verticalVelocity / 4f);
-            float direction = Mathf.Clamp(legsRaised + 0.7f * flick - 0.6f * dip, -1f, 1f);
+            float flick = Mathf.Clamp01(verticalVelocity / AirLegVelocityScale);
+            float dip = Mathf.Clamp01(-verticalVelocity / AirLegVelocityScale);
+            float direction = Mathf.Clamp(legsRaised + AirLegRiseTuck * flick - AirLegFallExtend * dip, -1f, 1f);
             Vector3 rest = new Vector3(0f, -0.5f, 0.3f);
             Vector3 offsetDirection = direction >= 0f ? Vector3.Lerp(rest, new Vector3(0f, -0.15f, HandSwingFraction), direction) : Vector3.Lerp(rest, new Vector3(0f, -0.85f, PelvisOffsetMax), -direction);
 
-            return hipWorld + bodyRotation * (offsetDirection * reach + Vector3.right * (side * 0.12f));
+            return hipWorld + bodyRotation * (offsetDirection * reach + Vector3.right * (side * AirFootSpread));
         }
 
         //Unity clavicle rotations are asset-authored in the helper's mirrored pair space.
@@ -615,7 +614,7 @@ namespace Code.Shared.Climber
 
             float fore = Vector3.Dot(input.LeanAccel, bodyForward) + DragLeanCoefficient * forwardSpeed * Mathf.Abs(forwardSpeed) * Gravity;
             float side = Vector3.Dot(input.LeanAccel, bodyRight) * LateralLeanFraction;
-            float slopePitch = legPlanted ? 0f : Mathf.Clamp(8f * forwardSpeed, -15f, 15f);
+            float slopePitch = legPlanted ? 0f : Mathf.Clamp(HandWalkLeanPerMps * forwardSpeed, -HandWalkLeanMax, HandWalkLeanMax);
             return LeanRotation(bodyForward * fore + bodyRight * side) * input.Yaw * Quaternion.Euler(pitch + slopePitch, 0f, 0f);
         }
 
@@ -626,7 +625,7 @@ namespace Code.Shared.Climber
         //Press envelope: full through the pull portion, then back off to a coast level.
         public static float BurstEnvelope(float phase) => phase < BurstPullEnd ? 1f : BurstCoast;
 
-        public static float ProneEnvelope(float phase) => phase < 0.35f ? 0f : phase < 0.75f ? 1f : 0.3f;
+        public static float ProneEnvelope(float phase) => phase < ProneHopPhase ? 0f : phase < 0.75f ? 1f : 0.3f;
 
         public static float ProneArch(float phase) => phase < ProneHopPhase ? Mathf.SmoothStep(0f, 1f, phase / ProneHopPhase) : 0f;
     }
