@@ -284,7 +284,7 @@ namespace Code.Shared.Climber
             if (direction.sqrMagnitude < 1e-4f) direction = planar;
             direction = direction.sqrMagnitude > 1e-4f ? direction.normalized : facing * Vector3.forward;
 
-            var center = TorsoCenterY + Mathf.Clamp(_pelvisSpring.Value.x, -0.35f, 0.1f);
+            var center = TorsoCenterY + Mathf.Clamp(_pelvisSpring.Value.x, ClimberPose.PelvisOffsetMin, ClimberPose.PelvisOffsetMax);
 
             var sphere = center - _groundError;
             var grounding = false;
@@ -321,7 +321,7 @@ namespace Code.Shared.Climber
                     var drift = _unityPhys.ToWorld(FootEffector(foot, false)) - carried;
                     var correction = drift.magnitude > LimbReach(leg) * 1.5f
                         ? home - homeWorld
-                        : Vector3.Lerp(drift, home - homeWorld, 0.35f);
+                        : Vector3.Lerp(drift, home - homeWorld, ClimberPose.AirFootSmoothing);
                     SetFootEffector(foot, _unityPhys.ToLocal(homeWorld + correction));
                     continue;
                 }
@@ -347,7 +347,7 @@ namespace Code.Shared.Climber
             var tempo = Mathf.Lerp(1f, 1f, running);
             var period = Mathf.Max(swing / ClimberPose.SwingSeconds(climbing, froude),
                 speed * (1f - swing) * 1.3f / (2f * tempo * excursion));
-            var steering = Mathf.Clamp01(_moveDir.Value.magnitude / 1.5f);
+            var steering = Mathf.Clamp01(_moveDir.Value.magnitude / ClimberPose.WalkStanceFullPace);
             var forward = facing * Vector3.forward;
             forward.y = 0f;
             forward = forward.sqrMagnitude > 1e-4f ? forward.normalized : direction;
@@ -378,7 +378,7 @@ namespace Code.Shared.Climber
                     SetGaitPlanted(foot, FootGround(foot, FootEffector(foot, false)));
                 }
 
-                if (Horizontal(desired - GaitPlanted(foot)) > 0.12f) stepping = true;
+                if (Horizontal(desired - GaitPlanted(foot)) > ClimberPose.IdleTolerance) stepping = true;
             }
 
             // A planted foot that lags far behind its placement speeds the cadence up.
@@ -386,14 +386,14 @@ namespace Code.Shared.Climber
             for (var foot = 0; foot < 2; foot++)
                 if (LimbUsable(2 + foot) && GaitValid(foot) && !GaitStepping(foot))
                     slack = Mathf.Max(slack, Horizontal(_gaitDesired[foot] - GaitPlanted(foot)) / excursion);
-            period *= Mathf.Min(slack, 3f);
+            period *= Mathf.Min(slack, ClimberPose.CadenceUrgencyMax);
 
             // With no foot in the air, the foot furthest from its hip leads the next step.
             var phaseNow = _gaitPhase.Value;
             if (!GaitStepping(0) && !GaitStepping(1))
             {
                 var lead = -1;
-                var deficit = 1.15f;
+                var deficit = ClimberPose.StretchReflexFraction;
                 for (var foot = 0; foot < 2; foot++)
                 {
                     if (!LimbUsable(2 + foot) || !GaitValid(foot)) continue;
@@ -426,7 +426,7 @@ namespace Code.Shared.Climber
                 if (release && before >= swing)
                 {
                     // A foot lifts only when walking or when it owes a move.
-                    var run = startingStride || Horizontal(_gaitDesired[foot] - GaitPlanted(foot)) > 0.12f;
+                    var run = startingStride || Horizontal(_gaitDesired[foot] - GaitPlanted(foot)) > ClimberPose.IdleTolerance;
                     SetGaitStepping(foot, run);
                     if (run) SetGaitStepFrom(foot, GaitPlanted(foot));
                 }
@@ -434,7 +434,7 @@ namespace Code.Shared.Climber
                 {
                     if (GaitStepping(foot))
                     {
-                        PelvisImpulse(-0.08f * speed);
+                        PelvisImpulse(-ClimberPose.PelvisPlantImpulse * speed);
                         PlayNetworkedSound(SoundEffect.SliderTransition, GaitPlanted(foot));
                     }
 
@@ -509,7 +509,7 @@ namespace Code.Shared.Climber
             _hurtRoot.gameObject.AddComponent<HurtboxLink>().Owner = this;
 
             var layer = LayerMask.NameToLayer("Hurtbox");
-            _hurtTorso = MakeHurtCapsule("Torso", layer, 0.23f, 0.72f, Vector3.zero);
+            _hurtTorso = MakeHurtCapsule("Torso", layer, ClimberPartRegistry.TorsoRadius, 0.72f, Vector3.zero);
             _hurtHead = MakeHurtCapsule("Head", layer, 0.12f, 0.30f, Vector3.zero);
             for (var i = 0; i < LimbCount; i++)
             {
@@ -559,7 +559,7 @@ namespace Code.Shared.Climber
             return Mode switch
             {
                 LeglessMode.Burst => wishDirection *
-                                     (2f * ClimberPose.BurstEnvelope(_burstPhase.Value)),
+                                     (ClimberPose.BurstSpeed * ClimberPose.BurstEnvelope(_burstPhase.Value)),
                 LeglessMode.Prone => wishDirection * (2f * ClimberPose.ProneEnvelope(_burstPhase.Value)),
                 _ => Vector3.zero,
             };
@@ -606,10 +606,10 @@ namespace Code.Shared.Climber
             var direction = new Vector3(_moveDir.Value.x, 0f, _moveDir.Value.z);
             if (direction.sqrMagnitude < 1e-4f) direction = planar;
             direction = direction.sqrMagnitude > 1e-4f ? direction.normalized : facing * Vector3.forward;
-            var reach = Mathf.Min(LimbReach(0), LimbReach(1)) * 1.15f;
+            var reach = Mathf.Min(LimbReach(0), LimbReach(1)) * ClimberPose.HandReachScale;
             var excursion = ClimberPose.GaitExcursion(
                 TorsoCenterY + ClimberPartRegistry.JointOffsetFromTorso(2).y, reach);
-            const float swing = 0.45f;
+            const float swing = ClimberPose.HandSwingFraction;
             var period = Mathf.Max(swing / ClimberPose.SwingSeconds(reach, 0f), speed * (1f - swing) * 1.3f / (2f * excursion));
             var phaseShift = speed * (1f - swing) / (2f * period);
             var stepping = HandStepping(0) || HandStepping(1);
@@ -629,7 +629,7 @@ namespace Code.Shared.Climber
                     SetGaitPlanted(hand, desired);
                 }
 
-                if (Horizontal(desired - GaitPlanted(hand)) > 0.12f) stepping = true;
+                if (Horizontal(desired - GaitPlanted(hand)) > ClimberPose.IdleTolerance) stepping = true;
             }
 
             var phaseNow = _gaitPhase.Value;
@@ -642,7 +642,7 @@ namespace Code.Shared.Climber
                 var stepped = now < swing;
                 if (stepped && before >= swing)
                 {
-                    var run = wantsMotion || Horizontal(_gaitDesired[hand] - GaitPlanted(hand)) > 0.12f;
+                    var run = wantsMotion || Horizontal(_gaitDesired[hand] - GaitPlanted(hand)) > ClimberPose.IdleTolerance;
                     SetHandStepping(hand, run);
                     if (run) SetGaitStepFrom(hand, GaitPlanted(hand));
                 }
@@ -658,7 +658,7 @@ namespace Code.Shared.Climber
                     var progress = now / swing;
 
                     SetGaitPlanted(hand, _gaitDesired[hand]);
-                    var path = ClimberPose.SwingPath(GaitStepFrom(hand), GaitPlanted(hand), direction, progress, 0.08f, 0f);
+                    var path = ClimberPose.SwingPath(GaitStepFrom(hand), GaitPlanted(hand), direction, progress, ClimberPose.HandLiftHeight, 0f);
                     path.y = Mathf.Max(path.y, GroundUnder(path, HandJointLocal(hand), reach).y +
                                                StepNosingClearance);
                     SetLimbAnchor(hand, path);
@@ -679,37 +679,37 @@ namespace Code.Shared.Climber
             {
                 _burstPhase.Value = 0f;
                 _handPlants.Value = 0;
-                _proneArch.Value = Mathf.MoveTowards(_proneArch.Value, 0f, 0.15f);
+                _proneArch.Value = Mathf.MoveTowards(_proneArch.Value, 0f, ClimberPose.ProneArchReleasePerTick);
                 return;
             }
 
             var phase = _burstPhase.Value;
-            var step = EntityManager.DeltaTimeF / 1.2f;
+            var step = EntityManager.DeltaTimeF / ClimberPose.BurstPeriod;
             if (Mode == LeglessMode.Prone)
             {
                 if (phase <= 0f && !_isGrounded.Value)
                 {
-                    _proneArch.Value = Mathf.MoveTowards(_proneArch.Value, 0f, 0.15f);
+                    _proneArch.Value = Mathf.MoveTowards(_proneArch.Value, 0f, ClimberPose.ProneArchReleasePerTick);
                     return;
                 }
 
                 var next = phase + step;
-                if (phase < 0.35f && next >= 0.35f)
+                if (phase < ClimberPose.ProneHopPhase && next >= ClimberPose.ProneHopPhase)
                 {
-                    _velocity.Value = new Vector3(_velocity.Value.x, 2.5f, _velocity.Value.z);
+                    _velocity.Value = new Vector3(_velocity.Value.x, ClimberPose.ProneHopSpeed, _velocity.Value.z);
                     _isJumping.Value = true;
                     _isGrounded.Value = false;
                     _ticksSinceGrounded.Value = 1;
                     PlayNetworkedSound(SoundEffect.SliderTransition, _position.Value);
                 }
 
-                _proneArch.Value = next < 0.35f ? ClimberPose.ProneArch(next) : Mathf.MoveTowards(_proneArch.Value, 0f, 0.15f);
+                _proneArch.Value = next < ClimberPose.ProneHopPhase ? ClimberPose.ProneArch(next) : Mathf.MoveTowards(_proneArch.Value, 0f, ClimberPose.ProneArchReleasePerTick);
                 _burstPhase.Value = next >= 1f ? 0f : next;
                 return;
             }
 
             var hand = FreeHand(0) ? 0 : 1;
-            var reach = LimbReach(hand) * 1.3f;
+            var reach = LimbReach(hand) * ClimberPose.HaulReachScale;
             var joint = HandJointLocal(hand);
             if (!HandPlanted(hand))
             {
@@ -729,7 +729,7 @@ namespace Code.Shared.Climber
             {
                 if (phase < 0.5f) SetGaitStepFrom(hand, LimbAnchor(hand));
                 var progress = (advanced - 0.5f) / 0.5f;
-                var path = ClimberPose.SwingPath(GaitStepFrom(hand), BurstPlantPoint(hand, wish), wish, progress, 0.08f, 0f);
+                var path = ClimberPose.SwingPath(GaitStepFrom(hand), BurstPlantPoint(hand, wish), wish, progress, ClimberPose.HandLiftHeight, 0f);
                 path.y = Mathf.Max(path.y, GroundUnder(path, joint, reach).y + StepNosingClearance);
                 SetLimbAnchor(hand, path);
             }
@@ -740,10 +740,10 @@ namespace Code.Shared.Climber
         /// <summary>Where a lunging arm plants: as far ahead along the wish as its reach allows from the shoulder's height.</summary>
         private Vector3 BurstPlantPoint(int hand, Vector3 wish)
         {
-            var reach = LimbReach(hand) * 1.3f;
+            var reach = LimbReach(hand) * ClimberPose.HaulReachScale;
             var joint = HandJointLocal(hand);
             var height = joint.y - _position.Value.y;
-            var ahead = Mathf.Sqrt(Mathf.Max(0.01f, reach * reach - height * height)) * 0.9f;
+            var ahead = Mathf.Sqrt(Mathf.Max(0.01f, reach * reach - height * height)) * ClimberPose.BurstReachFraction;
             var home = new Vector3(joint.x, _position.Value.y, joint.z) + wish * ahead;
             return GroundUnder(home, joint, reach);
         }
@@ -890,7 +890,7 @@ namespace Code.Shared.Climber
 
         /// <summary>Where a body slot's joint sits in this body's local frame: the head for slot 0, otherwise a limb's shoulder or hip.</summary>
         public Vector3 LatchJointLocal(int bodySlot) => bodySlot == 0
-            ? _position.Value + BodyRotation * (Vector3.up * (TorsoCenterY + 0.459f))
+            ? _position.Value + BodyRotation * (Vector3.up * (TorsoCenterY + ClimberPartRegistry.HeadPivotY))
             : _position.Value + BodyRotation * LimbJointLocal(bodySlot - 2);
 
         /// <summary>Where a body slot's hand, foot or head is in the last solved pose.</summary>
@@ -988,12 +988,12 @@ namespace Code.Shared.Climber
         private float BaseTorsoCenterY(float heightFraction)
         {
             if (HasLegs) return ClimberPartRegistry.TorsoCenterY(true, false, heightFraction);
-            if (Prone) return 0.23f;
-            return Mode == LeglessMode.HandWalk ? Mathf.Lerp(0.36f, 0.48f, heightFraction) : 0.36f;
+            if (Prone) return ClimberPartRegistry.TorsoCenterProne;
+            return Mode == LeglessMode.HandWalk ? Mathf.Lerp(ClimberPartRegistry.TorsoCenterNoLegs, ClimberPartRegistry.TorsoCenterHandWalk, heightFraction) : ClimberPartRegistry.TorsoCenterNoLegs;
         }
 
         public float VisualTorsoCenterY =>
-            BaseTorsoCenterY(1f - _torsoLowered.InterpolatedValue) + Mathf.Clamp(_pelvisSpring.InterpolatedValue.x, -0.35f, 0.1f);
+            BaseTorsoCenterY(1f - _torsoLowered.InterpolatedValue) + Mathf.Clamp(_pelvisSpring.InterpolatedValue.x, ClimberPose.PelvisOffsetMin, ClimberPose.PelvisOffsetMax);
 
         private float TorsoCenterY => BaseTorsoCenterY(1f - _torsoLowered.Value);
 
@@ -1006,12 +1006,12 @@ namespace Code.Shared.Climber
         public Vector3 ComLocal()
         {
             var torsoY = TorsoCenterY;
-            var sum = new Vector3(0f, torsoY, 0f) * 3f + new Vector3(0f, torsoY + 0.459f, 0f) * 1f;
-            var mass = 4f;
+            var sum = new Vector3(0f, torsoY, 0f) * ClimberPartRegistry.TorsoMass + new Vector3(0f, torsoY + ClimberPartRegistry.HeadPivotY, 0f) * ClimberPartRegistry.HeadMass;
+            var mass = ClimberPartRegistry.TorsoMass + ClimberPartRegistry.HeadMass;
             for (var limb = 0; limb < LimbCount; limb++)
             {
                 if (!LimbExists(limb)) continue;
-                var weight = limb < 2 ? 1f : 1.5f;
+                var weight = limb < 2 ? ClimberPartRegistry.ArmMass : ClimberPartRegistry.LegMass;
                 sum += (LimbJointLocal(limb) + Vector3.down * (LimbReach(limb) * 0.5f)) * weight;
                 mass += weight;
             }
@@ -1044,9 +1044,9 @@ namespace Code.Shared.Climber
 
         protected override float JumpForce => 3.77f;
 
-        private float EyeHeightAbove(float torsoY) => torsoY + 0.54f;
+        private float EyeHeightAbove(float torsoY) => torsoY + ClimberPartRegistry.EyeY;
 
-        protected override float CameraHeight => Prone ? 0.3f : EyeHeightAbove(TorsoCenterY);
+        protected override float CameraHeight => Prone ? ClimberPose.ProneEyeY : EyeHeightAbove(TorsoCenterY);
 
         protected override Vector3 AimHead => _position.Value + BodyRotation * (Vector3.up * CameraHeight);
 
@@ -1223,7 +1223,7 @@ namespace Code.Shared.Climber
             }
 
             var simulates = EntityManager.IsServer || IsLocalControlled;
-            if (simulates && grounded && !wasGrounded) PelvisImpulse(0.35f * Mathf.Min(0f, fallSpeed));
+            if (simulates && grounded && !wasGrounded) PelvisImpulse(ClimberPose.PelvisLandingTransfer * Mathf.Min(0f, fallSpeed));
 
             var velocityBefore = _velocity.Value;
             if (!grounded && _attachedFlags.Value != 0) ClimbMovement();
@@ -1235,21 +1235,21 @@ namespace Code.Shared.Climber
                 var acceleration = (_velocity.Value - velocityBefore) / EntityManager.DeltaTimeF;
                 acceleration.y = 0f;
                 acceleration = Vector3.ClampMagnitude(acceleration, ClimberPose.MaxLeanAccel);
-                _leanAccel.Value = Vector3.Lerp(_leanAccel.Value, acceleration, 0.12f);
+                _leanAccel.Value = Vector3.Lerp(_leanAccel.Value, acceleration, ClimberPose.LeanAccelSmoothing);
                 var planar = new Vector3(_velocity.Value.x, 0f, _velocity.Value.z);
                 var speed = planar.magnitude;
                 if (speed > 0.3f)
                 {
-                    _moveDir.Value = Vector3.Lerp(_moveDir.Value, planar, 0.25f);
+                    _moveDir.Value = Vector3.Lerp(_moveDir.Value, planar, ClimberPose.MoveDirSmoothing);
                 }
                 else
                 {
                     var heading = _moveDir.Value.sqrMagnitude > 1e-4f ? _moveDir.Value.normalized : Vector3.zero;
-                    var magnitude = Mathf.Lerp(_moveDir.Value.magnitude, speed, 0.25f);
+                    var magnitude = Mathf.Lerp(_moveDir.Value.magnitude, speed, ClimberPose.MoveDirSmoothing);
                     _moveDir.Value = heading * magnitude;
                 }
 
-                _airborne.Value = Mathf.MoveTowards(_airborne.Value, grounded ? 0f : 1f, 0.2f);
+                _airborne.Value = Mathf.MoveTowards(_airborne.Value, grounded ? 0f : 1f, ClimberPose.AirPoseRatePerTick);
             }
 
             if (simulates)
@@ -1409,8 +1409,8 @@ namespace Code.Shared.Climber
         {
             var spring = _pelvisSpring.Value;
             var dt = EntityManager.DeltaTimeF;
-            spring.y += (-150f * (spring.x - rest) - 12f * spring.y) * dt;
-            spring.x = Mathf.Clamp(spring.x + spring.y * dt, -0.35f, 0.1f);
+            spring.y += (-ClimberPose.PelvisSpringK * (spring.x - rest) - ClimberPose.PelvisSpringDamping * spring.y) * dt;
+            spring.x = Mathf.Clamp(spring.x + spring.y * dt, ClimberPose.PelvisOffsetMin, ClimberPose.PelvisOffsetMax);
             _pelvisSpring.Value = spring;
         }
 
@@ -1428,7 +1428,7 @@ namespace Code.Shared.Climber
             var stride = along >= 0f ? direction : direction - 2f * along * forward;
             var lateral = Mathf.Abs(Vector3.Dot(direction, side));
             var speed = _moveDir.Value.magnitude;
-            var steering = Mathf.Clamp01(speed / 1.5f);
+            var steering = Mathf.Clamp01(speed / ClimberPose.WalkStanceFullPace);
             var leftLeg = LimbUsable(2)
                 ? Vector3.Dot(FootEffector(0, false) - (_position.Value + BodyRotation * LimbJointLocal(2)) -
                               ClimberPose.StrafeStagger(0, direction, forward, side, steering), stride)
@@ -1455,7 +1455,7 @@ namespace Code.Shared.Climber
         private void StepArmSpring(ref Vector2 state, float target)
         {
             var dt = EntityManager.DeltaTimeF;
-            state.y += (120f * (target - state.x) - 14f * state.y) * dt;
+            state.y += (ClimberPose.ArmSwingSpringK * (target - state.x) - ClimberPose.ArmSwingDamping * state.y) * dt;
             state.x += state.y * dt;
         }
 
@@ -1516,7 +1516,7 @@ namespace Code.Shared.Climber
             var torsoAim = Quaternion.Inverse(ClimberPose.TorsoRotation(in inputs)) * aim;
             var yaw = Mathf.Clamp(Mathf.Atan2(torsoAim.x, torsoAim.z) * Mathf.Rad2Deg, -90f, 90f);
             var pitch = Mathf.Asin(Mathf.Clamp(torsoAim.y, -1f, 1f)) * Mathf.Rad2Deg;
-            _heldRig.FillHold(ref inputs, fireElapsed, _fireCount.Value, tick * 0.05f, yaw, pitch, HoldHand == 0, TwoHanded);
+            _heldRig.FillHold(ref inputs, fireElapsed, _fireCount.Value, tick * NetworkGeneral.SecondsPerTick, yaw, pitch, HoldHand == 0, TwoHanded);
         }
 
         /// <summary>Holding a grip key grabs an interactable or a ledge edge under the crosshair and keeps the grip; releasing it lets go.</summary>
