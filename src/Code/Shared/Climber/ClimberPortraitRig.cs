@@ -13,7 +13,7 @@ namespace Code.Shared.Climber
             if (Rig == null || !Rig.RefreshStanding(transform)) return;
 
             GameObjectLayers.SetRecursive(gameObject, gameObject.layer);
-            WorldRenderingLayers.Tag(gameObject, 128u);
+            WorldRenderingLayers.Tag(gameObject, WorldRenderingLayers.Portrait);
         }
 
         private void OnDestroy()

@@ -259,7 +259,7 @@ namespace Code.Shared.Climber
         {
             var inputs = new ClimberPose.BodyInputs
             {
-                BaseWorld = _root.transform.position, Yaw = _root.transform.rotation, Velocity = Vector3.zero, LookPitch = 0f, TorsoY = 1.34f,
+                BaseWorld = _root.transform.position, Yaw = _root.transform.rotation, Velocity = Vector3.zero, LookPitch = 0f, TorsoY = ClimberPartRegistry.TorsoCenterStanding,
                 PelvisOffset = 0f, LeanAccel = Vector3.zero, MoveDir = Vector3.zero, Grounded = true, AttachedFlags = 0, LatchedLimb = -1,
                 ArmLeft = _limbPresent[0], ArmRight = _limbPresent[1], LegLeft = _limbPresent[2], LegRight = _limbPresent[3]
             };
