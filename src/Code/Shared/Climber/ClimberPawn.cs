@@ -314,7 +314,7 @@ namespace Code.Shared.Climber
                     SetGaitValid(foot, false);
                     SetGaitStepping(foot, false);
                     var homeWorld = _unityPhys.ToWorld(_position.Value + facing *
-                                    (Vector3.up * center + ClimberPartRegistry.JointOffsetFromTorso(LimbCount + foot)));
+                                    (Vector3.up * center + ClimberPartRegistry.JointOffsetFromTorso(4 + foot)));
                     var home = ClimberPose.HangingFootTarget(homeWorld, facing, _legsRaised.Value, LimbReach(leg), _velocity.Value.y,
                         foot == 0 ? -1f : 1f);
                     var carried = homeWorld - _velocity.Value * EntityManager.DeltaTimeF;
@@ -339,7 +339,7 @@ namespace Code.Shared.Climber
             _handPlants.Value = 0;
             _burstPhase.Value = 0f;
 
-            var hip = sphere + ClimberPartRegistry.JointOffsetFromTorso(LimbCount).y;
+            var hip = sphere + ClimberPartRegistry.JointOffsetFromTorso(4).y;
             var excursion = ClimberPose.GaitExcursion(hip, climbing);
             var froude = ClimberPose.Froude(speed, hip);
             var swing = ClimberPose.SwingFraction(froude);
@@ -398,7 +398,7 @@ namespace Code.Shared.Climber
                 {
                     if (!LimbUsable(2 + foot) || !GaitValid(foot)) continue;
                     var joint = _position.Value + facing *
-                                ClimberPartRegistry.JointOffsetFromTorso(LimbCount + foot);
+                                ClimberPartRegistry.JointOffsetFromTorso(4 + foot);
                     var lag = Horizontal(GaitPlanted(foot) - joint) / excursion;
                     if (lag > deficit)
                     {

@@ -15,7 +15,7 @@ namespace Code.Shared.Climber
         public const float SquatPitchMaxDegrees = 40f;
 
         public static readonly float MaxLeanAccel = Gravity * Mathf.Tan(MaxLeanDegrees * Mathf.Deg2Rad);
-        public static float Froude(float speed, float hipHeight) => speed * speed / (Gravity * Mathf.Max(PelvisOffsetMax, hipHeight));
+        public static float Froude(float speed, float hipHeight) => speed * speed / (Gravity * Mathf.Max(0.1f, hipHeight));
 
         //One swing is a pendulum arc, and pendulum speed is independent of mass.
         //At run pace the legs can't recover between contacts, so the swing comes out longer.
@@ -543,7 +543,7 @@ namespace Code.Shared.Climber
             float dip = Mathf.Clamp01(-verticalVelocity / AirLegVelocityScale);
             float direction = Mathf.Clamp(legsRaised + AirLegRiseTuck * flick - AirLegFallExtend * dip, -1f, 1f);
             Vector3 rest = new Vector3(0f, -0.5f, 0.3f);
-            Vector3 offsetDirection = direction >= 0f ? Vector3.Lerp(rest, new Vector3(0f, -0.15f, HandSwingFraction), direction) : Vector3.Lerp(rest, new Vector3(0f, -0.85f, PelvisOffsetMax), -direction);
+            Vector3 offsetDirection = direction >= 0f ? Vector3.Lerp(rest, new Vector3(0f, -0.15f, 0.45f), direction) : Vector3.Lerp(rest, new Vector3(0f, -0.85f, 0.1f), -direction);
 
             return hipWorld + bodyRotation * (offsetDirection * reach + Vector3.right * (side * AirFootSpread));
         }
