@@ -231,8 +231,8 @@ namespace Code.Shared.Climber
                 if (foot == 0) footFore0 = fore; else footFore1 = fore;
             }
 
-            float armedAirborne = Mathf.Clamp01(input.Airborne);
-            float chestYaw = Mathf.Clamp(ChestCounterGainDegrees * (footFore1 - footFore0), -ChestYawMaxDegrees, ChestYawMaxDegrees) * (1f - armedAirborne);
+            float airborne = Mathf.Clamp01(input.Airborne);
+            float chestYaw = Mathf.Clamp(ChestCounterGainDegrees * (footFore1 - footFore0), -ChestYawMaxDegrees, ChestYawMaxDegrees) * (1f - airborne);
             pose.ChestRotation = torso * Quaternion.Euler(0f, chestYaw, 0f);
 
             Vector3 gripPivot = pose.TorsoCenter + torso * input.Hold.Pivot;
@@ -279,10 +279,10 @@ namespace Code.Shared.Climber
                 if (isArm && input.Hold.Active && input.Hold.OffHandIK && limb == 0)
                 {
                     Vector3 wrist = gripPivot + torso * input.Hold.WristL;
-                    float pull = ClimberPartRegistry.ArmForearmLength;
-                    float reach = definition.UpperLength + pull;
+                    float forearm = ClimberPartRegistry.ArmForearmLength;
+                    float reach = definition.UpperLength + forearm;
                     float scale = Mathf.Max(1f, (wrist - shoulder).magnitude / reach);
-                    Vector3 elbow = SolveElbow(shoulder, wrist, definition.UpperLength * scale, pull * scale, gripPivot + torso * input.Hold.ElbowL - shoulder, torso * Vector3.right);
+                    Vector3 elbow = SolveElbow(shoulder, wrist, definition.UpperLength * scale, forearm * scale, gripPivot + torso * input.Hold.ElbowL - shoulder, torso * Vector3.right);
                     pose.Elbow[limb] = elbow;
                     pose.Target[limb] = elbow + (wrist - elbow).normalized * (definition.LowerLength * scale);
                     pose.Stretch[limb] = scale;
@@ -300,13 +300,13 @@ namespace Code.Shared.Climber
 
                     if (!input.Attached(limb))
                     {
-                        float swing = input.Present(limb) ? input.ArmSwing(limb) * (1f - armedAirborne) : 0f;
+                        float swing = input.Present(limb) ? input.ArmSwing(limb) * (1f - airborne) : 0f;
                         float swingDegrees = swing * Mathf.Rad2Deg;
                         swingDegrees += input.Present(limb) ? ArmForwardRestDegrees - ArmTravelBackDegrees * walking : 0f;
 
                         float flexDegrees = AirArmRaiseDegrees + Mathf.Clamp(AirArmRaisePerVy * input.Velocity.y, -AirArmRaiseVyMax, AirArmRaiseVyMax);
-                        float abductionDegrees = input.Present(limb) ? Mathf.Lerp(ArmAbductionDegrees, flexDegrees, armedAirborne) : 0f;
-                        float elbow = input.Present(limb) ? Mathf.Lerp(Mathf.Lerp(ArmWalkElbowDegrees, ArmRunElbowDegrees, RunBlend(froude)) + ArmFlexPumpDegrees * Mathf.Max(0f, swing) + ArmTravelBackDegrees * walking, AirArmElbowDegrees, armedAirborne) : 0f;
+                        float abductionDegrees = input.Present(limb) ? Mathf.Lerp(ArmAbductionDegrees, flexDegrees, airborne) : 0f;
+                        float elbow = input.Present(limb) ? Mathf.Lerp(Mathf.Lerp(ArmWalkElbowDegrees, ArmRunElbowDegrees, RunBlend(froude)) + ArmFlexPumpDegrees * Mathf.Max(0f, swing) + ArmTravelBackDegrees * walking, AirArmElbowDegrees, airborne) : 0f;
 
                         FreeArmPose(shoulder, definition.UpperLength, definition.LowerLength, LevelYaw(pose.ChestRotation), swingDegrees, abductionDegrees, elbow, side, out Vector3 freeElbow, out Vector3 freeHand);
                         pose.Elbow[limb] = freeElbow;
@@ -326,7 +326,7 @@ namespace Code.Shared.Climber
                     target = input.Present(limb) ? input.Foot(limb - 2) : shoulder + Vector3.down * definition.Reach;
                     float needed = Mathf.Max(definition.Reach, (target - shoulder).magnitude);
                     limitScale = needed / definition.Reach;
-                    pole = KneePole(target - shoulder, torso, (limb == 2 ? -1f : 1f) * (CrouchKneeSplayDegrees * CrouchFraction(input.TorsoY) + AirKneeSplayDegrees * armedAirborne));
+                    pole = KneePole(target - shoulder, torso, (limb == 2 ? -1f : 1f) * (CrouchKneeSplayDegrees * CrouchFraction(input.TorsoY) + AirKneeSplayDegrees * airborne));
                 }
 
                 float stretch = limitScale;
@@ -339,7 +339,7 @@ namespace Code.Shared.Climber
             {
                 float footHeight = input.Foot(foot).y - input.BaseWorld.y;
                 float footFore = foot == 0 ? footFore0 : footFore1;
-                pose.FootPitchDegrees[foot] = Mathf.Lerp(input.Grounded ? FootRollDegrees(footFore, footHeight) : 0f, AirToesDownDegrees, armedAirborne);
+                pose.FootPitchDegrees[foot] = Mathf.Lerp(input.Grounded ? FootRollDegrees(footFore, footHeight) : 0f, AirToesDownDegrees, airborne);
             }
         }
 
