@@ -17,7 +17,7 @@ namespace Code.Shared.Climber
         readonly Transform[] _lower = new Transform[2];
         readonly Transform[] _hand = new Transform[2];
         readonly Transform _hips, _spine, _spine1, _spine2;
-        readonly Transform _rightSocket, _leftGripSocket;
+        readonly Transform _rightGripSocket, _leftGripSocket;
         readonly Vector3 _hipsRestPosition;
         readonly Quaternion _hipsRestRotation;
         readonly Quaternion[] _restClavicle = new Quaternion[2];
@@ -67,14 +67,14 @@ namespace Code.Shared.Climber
             _spine2 = bones["mixamorig:Spine2"];
             for (int arm = 0; arm < 2; arm++)
             {
-                int side = 2 + arm;
+                int slot = 2 + arm;
                 _clavicle[arm] = bones[ClimberArmature.Clavicle(arm)];
-                _upper[arm] = bones[ClimberArmature.UpperBone(side)];
-                _lower[arm] = bones[ClimberArmature.LowerBone(side)];
-                _hand[arm] = bones[ClimberArmature.EndBone(side)];
+                _upper[arm] = bones[ClimberArmature.UpperBone(slot)];
+                _lower[arm] = bones[ClimberArmature.LowerBone(slot)];
+                _hand[arm] = bones[ClimberArmature.EndBone(slot)];
                 _restClavicle[arm] = R(_clavicle[arm]);
             }
-            _rightSocket = bones["RightHandGripSocket"];
+            _rightGripSocket = bones["RightHandGripSocket"];
             _leftGripSocket = bones["LeftHandGripSocket"];
             _leftGripLocalPosition = _leftGripSocket.localPosition;
             _leftGripLocalRotation = _leftGripSocket.localRotation;
@@ -84,9 +84,9 @@ namespace Code.Shared.Climber
             _restSpine1 = R(_spine1);
             _restSpine2 = R(_spine2);
 
-            Vector3 leftShoulder = (P(_upper[0]) + P(_upper[1])) * 0.5f;
-            Vector3 rightShoulder = (P(bones[ClimberArmature.UpperBone(4)]) + P(bones[ClimberArmature.UpperBone(5)])) * 0.5f;
-            Pivot = P(_spine) - ((leftShoulder + rightShoulder) * 0.5f);
+            Vector3 shoulderMid = (P(_upper[0]) + P(_upper[1])) * 0.5f;
+            Vector3 hipMid = (P(bones[ClimberArmature.UpperBone(4)]) + P(bones[ClimberArmature.UpperBone(5)])) * 0.5f;
+            Pivot = P(_spine) - ((shoulderMid + hipMid) * 0.5f);
             Valid = true;
         }
 
@@ -183,7 +183,7 @@ namespace Code.Shared.Climber
 
             driver?.Invoke(itemFireElapsed, idleTime);
 
-            Vector3 spineWorld = P(_spine);
+            Vector3 spinePosition = P(_spine);
             hold.Active = true;
             hold.Pivot = Pivot;
             hold.Spine0 = R(_spine) * Quaternion.Inverse(_restSpine);
@@ -191,12 +191,12 @@ namespace Code.Shared.Climber
             hold.Spine2 = R(_spine2) * Quaternion.Inverse(_restSpine2);
             hold.ClavicleL = R(_clavicle[0]) * Quaternion.Inverse(_restClavicle[0]);
             hold.ClavicleR = R(_clavicle[1]) * Quaternion.Inverse(_restClavicle[1]);
-            hold.ShoulderL = P(_upper[0]) - spineWorld;
-            hold.ShoulderR = P(_upper[1]) - spineWorld;
-            hold.ElbowL = P(_lower[0]) - spineWorld;
-            hold.ElbowR = P(_lower[1]) - spineWorld;
-            hold.WristL = P(_hand[0]) - spineWorld;
-            hold.WristR = P(_hand[1]) - spineWorld;
+            hold.ShoulderL = P(_upper[0]) - spinePosition;
+            hold.ShoulderR = P(_upper[1]) - spinePosition;
+            hold.ElbowL = P(_lower[0]) - spinePosition;
+            hold.ElbowR = P(_lower[1]) - spinePosition;
+            hold.WristL = P(_hand[0]) - spinePosition;
+            hold.WristR = P(_hand[1]) - spinePosition;
             hold.WristRotL = R(_hand[0]);
             hold.WristRotR = R(_hand[1]);
             hold.PosedMask = 2;
@@ -205,7 +205,7 @@ namespace Code.Shared.Climber
                 if (secondaryGrip != null && itemRoot != null && gripPoint != null)
                 {
                     ClimberPose.SecondaryGripFrame(
-                        P(_rightSocket), R(_rightSocket),
+                        P(_rightGripSocket), R(_rightGripSocket),
                         Vector3.Scale(itemRoot.InverseTransformPoint(gripPoint.position), itemRoot.localScale),
                         Quaternion.Inverse(itemRoot.rotation) * gripPoint.rotation,
                         Vector3.Scale(itemRoot.InverseTransformPoint(secondaryGrip.position), itemRoot.localScale),
@@ -214,7 +214,7 @@ namespace Code.Shared.Climber
                     ClimberPose.WristFromSocketTarget(socketPosition, socketRotation,
                         _leftGripLocalPosition, _leftGripLocalRotation,
                         out Vector3 wristPosition, out Quaternion wristRotation);
-                    hold.WristL = wristPosition - spineWorld;
+                    hold.WristL = wristPosition - spinePosition;
                     hold.WristRotL = wristRotation;
                     hold.OffHandIK = true;
                 }
