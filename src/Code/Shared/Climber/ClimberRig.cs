@@ -314,7 +314,7 @@ namespace Code.Shared.Climber
                 var flat = !_portrait && _pawn.HandWalking && _pawn.HandPlanted(hand);
                 _gripBlend[hand] = Mathf.Lerp(_gripBlend[hand], gripping ? 1f : 0f, dt > 0f ? blend : 1f);
                 _flatBlend[hand] = Mathf.Lerp(_flatBlend[hand], flat ? 1f : 0f, dt > 0f ? blend : 1f);
-                var free = _gripBlend[hand];
+                var grip = _gripBlend[hand];
                 // Free hand follows the forearm; gripping hand takes the posed rotation, otherwise the pawn's grip frame.
                 var freeRotation = _limbs[hand].Lower.rotation * _handRestLocal[hand];
                 var gripRotation = posed ? _pose.HandRotation[hand]
@@ -323,11 +323,11 @@ namespace Code.Shared.Climber
                 var levelYaw = ClimberPose.LevelYaw(_pose.TorsoRotation);
                 var levelGrip = ClimberPose.GripFrame(levelYaw * Vector3.right, Vector3.up, levelYaw * Vector3.forward)
                                 * Quaternion.Inverse(torsoYaw * _handRestFrame[hand]) * (torsoYaw * _handRestRotation[hand]);
-                wrist.rotation = Quaternion.Slerp(Quaternion.Slerp(freeRotation, gripRotation, free), levelGrip, _flatBlend[hand]);
+                wrist.rotation = Quaternion.Slerp(Quaternion.Slerp(freeRotation, gripRotation, grip), levelGrip, _flatBlend[hand]);
                 // Finger curl: relaxed toward a fist with the run blend, grip curl while gripping, straight while planted.
-                var activity = _inputs.TorsoY + ClimberPartRegistry.JointOffsetFromTorso(4).y;
-                var run = ClimberPose.RunBlend(ClimberPose.Froude(_inputs.MoveDir.magnitude, activity));
-                var curl = Mathf.Lerp(Mathf.Lerp(Mathf.Lerp(RelaxedCurl, FistCurl, run), GripCurl, free), 0f, _flatBlend[hand]);
+                var hipHeight = _inputs.TorsoY + ClimberPartRegistry.JointOffsetFromTorso(4).y;
+                var run = ClimberPose.RunBlend(ClimberPose.Froude(_inputs.MoveDir.magnitude, hipHeight));
+                var curl = Mathf.Lerp(Mathf.Lerp(Mathf.Lerp(RelaxedCurl, FistCurl, run), GripCurl, grip), 0f, _flatBlend[hand]);
                 foreach (var joint in _fingers[hand])
                     joint.Bone.localRotation = joint.RestLocal * Quaternion.AngleAxis(joint.CurlDegrees * curl, joint.AxisLocal);
             }
@@ -370,9 +370,9 @@ namespace Code.Shared.Climber
             foreach (var t in armature.GetComponentsInChildren<Transform>(true)) bones[t.name] = t;
             _hipsBone = bones["mixamorig:Hips"];
             // Hips rest offset from the midpoint of the shoulder and hip joints, in armature space.
-            var limbRootJointRest = (Local(bones[ClimberArmature.UpperBone(2)]) + Local(bones[ClimberArmature.UpperBone(3)])) * 0.5f;
+            var armRootJointRest = (Local(bones[ClimberArmature.UpperBone(2)]) + Local(bones[ClimberArmature.UpperBone(3)])) * 0.5f;
             var legRootJointRest = (Local(bones[ClimberArmature.UpperBone(4)]) + Local(bones[ClimberArmature.UpperBone(5)])) * 0.5f;
-            _hipsRestOffset = Local(_hipsBone) - (limbRootJointRest + legRootJointRest) * 0.5f;
+            _hipsRestOffset = Local(_hipsBone) - (armRootJointRest + legRootJointRest) * 0.5f;
             _hipsRestRotation = LocalRot(_hipsBone);
             _headBone = bones["mixamorig:Head"];
             _headRestRotation = LocalRot(_headBone);
