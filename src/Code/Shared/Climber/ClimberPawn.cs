@@ -286,9 +286,9 @@ namespace Code.Shared.Climber
 
             var center = TorsoCenterY + Mathf.Clamp(_pelvisSpring.Value.x, ClimberPose.PelvisOffsetMin, ClimberPose.PelvisOffsetMax);
 
-            var sphere = center - _groundError;
+            var torsoHeight = center - _groundError;
             var grounding = false;
-            var climbing = float.MaxValue;
+            var legReach = float.MaxValue;
             for (var foot = 0; foot < 2; foot++)
             {
                 var leg = 2 + foot;
@@ -327,7 +327,7 @@ namespace Code.Shared.Climber
                 }
 
                 grounding = true;
-                climbing = Mathf.Min(climbing, LimbReach(leg));
+                legReach = Mathf.Min(legReach, LimbReach(leg));
             }
             if (!grounding)
             {
@@ -339,15 +339,15 @@ namespace Code.Shared.Climber
             _handPlants.Value = 0;
             _burstPhase.Value = 0f;
 
-            var hip = sphere + ClimberPartRegistry.JointOffsetFromTorso(4).y;
-            var excursion = ClimberPose.GaitExcursion(hip, climbing);
+            var hip = torsoHeight + ClimberPartRegistry.JointOffsetFromTorso(4).y;
+            var excursion = ClimberPose.GaitExcursion(hip, legReach);
             var froude = ClimberPose.Froude(speed, hip);
             var swing = ClimberPose.SwingFraction(froude);
             var running = ClimberPose.RunBlend(froude);
             var tempo = Mathf.Lerp(1f, 1f, running);
-            var period = Mathf.Max(swing / ClimberPose.SwingSeconds(climbing, froude),
+            var period = Mathf.Max(swing / ClimberPose.SwingSeconds(legReach, froude),
                 speed * (1f - swing) * 1.3f / (2f * tempo * excursion));
-            var steering = Mathf.Clamp01(_moveDir.Value.magnitude / ClimberPose.WalkStanceFullPace);
+            var walkBlend = Mathf.Clamp01(_moveDir.Value.magnitude / ClimberPose.WalkStanceFullPace);
             var forward = facing * Vector3.forward;
             forward.y = 0f;
             forward = forward.sqrMagnitude > 1e-4f ? forward.normalized : direction;
@@ -366,9 +366,9 @@ namespace Code.Shared.Climber
                 var footPhase = FootPhase(_gaitPhase.Value, foot);
                 var travel = GaitStepping(foot) && footPhase < swing ? (swing - footPhase) / period : 0f;
                 var desired = FootGround(foot,
-                    _position.Value + planar * travel + facing * ClimberPose.StanceFootLocal(foot, sphere, steering) +
+                    _position.Value + planar * travel + facing * ClimberPose.StanceFootLocal(foot, torsoHeight, walkBlend) +
                     direction * (phaseShift * CrawlSpeedScale) +
-                    ClimberPose.StrafeStagger(foot, direction, forward, side, steering),
+                    ClimberPose.StrafeStagger(foot, direction, forward, side, walkBlend),
                     planar * travel);
                 _gaitDesired[foot] = desired;
                 if (!GaitValid(foot))
@@ -456,7 +456,7 @@ namespace Code.Shared.Climber
                 {
                     var settle = (now - swing) / (1f - swing);
                     SetFootEffector(foot, GaitPlanted(foot) +
-                                          Vector3.up * ClimberPose.ToeOffRise(settle, steering));
+                                          Vector3.up * ClimberPose.ToeOffRise(settle, walkBlend));
                 }
                 else SetFootEffector(foot, GaitPlanted(foot));
             }
@@ -878,10 +878,10 @@ namespace Code.Shared.Climber
         private void RefreshLatch()
         {
             if (!Latched) return;
-            if (EntityManager.TryGetEntityById<InternalEntity>(_latchedBy.Value, out var latcher) && latcher is ILimbLatcher rung &&
-                rung.LatchTarget == (EntitySharedReference)this)
+            if (EntityManager.TryGetEntityById<InternalEntity>(_latchedBy.Value, out var latcher) && latcher is ILimbLatcher latching &&
+                latching.LatchTarget == (EntitySharedReference)this)
             {
-                _latchAnchor.Value = rung.MouthLocal(false);
+                _latchAnchor.Value = latching.MouthLocal(false);
                 return;
             }
 
@@ -911,14 +911,14 @@ namespace Code.Shared.Climber
         {
             var selectSquared = selectReach * selectReach;
             var grabSquared = grabReach * grabReach;
-            var anyHand = false;
+            var anyLimb = false;
             var pickedLimb = -1;
             var pickedTier = int.MaxValue;
             var pickedDistance = float.MaxValue;
             for (var limb = 0; limb < LimbCount; limb++)
             {
                 if (!LimbExists(limb)) continue;
-                anyHand = true;
+                anyLimb = true;
                 var distance = (_hurtPose.Target[limb] - mouthWorld).sqrMagnitude;
                 if (distance > selectSquared) continue;
 
@@ -936,7 +936,7 @@ namespace Code.Shared.Climber
             }
 
             bodySlot = 0;
-            if (!anyHand && BodyPart(0) != ItemType.Empty)
+            if (!anyLimb && BodyPart(0) != ItemType.Empty)
                 return (_hurtPose.HeadPivot - mouthWorld).sqrMagnitude <= grabSquared;
             return false;
         }
@@ -1428,14 +1428,14 @@ namespace Code.Shared.Climber
             var stride = along >= 0f ? direction : direction - 2f * along * forward;
             var lateral = Mathf.Abs(Vector3.Dot(direction, side));
             var speed = _moveDir.Value.magnitude;
-            var steering = Mathf.Clamp01(speed / ClimberPose.WalkStanceFullPace);
+            var walkBlend = Mathf.Clamp01(speed / ClimberPose.WalkStanceFullPace);
             var leftLeg = LimbUsable(2)
                 ? Vector3.Dot(FootEffector(0, false) - (_position.Value + BodyRotation * LimbJointLocal(2)) -
-                              ClimberPose.StrafeStagger(0, direction, forward, side, steering), stride)
+                              ClimberPose.StrafeStagger(0, direction, forward, side, walkBlend), stride)
                 : 0f;
             var rightLeg = LimbUsable(3)
                 ? Vector3.Dot(FootEffector(1, false) - (_position.Value + BodyRotation * LimbJointLocal(3)) -
-                              ClimberPose.StrafeStagger(1, direction, forward, side, steering), stride)
+                              ClimberPose.StrafeStagger(1, direction, forward, side, walkBlend), stride)
                 : 0f;
             var hip = TorsoCenterY + ClimberPartRegistry.JointOffsetFromTorso(4).y;
             var running = ClimberPose.RunBlend(ClimberPose.Froude(speed, hip));
