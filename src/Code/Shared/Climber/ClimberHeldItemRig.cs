@@ -67,7 +67,7 @@ namespace Code.Shared.Climber
         public void FillHold(ref ClimberPose.BodyInputs inputs, float itemFireElapsed, int fireVariant,
             float idleTime, float aimYaw, float aimPitch, bool mirror, bool twoHanded)
         {
-            (float fire, int variant, float idle, float yaw, float pitch, bool m, bool th) key = (
+            (float fire, int variant, float idle, float yaw, float pitch, bool mirror, bool twoHanded) key = (
                 itemFireElapsed, fireVariant, idleTime, aimYaw, aimPitch, mirror, twoHanded);
             if (!_cacheValid || key != _cacheKey)
             {
