@@ -523,8 +523,8 @@ namespace Code.Shared.Climber
         //for a lowered arm; raised arms shade from hip-side toward outward-behind.
         public static Vector3 ArmPole(Quaternion bodyYaw, float side, Vector3 armDirection)
         {
-            Vector3 wrist = Quaternion.Inverse(bodyYaw) * armDirection;
-            Vector3 bend = Vector3.Cross(Vector3.right, wrist); if (bend.sqrMagnitude < 1e-4f) bend = Vector3.back; bend.Normalize();
+            Vector3 arm = Quaternion.Inverse(bodyYaw) * armDirection;
+            Vector3 bend = Vector3.Cross(Vector3.right, arm); if (bend.sqrMagnitude < 1e-4f) bend = Vector3.back; bend.Normalize();
             Vector3 hipside = new Vector3(side * 0.35f, -0.9f, 0f).normalized;
             Vector3 overhead = new Vector3(side * 0.7f, -0.7f, 0.15f).normalized;
             float lift = Mathf.Clamp(armDirection.y, -1f, 1f);
