@@ -24,9 +24,9 @@ namespace Code.Shared.Climber
         readonly Transform[] _hurtUpper = new Transform[MaxLimbs];
         readonly Transform[] _hurtLower = new Transform[MaxLimbs];
         readonly ClimberPartDefinition[] _hurtDef = new ClimberPartDefinition[MaxLimbs];
-        readonly ItemType[] _hurtBuilt = new ItemType[31];
+        readonly ItemType[] _hurtBuilt = new ItemType[ModularCentipedeBody.SlotCount];
         /// <summary>Present body, mirrored from the inventory on the server.</summary>
-        readonly SyncArray<ItemType> _body = new SyncArray<ItemType>(31);
+        readonly SyncArray<ItemType> _body = new SyncArray<ItemType>(ModularCentipedeBody.SlotCount);
         int _hurtTorsos;
         Transform _hurtRoot;
         Transform _hurtHead;
@@ -76,7 +76,7 @@ namespace Code.Shared.Climber
         {
             if (!_hurtBuiltOnce)
                 return true;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
             {
                 if (_hurtBuilt[i] != _body[i])
                     return true;
@@ -89,7 +89,7 @@ namespace Code.Shared.Climber
             if (_hurtRoot != null)
                 UnityEngine.Object.Destroy(_hurtRoot.gameObject);
             _hurtBuiltOnce = true;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 _hurtBuilt[i] = _body[i];
             _hurtTorsos = TorsoCount;
             _hurtRoot = new GameObject("Hurtboxes").transform;
@@ -696,9 +696,9 @@ namespace Code.Shared.Climber
         void RefreshBodyMirror()
         {
             InventoryEntity inventory = OwnInventory;
-            if (inventory == null || inventory.SlotCount < 31)
+            if (inventory == null || inventory.SlotCount < ModularCentipedeBody.SlotCount)
                 return;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
             {
                 ItemType item = inventory.GetSlot(i).itemType;
                 if (_body[i] != item)
@@ -1109,7 +1109,7 @@ namespace Code.Shared.Climber
                 Inventory = InventoryRef,
                 Game = GameType
             };
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 seed.Parts[i] = _body[i];
             for (int t = 0; t < torsos; t++)
             {

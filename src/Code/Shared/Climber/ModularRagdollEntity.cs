@@ -76,7 +76,7 @@ namespace Code.Shared.Climber
         private ModularRagdollRig _rig;
 
         // The part in every slot; an empty slot has nothing attached.
-        private readonly SyncArray<ItemType> _parts = new(31);
+        private readonly SyncArray<ItemType> _parts = new(ModularCentipedeBody.SlotCount);
 
         // One per torso. A body is one head and several torsos.
         private readonly Segment[] _torso = new Segment[MaxTorsos];
@@ -84,7 +84,7 @@ namespace Code.Shared.Climber
         private readonly Segment[] _lower = new Segment[MaxLimbs];
 
         // What the rendered pieces were built from. VisualUpdate rebuilds when the loadout moves.
-        private readonly ItemType[] _built = new ItemType[31];
+        private readonly ItemType[] _built = new ItemType[ModularCentipedeBody.SlotCount];
 
         public ModularRagdollEntity(EntityParams entityParams) : base(entityParams)
         {
@@ -216,7 +216,7 @@ namespace Code.Shared.Climber
             SetInventory(seed.Inventory);
 
             UnityPhysicsManager physics = EntityManager.GetSingleton<UnityPhysicsManager>();
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 if (seed.Parts[i] != ItemType.Empty) _parts[i] = seed.Parts[i];
             // Every torso keeps its own pose.
             for (int t = 0; t < seed.Torsos; t++)
@@ -273,7 +273,7 @@ namespace Code.Shared.Climber
             // decides the freshly built plan is the same as nothing, so every client would skip
             // the first build and only catch up on the next attachment change.
             if (!_builtOnce) return true;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 if (_built[i] != _parts[i]) return true;
             return false;
         }
@@ -282,7 +282,7 @@ namespace Code.Shared.Climber
         private void BuildSegments(bool physics)
         {
             _builtOnce = true;
-            for (int i = 0; i < 31; i++) _built[i] = _parts[i];
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++) _built[i] = _parts[i];
 
             for (int t = 0; t < MaxTorsos; t++) DestroySegment(ref _torso[t]);
             DestroySegment(ref _head);
@@ -418,7 +418,7 @@ namespace Code.Shared.Climber
             bool lower = (part & 1) == 1;
             if (slot == 0) return _head;
             if (ModularRagdollBody.IsTorso(slot)) return _torso[slot - 1];
-            if (slot < 1 + MaxTorsos || slot >= 31) return null;
+            if (slot < 1 + MaxTorsos || slot >= ModularCentipedeBody.SlotCount) return null;
             int limb = ModularCentipedeBody.EffectorIndex(ModularCentipedeBody.SocketTorso(slot), ModularCentipedeBody.SocketIndex(slot));
             return lower ? _lower[limb] : _upper[limb];
         }
@@ -440,19 +440,19 @@ namespace Code.Shared.Climber
         public override bool PartAttached(byte part)
         {
             int slot = part / 2;
-            return slot < 31 && _parts[slot] != ItemType.Empty;
+            return slot < ModularCentipedeBody.SlotCount && _parts[slot] != ItemType.Empty;
         }
 
         public override Transform PartTransform(byte part) => SegmentOf(part)?.Transform;
         protected override Rigidbody PartBody(byte part) => SegmentOf(part)?.Body;
 
         /// <summary>Every part slot can be an appendage.</summary>
-        protected override int AppendageCount => 31;
+        protected override int AppendageCount => ModularCentipedeBody.SlotCount;
 
         protected override int AppendageOf(byte part)
         {
             int slot = part / 2;
-            return slot < 31 && !ModularRagdollBody.IsTorso(slot) ? slot : -1;
+            return slot < ModularCentipedeBody.SlotCount && !ModularRagdollBody.IsTorso(slot) ? slot : -1;
         }
 
         protected override void TearAppendage(int appendage) => DetachAppendage(appendage);
