@@ -221,7 +221,7 @@ namespace Code.Shared.Climber
         Vector3 _forward = Vector3.forward;
 
         /// <summary>Held height above a surface, from the present limbs' reach.</summary>
-        float _hover = 0.45f;
+        float _hover = ModularCentipedeBody.MinHover;
 
         /// <summary>Point the head looks at when not latched; null looks along the body.</summary>
         public Vector3? GazeTarget;
@@ -657,7 +657,7 @@ namespace Code.Shared.Climber
             for (int t = 0; t < MaxTorsos; t++)
             {
                 SetTorsoRotation(t, rotation);
-                SetTorsoPosition(t, localPosition - forward * (0.8f * t));
+                SetTorsoPosition(t, localPosition - forward * (ModularCentipedeBody.TorsoSpacing * t));
                 _torsoUp[t] = Vector3.up;
             }
             for (int i = 0; i < MaxLimbs; i++)
@@ -928,7 +928,7 @@ namespace Code.Shared.Climber
             for (int n = 1; n < _torsos; n++)
             {
                 int torso = _reversed ? leader - n : n;
-                SampleTrail(0.8f * n, out Vector3 position, out Vector3 up);
+                SampleTrail(ModularCentipedeBody.TorsoSpacing * n, out Vector3 position, out Vector3 up);
                 _torsoUp[torso] = Vector3.Slerp(_torsoUp[torso], up, UpSmoothing).normalized;
                 SetTorsoPosition(torso, position);
             }

@@ -132,7 +132,7 @@ namespace Code.Shared.Climber
                     shoulder, s.SmoothedFoot, in s.Def,
                     ModularCentipedePose.LimbPole(up, outward), rotation * Vector3.right,
                     out var elbow, out var stretch);
-                s.Chain.Pose(s.SmoothedFoot, elbow, stretch * 1.66f, ModularCentipedePawn.ForwardOf(rotation),
+                s.Chain.Pose(s.SmoothedFoot, elbow, stretch * ModularCentipedeBody.LimbScale, ModularCentipedePawn.ForwardOf(rotation),
                     s.IsArm ? -1f : 1f);
 
                 // Aim the chain end's contact frame from the elbow toward the smoothed target.

@@ -29,7 +29,7 @@ namespace Code.Shared.Climber
 
         public static bool IsTorso(int slot)
         {
-            return slot >= 1 && slot < 7;
+            return slot >= ModularCentipedeBody.TorsoStart && slot < ModularCentipedeBody.SocketStart;
         }
 
         public bool IsAppendage(int slot)
@@ -69,7 +69,7 @@ namespace Code.Shared.Climber
                 return 0;
             if (slot == ModularCentipedeBody.TorsoSlot(0))
                 return 1;
-            if (slot >= 7 && ModularCentipedeBody.SocketTorso(slot) == 0)
+            if (slot >= ModularCentipedeBody.SocketStart && ModularCentipedeBody.SocketTorso(slot) == 0)
                 return ModularCentipedeBody.SocketBodySlot(ModularCentipedeBody.SocketIndex(slot));
             return -1;
         }
@@ -88,7 +88,7 @@ namespace Code.Shared.Climber
                 return false;
             if (torso == 0 && Attached(0))
                 return false;
-            for (int socket = 0; socket < 4; socket++)
+            for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
             {
                 if (Attached(ModularCentipedeBody.SocketSlot(torso, socket)))
                     return false;

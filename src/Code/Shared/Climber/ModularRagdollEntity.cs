@@ -234,7 +234,7 @@ namespace Code.Shared.Climber
 
         /// <summary>Centipede parts are built larger than the standard ones.</summary>
         public float LimbScale =>
-            Layout == ModularRagdollLayout.Centipede ? 1.66f : 1f;
+            Layout == ModularRagdollLayout.Centipede ? ModularCentipedeBody.LimbScale : 1f;
 
         protected override void BuildBody()
         {
@@ -309,7 +309,7 @@ namespace Code.Shared.Climber
             for (int torso = 0; torso < Torsos; torso++)
             {
                 if (_torso[torso] == null) continue;
-                for (int socket = 0; socket < 4; socket++)
+                for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
                 {
                     if (!ModularCentipedeBody.SocketActive(torso, socket, Torsos)) continue;
                     int slot = ModularCentipedeBody.SocketSlot(torso, socket);
@@ -501,7 +501,7 @@ namespace Code.Shared.Climber
 
             for (int torso = 0; torso < Torsos; torso++)
                 if (_torso[torso] != null)
-                    for (int socket = 0; socket < 4; socket++)
+                    for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
                         if (ModularCentipedeBody.SocketActive(torso, socket, Torsos))
                             JointLimb(torso, ModularCentipedeBody.EffectorIndex(torso, socket));
         }
@@ -686,7 +686,7 @@ namespace Code.Shared.Climber
                     if (to == 0) seed.Velocity = segment.Body.linearVelocity;
                 }
                 MoveSlot(ModularCentipedeBody.TorsoSlot(t), ModularCentipedeBody.TorsoSlot(to), seed);
-                for (int socket = 0; socket < 4; socket++)
+                for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
                 {
                     int fromLimb = ModularCentipedeBody.EffectorIndex(t, socket);
                     int toLimb = ModularCentipedeBody.EffectorIndex(to, socket);
@@ -755,7 +755,7 @@ namespace Code.Shared.Climber
             for (int torso = 0; torso < Torsos; torso++)
             {
                 if (_torso[torso] == null) continue;
-                for (int socket = 0; socket < 4; socket++)
+                for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
                 {
                     int limb = ModularCentipedeBody.EffectorIndex(torso, socket);
                     if (_upper[limb] == null) continue;

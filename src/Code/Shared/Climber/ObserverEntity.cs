@@ -180,7 +180,7 @@ namespace Code.Shared.Climber
             if (!EntityManager.IsServer)
                 return;
             int slot = part / 2;
-            if (slot < 7 || ModularCentipedeBody.SocketTorso(slot) != Torso)
+            if (slot < ModularCentipedeBody.SocketStart || ModularCentipedeBody.SocketTorso(slot) != Torso)
                 return;
             int limb = ModularCentipedeBody.SocketIndex(slot);
             if (limb >= 2 || force.sqrMagnitude < 1e-6f)
