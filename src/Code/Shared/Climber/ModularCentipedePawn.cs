@@ -99,7 +99,7 @@ namespace Code.Shared.Climber
             _hurtHead = MakeHurtCapsule("Head", layer, 0.12f, 0.30f, Vector3.zero);
             for (int t = 0; t < MaxTorsos; t++)
                 _hurtTorso[t] = t < _hurtTorsos
-                    ? MakeHurtCapsule($"Torso{t}", layer, 0.23f, 0.72f, Vector3.zero)
+                    ? MakeHurtCapsule($"Torso{t}", layer, ClimberPartRegistry.TorsoRadius, 0.72f, Vector3.zero)
                     : null;
             for (int i = 0; i < MaxLimbs; i++)
             {

@@ -54,7 +54,7 @@ namespace Code.Shared.Climber
         /// <summary>The head anchor point: a neck base above the torso along its own up axis.</summary>
         public static Vector3 HeadPivot(Vector3 torsoPosition, Quaternion torsoRotation)
         {
-            return torsoPosition + torsoRotation * new Vector3(0f, 0.459f, 0f);
+            return torsoPosition + torsoRotation * new Vector3(0f, ClimberPartRegistry.HeadPivotY, 0f);
         }
 
         /// <summary>A socket's world position, from its torso transform.</summary>

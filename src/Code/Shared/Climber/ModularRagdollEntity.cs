@@ -298,13 +298,13 @@ namespace Code.Shared.Climber
                 if (_parts[ModularCentipedeBody.TorsoSlot(t)] == ItemType.Empty) continue;
                 _torso[t] = MakeSegment($"Torso{t}", ModularCentipedeBody.TorsoSlot(t), layer, physics,
                     _physicsManager.ToWorld(TorsoPosition(t, !physics)), TorsoRotation(t, !physics),
-                    0.23f, 0.72f, Vector3.zero, mass: 3f);
+                    ClimberPartRegistry.TorsoRadius, 0.72f, Vector3.zero, mass: ClimberPartRegistry.TorsoMass);
             }
 
             if (_parts[0] != ItemType.Empty && _torso[0] != null)
                 _head = MakeSegment("Head", 0, layer, physics,
                     ModularCentipedePose.HeadPivot(_torso[0].Transform.position, _torso[0].Transform.rotation),
-                    HeadRotation(!physics), HeadRadius, HeadHeight, Vector3.zero, mass: 1f);
+                    HeadRotation(!physics), HeadRadius, HeadHeight, Vector3.zero, mass: ClimberPartRegistry.HeadMass);
 
             for (int torso = 0; torso < Torsos; torso++)
             {
@@ -322,7 +322,7 @@ namespace Code.Shared.Climber
                     bool arm = !ModularCentipedeBody.IsHip(socket);
                     float radius = arm ? ArmRadius : LegRadius;
                     // Limbs weigh well below the torso, legs a little more than arms.
-                    float extremityMass = (arm ? 1f : 1.5f) * 0.5f;
+                    float extremityMass = (arm ? ClimberPartRegistry.ArmMass : ClimberPartRegistry.LegMass) * 0.5f;
                     Vector3 joint = ModularCentipedePose.SocketWorld(_torso[torso].Transform.position,
                         _torso[torso].Transform.rotation, socket);
                     Quaternion upper = UpperRotation(limb, !physics);

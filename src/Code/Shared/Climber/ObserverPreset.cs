@@ -152,7 +152,7 @@ namespace Code.Shared.Climber
             new ClimberPartDefinition
             {
                 UpperLength = def.UpperLength,
-                LowerLength = def.LowerLength - 0.131f,
+                LowerLength = def.LowerLength - ClimberPartRegistry.ArmPalmLength,
             };
 
         /// Where a hand wants to rest: ahead of the joint by the wrist reach scaled by
