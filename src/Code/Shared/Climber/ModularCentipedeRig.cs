@@ -166,7 +166,7 @@ namespace Code.Shared.Climber
                 }
 
                 ClimberServoAudio.DriveServo(
-                    s.Servo, ref s.ServoPrevious, revolute, dt, 1.3f, true, GameType.Climber);
+                    s.Servo, ref s.ServoPrevious, revolute, dt, ClimberServoAudio.OuterPitchShift, true, GameType.Climber);
             }
 
             _servoSeeded = true;
