@@ -11,11 +11,11 @@ namespace Code.Shared.Climber
         //every Transform of a prefab's hierarchy by name - built once per source so cloning a few dozen parts is a handful of dictionary lookups
         public static Dictionary<string, Transform> BoneTable(Transform armature)
         {
-            Dictionary<string, Transform> intoTable = new();
+            Dictionary<string, Transform> table = new();
 
-            foreach (Transform child in armature.GetComponentsInChildren<Transform>(true)) intoTable[child.name] = child;
+            foreach (Transform child in armature.GetComponentsInChildren<Transform>(true)) table[child.name] = child;
 
-            return intoTable;
+            return table;
         }
 
         public static Transform InstantiateArmature(GameObject armaturePrefab, Transform holder)
