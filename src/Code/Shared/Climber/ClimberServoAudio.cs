@@ -31,13 +31,13 @@ namespace Code.Shared.Climber
             Debug.LogWarning("[ClimberServoAudio] servo clip failed to load; using procedural fallback");
             const int rate = 44100;
             float[] samples = new float[rate];
-            (int harmonic, float amp)[] tones = { (137, 0.4f), (274, 0.2f), (413, 0.12f), (551, 0.08f), (1253, 0.05f), (2417, 0.03f) };
+            (int frequency, float amp)[] tones = { (137, 0.4f), (274, 0.2f), (413, 0.12f), (551, 0.08f), (1253, 0.05f), (2417, 0.03f) };
             for (int i = 0; i < samples.Length; i++)
             {
                 float t = i / (float)rate;
                 float value = 0f;
-                foreach ((int harmonic, float amp) in tones)
-                    value += Mathf.Sin(2f * Mathf.PI * harmonic * t) * amp;
+                foreach ((int frequency, float amp) in tones)
+                    value += Mathf.Sin(2f * Mathf.PI * frequency * t) * amp;
                 samples[i] = value;
             }
             _servoClip = AudioClip.Create("ClimberServo", samples.Length, 1, rate, false);
