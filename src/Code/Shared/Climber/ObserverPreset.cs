@@ -58,11 +58,11 @@ namespace Code.Shared.Climber
         {
             var center = ground + TorsoUp(rotation) * 0.18f;
             var lowest = float.MaxValue;
-            for (var borne = 0; borne < 2; borne++)
+            for (var socket = 0; socket < 2; socket++)
             {
                 lowest = Mathf.Min(
                     lowest,
-                    ModularCentipedePose.SocketWorld(center, rotation, borne).y);
+                    ModularCentipedePose.SocketWorld(center, rotation, socket).y);
             }
 
             var lift = ground.y + ShoulderClearance - lowest;
@@ -235,11 +235,11 @@ namespace Code.Shared.Climber
             parts[ModularCentipedeBody.TorsoSlot(0)] =
                 ClimberPartRegistry.PartFor(Model(), 1);
 
-            for (var borne = 0; borne < 2; borne++)
+            for (var limb = 0; limb < 2; limb++)
             {
-                parts[ModularCentipedeBody.SocketSlot(0, borne)] =
-                    preset.Arm(borne)
-                        ? ClimberPartRegistry.PartFor(Model(), 2 + borne)
+                parts[ModularCentipedeBody.SocketSlot(0, limb)] =
+                    preset.Arm(limb)
+                        ? ClimberPartRegistry.PartFor(Model(), 2 + limb)
                         : ItemType.Empty;
             }
         }
