@@ -436,11 +436,11 @@ namespace Code.Shared.Climber
             _tearCarry += TearDamagePerTick * strain;
             if (_tearCarry < 1f)
                 return;
-            ushort parts = (ushort)_tearCarry;
-            _tearCarry -= parts;
+            ushort damage = (ushort)_tearCarry;
+            _tearCarry -= damage;
 
             Vector3 direction = distance > 0.001f ? span / distance : Vector3.up;
-            if (victim.WearPart(slot, parts, direction))
+            if (victim.WearPart(slot, damage, direction))
             {
                 ReleaseLatch();  // the part came off: the hold is over
                 return;
@@ -475,8 +475,8 @@ namespace Code.Shared.Climber
                     continue;
                 }
 
-                int socket = ModularCentipedeBody.SocketSlot(Torso, limb);
-                ClimberPartDefinition bodyPart = ClimberPartRegistry.Get(Part(socket));
+                int slot = ModularCentipedeBody.SocketSlot(Torso, limb);
+                ClimberPartDefinition bodyPart = ClimberPartRegistry.Get(Part(slot));
                 ClimberPartDefinition wrist = ObserverPose.WristDefinition(in bodyPart);
                 float side = ModularCentipedeBody.SocketSide(limb);
                 Vector3 joint = ModularCentipedePose.SocketWorld(torsoPosition, torsoRotation, limb);
@@ -486,7 +486,7 @@ namespace Code.Shared.Climber
                 bool restTarget = false;
 
                 bool holding = target != null && _latchHand.Value == limb;
-                float bend = holding ? float.PositiveInfinity : HandMovePerSecond;
+                float handSpeed = holding ? float.PositiveInfinity : HandMovePerSecond;
                 Vector3 pole = holding
                     ? ObserverPose.HoldPole(torsoRotation, side)  // hold elbow trails back
                     : ObserverPose.ArmPole(torsoRotation, side);
@@ -511,7 +511,7 @@ namespace Code.Shared.Climber
                         : rest;
                     restTarget = true;
                     if (!ArmHeld(limb))
-                        bend = HandReturnPerSecond;
+                        handSpeed = HandReturnPerSecond;
                 }
 
                 if (!_handValid[limb] || restTarget != _handAtWrist[limb])
@@ -522,15 +522,15 @@ namespace Code.Shared.Climber
                 }
                 else
                 {
-                    _hand[limb] = Vector3.MoveTowards(_hand[limb], goal, bend * dt);
+                    _hand[limb] = Vector3.MoveTowards(_hand[limb], goal, handSpeed * dt);
                 }
                 _handAtWrist[limb] = restTarget;
                 ClimberPartDefinition chain = restTarget ? wrist : bodyPart;
                 ModularCentipedePose.SolveLimb(joint, _hand[limb], in chain, pole, torsoRotation * Vector3.right,
                     out Vector3 elbow, out float stretch);
                 SetStretch(limb, stretch);
-                SegmentTransform(socket, lower: false).SetPositionAndRotation(joint, ModularRagdollSeed.SegmentRotation(joint, elbow));
-                SegmentTransform(socket, lower: true).SetPositionAndRotation(elbow, ModularRagdollSeed.SegmentRotation(elbow, _hand[limb]));
+                SegmentTransform(slot, lower: false).SetPositionAndRotation(joint, ModularRagdollSeed.SegmentRotation(joint, elbow));
+                SegmentTransform(slot, lower: true).SetPositionAndRotation(elbow, ModularRagdollSeed.SegmentRotation(elbow, _hand[limb]));
             }
         }
 
