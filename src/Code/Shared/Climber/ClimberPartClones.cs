@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Code.Shared.Climber
 {
-    //Helpers shared between the full ClimberRig and the lightweight ClimberPortraitRig:
+    //Helpers shared between the ModularCentipedeRig and the ModularRagdollRig:
     //both clone the same VisualBoneMap-calibrated armatures, so the two builders literally share the bone path
     public static class ClimberPartClones
     {

@@ -62,7 +62,7 @@ namespace Code.Shared.Climber
         private int _slackTicks;
         private ushort _releaseTick;
         private bool _released;
-        // Fractional part count lost to tearing, accumulated until a whole one is due.
+        // Fractional tear damage, accumulated until a whole point is due.
         private float _tearCarry;
 
         private readonly Vector3[] _pullDirection = new Vector3[2];

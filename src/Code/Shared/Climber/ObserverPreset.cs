@@ -205,7 +205,7 @@ namespace Code.Shared.Climber
 
         public bool Arm(int limb) => limb == 0 ? LeftArm : RightArm;
 
-        /// Unmatched presets have no head; matched ones get one of three heads. No
+        /// Unmatched presets have a dead head; matched ones get one of three live heads. No
         /// arms 1/4, left only 1/8, right only 1/8, both 1/2.
         public static ObserverPreset Roll()
         {
