@@ -33,10 +33,10 @@ namespace Code.Shared.Climber
         /// about global Y.
         public static Vector3 Up(float elevationDegrees, float azimuthDegrees) =>
             Quaternion.Euler(0f, azimuthDegrees, 0f) *
-            Quaternion.Euler(0f, 0f, NeckYawDegrees - elevationDegrees) * Vector3.up;
+            Quaternion.Euler(0f, 0f, 90f - elevationDegrees) * Vector3.up;
 
         public static Vector3 RandomUp() =>
-            Up(Random.Range(MinElevationDegrees, NeckYawDegrees), Random.Range(0f, 360f));
+            Up(Random.Range(MinElevationDegrees, 90f), Random.Range(0f, 360f));
 
         /// A rotation whose up is `up`: world forward (or world right, when forward is
         /// nearly parallel to `up`) is projected onto the plane and rolled about `up`.
