@@ -4,18 +4,18 @@ using UnityEngine;
 
 namespace Code.Shared.Climber
 {
-    //Helpers shared between the full ClimberRig and the lightweight ClimberPortraitRig:
+    //Helpers shared between the ModularCentipedeRig and the ModularRagdollRig:
     //both clone the same VisualBoneMap-calibrated armatures, so the two builders literally share the bone path
     public static class ClimberPartClones
     {
         //every Transform of a prefab's hierarchy by name - built once per source so cloning a few dozen parts is a handful of dictionary lookups
         public static Dictionary<string, Transform> BoneTable(Transform armature)
         {
-            Dictionary<string, Transform> intoTable = new();
+            Dictionary<string, Transform> table = new();
 
-            foreach (Transform child in armature.GetComponentsInChildren<Transform>(true)) intoTable[child.name] = child;
+            foreach (Transform child in armature.GetComponentsInChildren<Transform>(true)) table[child.name] = child;
 
-            return intoTable;
+            return table;
         }
 
         public static Transform InstantiateArmature(GameObject armaturePrefab, Transform holder)

@@ -24,9 +24,9 @@ namespace Code.Shared.Climber
         readonly Transform[] _hurtUpper = new Transform[MaxLimbs];
         readonly Transform[] _hurtLower = new Transform[MaxLimbs];
         readonly ClimberPartDefinition[] _hurtDef = new ClimberPartDefinition[MaxLimbs];
-        readonly ItemType[] _hurtBuilt = new ItemType[31];
+        readonly ItemType[] _hurtBuilt = new ItemType[ModularCentipedeBody.SlotCount];
         /// <summary>Present body, mirrored from the inventory on the server.</summary>
-        readonly SyncArray<ItemType> _body = new SyncArray<ItemType>(31);
+        readonly SyncArray<ItemType> _body = new SyncArray<ItemType>(ModularCentipedeBody.SlotCount);
         int _hurtTorsos;
         Transform _hurtRoot;
         Transform _hurtHead;
@@ -76,7 +76,7 @@ namespace Code.Shared.Climber
         {
             if (!_hurtBuiltOnce)
                 return true;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
             {
                 if (_hurtBuilt[i] != _body[i])
                     return true;
@@ -89,7 +89,7 @@ namespace Code.Shared.Climber
             if (_hurtRoot != null)
                 UnityEngine.Object.Destroy(_hurtRoot.gameObject);
             _hurtBuiltOnce = true;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 _hurtBuilt[i] = _body[i];
             _hurtTorsos = TorsoCount;
             _hurtRoot = new GameObject("Hurtboxes").transform;
@@ -99,7 +99,7 @@ namespace Code.Shared.Climber
             _hurtHead = MakeHurtCapsule("Head", layer, 0.12f, 0.30f, Vector3.zero);
             for (int t = 0; t < MaxTorsos; t++)
                 _hurtTorso[t] = t < _hurtTorsos
-                    ? MakeHurtCapsule($"Torso{t}", layer, 0.23f, 0.72f, Vector3.zero)
+                    ? MakeHurtCapsule($"Torso{t}", layer, ClimberPartRegistry.TorsoRadius, 0.72f, Vector3.zero)
                     : null;
             for (int i = 0; i < MaxLimbs; i++)
             {
@@ -221,7 +221,7 @@ namespace Code.Shared.Climber
         Vector3 _forward = Vector3.forward;
 
         /// <summary>Held height above a surface, from the present limbs' reach.</summary>
-        float _hover = 0.45f;
+        float _hover = ModularCentipedeBody.MinHover;
 
         /// <summary>Point the head looks at when not latched; null looks along the body.</summary>
         public Vector3? GazeTarget;
@@ -657,7 +657,7 @@ namespace Code.Shared.Climber
             for (int t = 0; t < MaxTorsos; t++)
             {
                 SetTorsoRotation(t, rotation);
-                SetTorsoPosition(t, localPosition - forward * (0.8f * t));
+                SetTorsoPosition(t, localPosition - forward * (ModularCentipedeBody.TorsoSpacing * t));
                 _torsoUp[t] = Vector3.up;
             }
             for (int i = 0; i < MaxLimbs; i++)
@@ -696,9 +696,9 @@ namespace Code.Shared.Climber
         void RefreshBodyMirror()
         {
             InventoryEntity inventory = OwnInventory;
-            if (inventory == null || inventory.SlotCount < 31)
+            if (inventory == null || inventory.SlotCount < ModularCentipedeBody.SlotCount)
                 return;
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
             {
                 ItemType item = inventory.GetSlot(i).itemType;
                 if (_body[i] != item)
@@ -928,7 +928,7 @@ namespace Code.Shared.Climber
             for (int n = 1; n < _torsos; n++)
             {
                 int torso = _reversed ? leader - n : n;
-                SampleTrail(0.8f * n, out Vector3 position, out Vector3 up);
+                SampleTrail(ModularCentipedeBody.TorsoSpacing * n, out Vector3 position, out Vector3 up);
                 _torsoUp[torso] = Vector3.Slerp(_torsoUp[torso], up, UpSmoothing).normalized;
                 SetTorsoPosition(torso, position);
             }
@@ -1109,7 +1109,7 @@ namespace Code.Shared.Climber
                 Inventory = InventoryRef,
                 Game = GameType
             };
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < ModularCentipedeBody.SlotCount; i++)
                 seed.Parts[i] = _body[i];
             for (int t = 0; t < torsos; t++)
             {

@@ -33,10 +33,10 @@ namespace Code.Shared.Climber
         /// about global Y.
         public static Vector3 Up(float elevationDegrees, float azimuthDegrees) =>
             Quaternion.Euler(0f, azimuthDegrees, 0f) *
-            Quaternion.Euler(0f, 0f, NeckYawDegrees - elevationDegrees) * Vector3.up;
+            Quaternion.Euler(0f, 0f, 90f - elevationDegrees) * Vector3.up;
 
         public static Vector3 RandomUp() =>
-            Up(Random.Range(MinElevationDegrees, NeckYawDegrees), Random.Range(0f, 360f));
+            Up(Random.Range(MinElevationDegrees, 90f), Random.Range(0f, 360f));
 
         /// A rotation whose up is `up`: world forward (or world right, when forward is
         /// nearly parallel to `up`) is projected onto the plane and rolled about `up`.
@@ -58,11 +58,11 @@ namespace Code.Shared.Climber
         {
             var center = ground + TorsoUp(rotation) * 0.18f;
             var lowest = float.MaxValue;
-            for (var borne = 0; borne < 2; borne++)
+            for (var socket = 0; socket < 2; socket++)
             {
                 lowest = Mathf.Min(
                     lowest,
-                    ModularCentipedePose.SocketWorld(center, rotation, borne).y);
+                    ModularCentipedePose.SocketWorld(center, rotation, socket).y);
             }
 
             var lift = ground.y + ShoulderClearance - lowest;
@@ -152,7 +152,7 @@ namespace Code.Shared.Climber
             new ClimberPartDefinition
             {
                 UpperLength = def.UpperLength,
-                LowerLength = def.LowerLength - 0.131f,
+                LowerLength = def.LowerLength - ClimberPartRegistry.ArmPalmLength,
             };
 
         /// Where a hand wants to rest: ahead of the joint by the wrist reach scaled by
@@ -205,7 +205,7 @@ namespace Code.Shared.Climber
 
         public bool Arm(int limb) => limb == 0 ? LeftArm : RightArm;
 
-        /// Unmatched presets have no head; matched ones get one of three heads. No
+        /// Unmatched presets have a dead head; matched ones get one of three live heads. No
         /// arms 1/4, left only 1/8, right only 1/8, both 1/2.
         public static ObserverPreset Roll()
         {
@@ -235,11 +235,11 @@ namespace Code.Shared.Climber
             parts[ModularCentipedeBody.TorsoSlot(0)] =
                 ClimberPartRegistry.PartFor(Model(), 1);
 
-            for (var borne = 0; borne < 2; borne++)
+            for (var limb = 0; limb < 2; limb++)
             {
-                parts[ModularCentipedeBody.SocketSlot(0, borne)] =
-                    preset.Arm(borne)
-                        ? ClimberPartRegistry.PartFor(Model(), 2 + borne)
+                parts[ModularCentipedeBody.SocketSlot(0, limb)] =
+                    preset.Arm(limb)
+                        ? ClimberPartRegistry.PartFor(Model(), 2 + limb)
                         : ItemType.Empty;
             }
         }
