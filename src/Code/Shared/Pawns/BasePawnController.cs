@@ -170,7 +170,7 @@ namespace Code.Shared
             if (_respawnTimer.Value <= 0f)
                 _respawnTimer.Value = RespawnDelaySeconds;
 
-            _respawnTimer.Value -= 0.05f;
+            _respawnTimer.Value -= NetworkGeneral.SecondsPerTick;
             if (_respawnTimer.Value <= 0f)
             {
                 _respawnTimer.Value = 0f;

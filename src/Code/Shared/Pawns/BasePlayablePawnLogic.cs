@@ -690,7 +690,7 @@ namespace Code.Shared
                 if (_heldItemType.Value != HeldItemType.None)
                 {
                     float fireCooldownSeconds = HeldItemBehaviorRegistry.Get(_heldItemType.Value).FireCooldownSeconds;
-                    _fireCooldownTicksRemaining.Value = (byte)Mathf.RoundToInt(fireCooldownSeconds * 20);
+                    _fireCooldownTicksRemaining.Value = (byte)Mathf.RoundToInt(fireCooldownSeconds * NetworkGeneral.TicksPerSecond);
 
                     if (EntityManager.IsServer && Controller is BasePawnController)
                         WearHeldItem(1);
@@ -1171,7 +1171,7 @@ namespace Code.Shared
             float clock = interpolated
                 ? (IsLocalControlled ? _tickClock.Value + EntityManager.LerpFactor : _tickClock.InterpolatedValue)
                 : _tickClock.Value;
-            return (clock - _firedAtTick.Value) * 0.05f;
+            return (clock - _firedAtTick.Value) * NetworkGeneral.SecondsPerTick;
         }
 
         protected virtual void Die()

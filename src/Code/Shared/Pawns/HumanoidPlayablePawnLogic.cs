@@ -66,7 +66,7 @@ namespace Code.Shared
 
 		private static readonly float AirDashUpwardVelocityCap =
 			AirDashSpeedCap * Mathf.Sin(AirDashMaxUpwardAngleDegrees * Mathf.Deg2Rad);
-		private static readonly int DashTicks = Mathf.RoundToInt(DashTimeSeconds / 0.05f);
+		private static readonly int DashTicks = Mathf.RoundToInt(DashTimeSeconds / NetworkGeneral.SecondsPerTick);
 
 		public override IHeldItemRig HeldItemRig => _pawnAnimator;
 
@@ -370,7 +370,7 @@ namespace Code.Shared
 			}
 			else
 			{
-				_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - (_isSliding.Value ? 1f : SlideTimerDrainNotSliding) * 0.05f);
+				_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - (_isSliding.Value ? 1f : SlideTimerDrainNotSliding) * NetworkGeneral.SecondsPerTick);
 			}
 
 			var previousCrouching = _isCrouching.Value || wasSliding;
@@ -499,7 +499,7 @@ namespace Code.Shared
 		private bool ProcessDash(Vector3 rotatedWasdVector, RaycastHit groundHit)
 		{
 			// One stamina point regenerates every StaminaRegenSeconds
-			_stamina.Value = Mathf.Min(MaxStamina, _stamina.Value + 0.05f / StaminaRegenSeconds);
+			_stamina.Value = Mathf.Min(MaxStamina, _stamina.Value + NetworkGeneral.SecondsPerTick / StaminaRegenSeconds);
 			var dashControlledBefore = DashControlsMovement;
 			if (_isGrounded.Value)
 			{
@@ -633,7 +633,7 @@ namespace Code.Shared
 			if (velocity.sqrMagnitude < 0.01f)
 				return base.CurrentVisualRotation(shownLook);
 			// Noclip: point along the flight direction and spin around it
-			var spinDegrees = (EntityManager.Tick + EntityManager.LerpFactor) * 0.05f * NoclipSpinsPerSecond * 360f;
+			var spinDegrees = (EntityManager.Tick + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick * NoclipSpinsPerSecond * 360f;
 			return Quaternion.FromToRotation(Vector3.up, velocity.normalized) * Quaternion.AngleAxis(spinDegrees, Vector3.up);
 		}
 
@@ -651,7 +651,7 @@ namespace Code.Shared
 				_noclipMusicSource.outputAudioMixerGroup = AudioEventManager.GroupFor(GameType, definition.Category);
 				_noclipMusicPlayback = UnityObject.AddComponent<SyncedAudioPlayback>();
 				_noclipMusicPlayback.Active = false;
-				_noclipMusicPlayback.Initialize(_noclipMusicSource, definition.Addressables, () => EntityManager.Tick * 0.05f);
+				_noclipMusicPlayback.Initialize(_noclipMusicSource, definition.Addressables, () => EntityManager.Tick * NetworkGeneral.SecondsPerTick);
 				PortalAudioGhosts.AttachTo(_noclipMusicSource, _noclipMusicPlayback);
 			}
 		}
@@ -712,7 +712,7 @@ namespace Code.Shared
 				look = _look.InterpolatedValue,
 				headLookOffset = _headLookOffset.InterpolatedValue,
 				isGrounded = _isGrounded.Value,
-				timeSinceGrounded = (_ticksSinceGrounded.Value + EntityManager.LerpFactor) * 0.05f,
+				timeSinceGrounded = (_ticksSinceGrounded.Value + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick,
 				isJumping = _isJumping.Value,
 				isHoldingItem = _heldItemType.Value != 0,
 				heldItemId = (byte)_heldItemType.Value,
@@ -723,7 +723,7 @@ namespace Code.Shared
 				fireVariant = (byte)_fireCount,
 				isDashing = _dashTicksRemaining.Value > 0,
 				dashIsGrounded = _dashIsGrounded.Value,
-				dashElapsed = (DashDurationTicks - _dashTicksRemaining.Value + EntityManager.LerpFactor) * 0.05f,
+				dashElapsed = (DashDurationTicks - _dashTicksRemaining.Value + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick,
 				dashDirection = _dashDirection.Value,
 				isCrouching = _isCrouching.Value,
 				isSliding = _isSliding.Value,
