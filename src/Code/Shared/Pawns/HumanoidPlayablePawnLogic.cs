@@ -6,34 +6,34 @@ namespace Code.Shared
 {
 	public abstract class HumanoidPlayablePawnLogic : BasePlayablePawnLogic
 	{
-		[SyncVarFlags((SyncFlags)67)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated | SyncFlags.Interpolated)]
 		protected SyncVar<float> _cumulativeHorizontalMovement;
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<float> _stamina;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<int> _dashTicksRemaining;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _dashIsGrounded;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<Vector3> _dashDirection; // horizontal, normalized - where the dash points and what it carries
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<bool> _airDashSpent;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isCrouching;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isSliding;
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<float> _slideTimer;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isNoclip;
 
 		private float _lastFootstepPlayed;
@@ -93,7 +93,10 @@ namespace Code.Shared
 			_isCrouching.Value || _isSliding.Value ? CrouchHeightScale : 1f;
 
 		public override GameKeys RebindableKeys =>
-			(GameKeys)(3250175 | (SupportsAltLook ? 16384 : 0));
+			GameKeys.Left | GameKeys.Forward | GameKeys.Right | GameKeys.Back | GameKeys.Jump | GameKeys.Fire |
+			GameKeys.Item1 | GameKeys.Item2 | GameKeys.Item3 | GameKeys.Item4 | GameKeys.Item5 | GameKeys.Item6 |
+			GameKeys.Interact | GameKeys.Dash | GameKeys.Crouch | GameKeys.Noclip |
+			(SupportsAltLook ? GameKeys.AltLook : GameKeys.None);
 
 		private readonly BoneTransformCache _boneCache = new();
 
@@ -105,8 +108,8 @@ namespace Code.Shared
 		{
 			base.RegisterRPC(ref r);
 			r.BindOnChange(this, ref _cumulativeHorizontalMovement, OnCumulativeMovementChanged,
-				(BindOnChangeFlags)3);
-			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, (BindOnChangeFlags)3);
+				BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
+			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
 		}
 
 		protected override void OnConstructed()
