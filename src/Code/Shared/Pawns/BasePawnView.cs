@@ -89,7 +89,7 @@ namespace Code.Shared
 
 			if (_altLookActive)
 			{
-				_cumulativeLook.x = Mathf.Clamp(_cumulativeLook.x, _altLookAnchor.x - 90f, _altLookAnchor.x + 90f);
+				_cumulativeLook.x = Mathf.Clamp(_cumulativeLook.x, _altLookAnchor.x - BasePlayablePawnLogic.AltLookYawDegrees, _altLookAnchor.x + BasePlayablePawnLogic.AltLookYawDegrees);
 			}
 		}
 

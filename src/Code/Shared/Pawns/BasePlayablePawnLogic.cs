@@ -891,7 +891,7 @@ namespace Code.Shared
             }
 
             _position.Value = unityPhys.ToLocal(hit.point);
-            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, AltLookYawDegrees));
+            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, 90f));
             _isGrounded.Value = true;
             _ticksSinceGrounded.Value = 0;
             _isJumping.Value = false;
@@ -900,7 +900,7 @@ namespace Code.Shared
         public void Spawn(Vector3 position)
         {
             _position.Value = position;
-            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, AltLookYawDegrees));
+            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, 90f));
             _isGrounded.Value = false;
             _ticksSinceGrounded.Value = 0;
             _isJumping.Value = false;

@@ -73,9 +73,9 @@ namespace Code.Shared
 		protected virtual Climber.ClimberPartModel PartModel => Climber.ClimberPartModel.None;
 
 		protected virtual float MovespeedFactorGrounded => 40f;
-		protected virtual float MovespeedFactorAerial => NoclipSpeedScale;
+		protected virtual float MovespeedFactorAerial => 10f;
 		protected virtual float MaxSlope => 55;
-		protected virtual float MaxSnapDistance => DashTimeSeconds;
+		protected virtual float MaxSnapDistance => 0.4f;
 		protected virtual float FrictionPerSecondGrounded => 0.7f;
 		protected virtual float FrictionPerSecondAerial => 0.985f;
 		protected virtual float FrictionPerSecondSliding => 0.9f;
@@ -121,7 +121,7 @@ namespace Code.Shared
 			_boneCache.Initialize(CoreAddressable.GameObject.GetComponent<Animator>(), _pawnAnimator);
 			_wallHitRelay = UnityObject.AddComponent<CharacterControllerHitRelay>();
 			_wallHitRelay.MinWallAngle = MaxSlope;
-			_wallHitRelay.MaxWallAngle = SlideSteerDegreesPerSecond;
+			_wallHitRelay.MaxWallAngle = 120f;
 			if (EntityManager.IsServer)
 			{
 				_stamina.Value = MaxStamina;
