@@ -119,7 +119,7 @@ namespace Code.Shared
         private void SetTargetReachable()
         {
             var look = _look.InterpolatedValue;
-            var muzzle = (byte)_heldItemType.Value != 0
+            var muzzle = _heldItemType.Value != HeldItemType.None
                 ? HeldItemBehaviorRegistry.Get(_heldItemType.Value).MuzzleOffset
                 : Vector3.zero;
             var target = _unityPhys.ToWorld(ResolveAimPoint(look, PersistentCameraController.GetAimDistance(this)));

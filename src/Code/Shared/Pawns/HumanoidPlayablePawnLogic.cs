@@ -717,7 +717,7 @@ namespace Code.Shared
 				isGrounded = _isGrounded.Value,
 				timeSinceGrounded = (_ticksSinceGrounded.Value + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick,
 				isJumping = _isJumping.Value,
-				isHoldingItem = _heldItemType.Value != 0,
+				isHoldingItem = _heldItemType.Value != HeldItemType.None,
 				heldItemId = (byte)_heldItemType.Value,
 				cumulativeHorizontalMovement = _cumulativeHorizontalMovement.InterpolatedValue,
 				currentTick = EntityManager.Tick + EntityManager.LerpFactor,
