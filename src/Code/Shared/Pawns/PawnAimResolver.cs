@@ -26,18 +26,18 @@ namespace Code.Shared
             UnityPhysicsManager phys,
             Vector3 head, Vector2 look, Vector3 muzzleOffset)
         {
-            Vector3 a = head + (Quaternion.Euler(-look.y, look.x, 0) * muzzleOffset);
-            Vector3 d = a - head; float len = d.magnitude;
-            if (len < 1e-4f) return a;
-            Vector3 dir = d / len, head_w = phys.ToWorld(head);
-            if (phys.PhysicsScene.Raycast(head_w, dir, out RaycastHit aimHit, len,
+            Vector3 muzzle = head + (Quaternion.Euler(-look.y, look.x, 0) * muzzleOffset);
+            Vector3 toMuzzle = muzzle - head; float len = toMuzzle.magnitude;
+            if (len < 1e-4f) return muzzle;
+            Vector3 dir = toMuzzle / len, headWorld = phys.ToWorld(head);
+            if (phys.PhysicsScene.Raycast(headWorld, dir, out RaycastHit aimHit, len,
                 CameraUtils.FireGeometryLayers))
-                a = head + dir * Mathf.Max(aimHit.distance - 0.01f, 0f);
+                muzzle = head + dir * Mathf.Max(aimHit.distance - 0.01f, 0f);
             foreach (var p in em.GetEntities<PortalEntity>()) {
-                if (p.IsActive && p.SegmentCrosses(head, a, out float t))
-                    a = Vector3.Lerp(head, a, t) - dir * 0.02f;
+                if (p.IsActive && p.SegmentCrosses(head, muzzle, out float t))
+                    muzzle = Vector3.Lerp(head, muzzle, t) - dir * 0.02f;
             }
-            return a;
+            return muzzle;
         }
 
         public static Vector3 ResolveAimPoint(
