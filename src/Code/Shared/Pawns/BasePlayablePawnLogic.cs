@@ -332,7 +332,7 @@ namespace Code.Shared
             Vector3 dir = rot * Vector3.forward;
             Vector3 camOrigin = CameraUtils.GetCameraPositionFromHead(originWorld, rot, CameraUtils.CameraCollisionLayers);
 
-            Vector3 predisplayed = originWorld + dir * DropRange;
+            Vector3 dropPoint = originWorld + dir * DropRange;
             if (_unityPhys.PhysicsScene.Raycast(
                     camOrigin,
                     dir,
@@ -341,10 +341,10 @@ namespace Code.Shared
                     CameraUtils.FireGeometryLayers) &&
                 Vector3.Distance(originWorld, hit.point) <= DropRange)
             {
-                predisplayed = hit.point;
+                dropPoint = hit.point;
             }
 
-            return predisplayed - (originWorld - originLocal);
+            return dropPoint - (originWorld - originLocal);
         }
 
         protected void OnEquipSlot(EquipSlot equipSlot)
@@ -610,10 +610,10 @@ namespace Code.Shared
                 // Seed the independent camera look synchronously so the deferred controller
                 // binding does not render this frame with a default rotation.
                 _view.CurrentLook = _look.Value;
-                if (!IsLocal && PhantomPawn.TryAdopt(this, out Vector2 handed, out Vector3 pose))
+                if (!IsLocal && PhantomPawn.TryAdopt(this, out Vector2 adoptedLook, out Vector3 adoptedOffset))
                 {
-                    _view.CurrentLook = handed;
-                    _visualSmoothOffset = pose;
+                    _view.CurrentLook = adoptedLook;
+                    _visualSmoothOffset = adoptedOffset;
                 }
                 _view.ApplyLookNow();
                 PersistentCameraController.SetTarget(_view.transform, !FirstPerson);
