@@ -157,8 +157,8 @@ namespace Code.Shared
 				return;
 			}
 			var movementVector = _currentInput.GetMovementVector();
-			var rawMovemementVector = new Vector3(movementVector.x, 0, movementVector.y);
-			var wasdDir = rawMovemementVector.normalized;
+			var rawMovementVector = new Vector3(movementVector.x, 0, movementVector.y);
+			var wasdDir = rawMovementVector.normalized;
 			var rotatedMovementVector = Quaternion.Euler(new Vector3(0, _look.Value.x, 0)) * wasdDir;
 
 			var wasGrounded = _isGrounded.Value;
@@ -454,8 +454,8 @@ namespace Code.Shared
 		private bool CheckGrounded(out RaycastHit hitInfo)
 		{
 			var radius = ColliderRadius;
-			var halfCircleRadian = (MaxSlope * Mathf.Deg2Rad);
-			var sphereCastRadius = (radius - _cc.skinWidth) * Mathf.Cos(halfCircleRadian);
+			var maxSlopeRadians = (MaxSlope * Mathf.Deg2Rad);
+			var sphereCastRadius = (radius - _cc.skinWidth) * Mathf.Cos(maxSlopeRadians);
 			var sphereCastDistance = MaxSnapDistance;
 			var isGrounded = Physics.SphereCast(
 				_unityPhys.ToWorld(_position.Value) + Vector3.up * (sphereCastRadius + _cc.skinWidth),
