@@ -117,8 +117,7 @@ namespace Code.Shared
             if (ControlledEntity.IsLocalControlled)
             {
                 // Only the primary reads bindings; suspended while the phantom pawn is active.
-                var phantom = PhantomPawn.IsActive;
-                if (!ClientLogic.IsPrimary(EntityManager) || phantom)
+                if (!ClientLogic.IsPrimary(EntityManager) || PhantomPawn.IsActive)
                 {
                     ModifyPendingInput() = new PlayerInputPacket();
                     return;

@@ -588,8 +588,7 @@ namespace Code.Shared
             _unityPhys = EntityManager.GetSingleton<UnityPhysicsManager>();
             _lagCompBatcher = EntityManager.GetSingleton<ProjectileLagCompensationBatcher>();
 
-            string pawnName = $"Pawn_{Id}";
-            UnityObject = new GameObject(pawnName);
+            UnityObject = new GameObject($"Pawn_{Id}");
             UnityObject.layer = LayerMask.NameToLayer("CharacterController");
             UnityObject.transform.SetParent(_unityPhys.Root);
             UnityObject.transform.localPosition = _position.Value;

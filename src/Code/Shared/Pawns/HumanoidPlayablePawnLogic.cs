@@ -288,10 +288,8 @@ namespace Code.Shared
 				}
 			}
 			
-			var currentVelocity = _velocity.Value;
-			
 			// frozen-clamp
-			if (currentVelocity.sqrMagnitude < MinimumSqrMovementVector && _velocity.Value != Vector3.zero)
+			if (_velocity.Value.sqrMagnitude < MinimumSqrMovementVector && _velocity.Value != Vector3.zero)
 			{
 				_cumulativeHorizontalMovement.Value = 0;
 				_velocity.Value = Vector3.zero;
