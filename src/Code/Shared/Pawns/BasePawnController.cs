@@ -117,8 +117,7 @@ namespace Code.Shared
             if (ControlledEntity.IsLocalControlled)
             {
                 // Only the primary reads bindings; suspended while the phantom pawn is active.
-                var phantom = PhantomPawn.IsActive;
-                if (!ClientLogic.IsPrimary(EntityManager) || phantom)
+                if (!ClientLogic.IsPrimary(EntityManager) || PhantomPawn.IsActive)
                 {
                     ModifyPendingInput() = new PlayerInputPacket();
                     return;
@@ -170,7 +169,7 @@ namespace Code.Shared
             if (_respawnTimer.Value <= 0f)
                 _respawnTimer.Value = RespawnDelaySeconds;
 
-            _respawnTimer.Value -= 0.05f;
+            _respawnTimer.Value -= NetworkGeneral.SecondsPerTick;
             if (_respawnTimer.Value <= 0f)
             {
                 _respawnTimer.Value = 0f;

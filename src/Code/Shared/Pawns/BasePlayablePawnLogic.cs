@@ -119,7 +119,7 @@ namespace Code.Shared
         private void SetTargetReachable()
         {
             var look = _look.InterpolatedValue;
-            var muzzle = (byte)_heldItemType.Value != 0
+            var muzzle = _heldItemType.Value != HeldItemType.None
                 ? HeldItemBehaviorRegistry.Get(_heldItemType.Value).MuzzleOffset
                 : Vector3.zero;
             var target = _unityPhys.ToWorld(ResolveAimPoint(look, PersistentCameraController.GetAimDistance(this)));
@@ -332,7 +332,7 @@ namespace Code.Shared
             Vector3 dir = rot * Vector3.forward;
             Vector3 camOrigin = CameraUtils.GetCameraPositionFromHead(originWorld, rot, CameraUtils.CameraCollisionLayers);
 
-            Vector3 predisplayed = originWorld + dir * DropRange;
+            Vector3 dropPoint = originWorld + dir * DropRange;
             if (_unityPhys.PhysicsScene.Raycast(
                     camOrigin,
                     dir,
@@ -341,10 +341,10 @@ namespace Code.Shared
                     CameraUtils.FireGeometryLayers) &&
                 Vector3.Distance(originWorld, hit.point) <= DropRange)
             {
-                predisplayed = hit.point;
+                dropPoint = hit.point;
             }
 
-            return predisplayed - (originWorld - originLocal);
+            return dropPoint - (originWorld - originLocal);
         }
 
         protected void OnEquipSlot(EquipSlot equipSlot)
@@ -588,8 +588,7 @@ namespace Code.Shared
             _unityPhys = EntityManager.GetSingleton<UnityPhysicsManager>();
             _lagCompBatcher = EntityManager.GetSingleton<ProjectileLagCompensationBatcher>();
 
-            string pawnName = $"Pawn_{Id}";
-            UnityObject = new GameObject(pawnName);
+            UnityObject = new GameObject($"Pawn_{Id}");
             UnityObject.layer = LayerMask.NameToLayer("CharacterController");
             UnityObject.transform.SetParent(_unityPhys.Root);
             UnityObject.transform.localPosition = _position.Value;
@@ -610,10 +609,10 @@ namespace Code.Shared
                 // Seed the independent camera look synchronously so the deferred controller
                 // binding does not render this frame with a default rotation.
                 _view.CurrentLook = _look.Value;
-                if (!IsLocal && PhantomPawn.TryAdopt(this, out Vector2 handed, out Vector3 pose))
+                if (!IsLocal && PhantomPawn.TryAdopt(this, out Vector2 adoptedLook, out Vector3 adoptedOffset))
                 {
-                    _view.CurrentLook = handed;
-                    _visualSmoothOffset = pose;
+                    _view.CurrentLook = adoptedLook;
+                    _visualSmoothOffset = adoptedOffset;
                 }
                 _view.ApplyLookNow();
                 PersistentCameraController.SetTarget(_view.transform, !FirstPerson);
@@ -690,7 +689,7 @@ namespace Code.Shared
                 if (_heldItemType.Value != HeldItemType.None)
                 {
                     float fireCooldownSeconds = HeldItemBehaviorRegistry.Get(_heldItemType.Value).FireCooldownSeconds;
-                    _fireCooldownTicksRemaining.Value = (byte)Mathf.RoundToInt(fireCooldownSeconds * 20);
+                    _fireCooldownTicksRemaining.Value = (byte)Mathf.RoundToInt(fireCooldownSeconds * NetworkGeneral.TicksPerSecond);
 
                     if (EntityManager.IsServer && Controller is BasePawnController)
                         WearHeldItem(1);
@@ -891,7 +890,7 @@ namespace Code.Shared
             }
 
             _position.Value = unityPhys.ToLocal(hit.point);
-            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, AltLookYawDegrees));
+            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, 90f));
             _isGrounded.Value = true;
             _ticksSinceGrounded.Value = 0;
             _isJumping.Value = false;
@@ -900,7 +899,7 @@ namespace Code.Shared
         public void Spawn(Vector3 position)
         {
             _position.Value = position;
-            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, AltLookYawDegrees));
+            _look.Value = new Vector2(Random.Range(0, 359.9f), Random.Range(-90, 90f));
             _isGrounded.Value = false;
             _ticksSinceGrounded.Value = 0;
             _isJumping.Value = false;
@@ -1171,7 +1170,7 @@ namespace Code.Shared
             float clock = interpolated
                 ? (IsLocalControlled ? _tickClock.Value + EntityManager.LerpFactor : _tickClock.InterpolatedValue)
                 : _tickClock.Value;
-            return (clock - _firedAtTick.Value) * 0.05f;
+            return (clock - _firedAtTick.Value) * NetworkGeneral.SecondsPerTick;
         }
 
         protected virtual void Die()

@@ -6,34 +6,34 @@ namespace Code.Shared
 {
 	public abstract class HumanoidPlayablePawnLogic : BasePlayablePawnLogic
 	{
-		[SyncVarFlags((SyncFlags)67)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated | SyncFlags.Interpolated)]
 		protected SyncVar<float> _cumulativeHorizontalMovement;
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<float> _stamina;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<int> _dashTicksRemaining;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _dashIsGrounded;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<Vector3> _dashDirection; // horizontal, normalized - where the dash points and what it carries
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<bool> _airDashSpent;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isCrouching;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isSliding;
 
-		[SyncVarFlags((SyncFlags)8)]
+		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
 		protected SyncVar<float> _slideTimer;
 
-		[SyncVarFlags((SyncFlags)66)]
+		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
 		protected SyncVar<bool> _isNoclip;
 
 		private float _lastFootstepPlayed;
@@ -66,16 +66,16 @@ namespace Code.Shared
 
 		private static readonly float AirDashUpwardVelocityCap =
 			AirDashSpeedCap * Mathf.Sin(AirDashMaxUpwardAngleDegrees * Mathf.Deg2Rad);
-		private static readonly int DashTicks = Mathf.RoundToInt(DashTimeSeconds / 0.05f);
+		private static readonly int DashTicks = Mathf.RoundToInt(DashTimeSeconds / NetworkGeneral.SecondsPerTick);
 
 		public override IHeldItemRig HeldItemRig => _pawnAnimator;
 
 		protected virtual Climber.ClimberPartModel PartModel => Climber.ClimberPartModel.None;
 
 		protected virtual float MovespeedFactorGrounded => 40f;
-		protected virtual float MovespeedFactorAerial => NoclipSpeedScale;
+		protected virtual float MovespeedFactorAerial => 10f;
 		protected virtual float MaxSlope => 55;
-		protected virtual float MaxSnapDistance => DashTimeSeconds;
+		protected virtual float MaxSnapDistance => 0.4f;
 		protected virtual float FrictionPerSecondGrounded => 0.7f;
 		protected virtual float FrictionPerSecondAerial => 0.985f;
 		protected virtual float FrictionPerSecondSliding => 0.9f;
@@ -93,7 +93,10 @@ namespace Code.Shared
 			_isCrouching.Value || _isSliding.Value ? CrouchHeightScale : 1f;
 
 		public override GameKeys RebindableKeys =>
-			(GameKeys)(3250175 | (SupportsAltLook ? 16384 : 0));
+			GameKeys.Left | GameKeys.Forward | GameKeys.Right | GameKeys.Back | GameKeys.Jump | GameKeys.Fire |
+			GameKeys.Item1 | GameKeys.Item2 | GameKeys.Item3 | GameKeys.Item4 | GameKeys.Item5 | GameKeys.Item6 |
+			GameKeys.Interact | GameKeys.Dash | GameKeys.Crouch | GameKeys.Noclip |
+			(SupportsAltLook ? GameKeys.AltLook : GameKeys.None);
 
 		private readonly BoneTransformCache _boneCache = new();
 
@@ -105,8 +108,8 @@ namespace Code.Shared
 		{
 			base.RegisterRPC(ref r);
 			r.BindOnChange(this, ref _cumulativeHorizontalMovement, OnCumulativeMovementChanged,
-				(BindOnChangeFlags)3);
-			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, (BindOnChangeFlags)3);
+				BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
+			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
 		}
 
 		protected override void OnConstructed()
@@ -118,7 +121,7 @@ namespace Code.Shared
 			_boneCache.Initialize(CoreAddressable.GameObject.GetComponent<Animator>(), _pawnAnimator);
 			_wallHitRelay = UnityObject.AddComponent<CharacterControllerHitRelay>();
 			_wallHitRelay.MinWallAngle = MaxSlope;
-			_wallHitRelay.MaxWallAngle = SlideSteerDegreesPerSecond;
+			_wallHitRelay.MaxWallAngle = 120f;
 			if (EntityManager.IsServer)
 			{
 				_stamina.Value = MaxStamina;
@@ -154,8 +157,8 @@ namespace Code.Shared
 				return;
 			}
 			var movementVector = _currentInput.GetMovementVector();
-			var rawMovemementVector = new Vector3(movementVector.x, 0, movementVector.y);
-			var wasdDir = rawMovemementVector.normalized;
+			var rawMovementVector = new Vector3(movementVector.x, 0, movementVector.y);
+			var wasdDir = rawMovementVector.normalized;
 			var rotatedMovementVector = Quaternion.Euler(new Vector3(0, _look.Value.x, 0)) * wasdDir;
 
 			var wasGrounded = _isGrounded.Value;
@@ -285,10 +288,8 @@ namespace Code.Shared
 				}
 			}
 			
-			var currentVelocity = _velocity.Value;
-			
 			// frozen-clamp
-			if (currentVelocity.sqrMagnitude < MinimumSqrMovementVector && _velocity.Value != Vector3.zero)
+			if (_velocity.Value.sqrMagnitude < MinimumSqrMovementVector && _velocity.Value != Vector3.zero)
 			{
 				_cumulativeHorizontalMovement.Value = 0;
 				_velocity.Value = Vector3.zero;
@@ -370,7 +371,7 @@ namespace Code.Shared
 			}
 			else
 			{
-				_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - (_isSliding.Value ? 1f : SlideTimerDrainNotSliding) * 0.05f);
+				_slideTimer.Value = Mathf.Max(0f, _slideTimer.Value - (_isSliding.Value ? 1f : SlideTimerDrainNotSliding) * NetworkGeneral.SecondsPerTick);
 			}
 
 			var previousCrouching = _isCrouching.Value || wasSliding;
@@ -451,8 +452,8 @@ namespace Code.Shared
 		private bool CheckGrounded(out RaycastHit hitInfo)
 		{
 			var radius = ColliderRadius;
-			var halfCircleRadian = (MaxSlope * Mathf.Deg2Rad);
-			var sphereCastRadius = (radius - _cc.skinWidth) * Mathf.Cos(halfCircleRadian);
+			var maxSlopeRadians = (MaxSlope * Mathf.Deg2Rad);
+			var sphereCastRadius = (radius - _cc.skinWidth) * Mathf.Cos(maxSlopeRadians);
 			var sphereCastDistance = MaxSnapDistance;
 			var isGrounded = Physics.SphereCast(
 				_unityPhys.ToWorld(_position.Value) + Vector3.up * (sphereCastRadius + _cc.skinWidth),
@@ -499,7 +500,7 @@ namespace Code.Shared
 		private bool ProcessDash(Vector3 rotatedWasdVector, RaycastHit groundHit)
 		{
 			// One stamina point regenerates every StaminaRegenSeconds
-			_stamina.Value = Mathf.Min(MaxStamina, _stamina.Value + 0.05f / StaminaRegenSeconds);
+			_stamina.Value = Mathf.Min(MaxStamina, _stamina.Value + NetworkGeneral.SecondsPerTick / StaminaRegenSeconds);
 			var dashControlledBefore = DashControlsMovement;
 			if (_isGrounded.Value)
 			{
@@ -633,7 +634,7 @@ namespace Code.Shared
 			if (velocity.sqrMagnitude < 0.01f)
 				return base.CurrentVisualRotation(shownLook);
 			// Noclip: point along the flight direction and spin around it
-			var spinDegrees = (EntityManager.Tick + EntityManager.LerpFactor) * 0.05f * NoclipSpinsPerSecond * 360f;
+			var spinDegrees = (EntityManager.Tick + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick * NoclipSpinsPerSecond * 360f;
 			return Quaternion.FromToRotation(Vector3.up, velocity.normalized) * Quaternion.AngleAxis(spinDegrees, Vector3.up);
 		}
 
@@ -651,7 +652,7 @@ namespace Code.Shared
 				_noclipMusicSource.outputAudioMixerGroup = AudioEventManager.GroupFor(GameType, definition.Category);
 				_noclipMusicPlayback = UnityObject.AddComponent<SyncedAudioPlayback>();
 				_noclipMusicPlayback.Active = false;
-				_noclipMusicPlayback.Initialize(_noclipMusicSource, definition.Addressables, () => EntityManager.Tick * 0.05f);
+				_noclipMusicPlayback.Initialize(_noclipMusicSource, definition.Addressables, () => EntityManager.Tick * NetworkGeneral.SecondsPerTick);
 				PortalAudioGhosts.AttachTo(_noclipMusicSource, _noclipMusicPlayback);
 			}
 		}
@@ -712,9 +713,9 @@ namespace Code.Shared
 				look = _look.InterpolatedValue,
 				headLookOffset = _headLookOffset.InterpolatedValue,
 				isGrounded = _isGrounded.Value,
-				timeSinceGrounded = (_ticksSinceGrounded.Value + EntityManager.LerpFactor) * 0.05f,
+				timeSinceGrounded = (_ticksSinceGrounded.Value + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick,
 				isJumping = _isJumping.Value,
-				isHoldingItem = _heldItemType.Value != 0,
+				isHoldingItem = _heldItemType.Value != HeldItemType.None,
 				heldItemId = (byte)_heldItemType.Value,
 				cumulativeHorizontalMovement = _cumulativeHorizontalMovement.InterpolatedValue,
 				currentTick = EntityManager.Tick + EntityManager.LerpFactor,
@@ -723,7 +724,7 @@ namespace Code.Shared
 				fireVariant = (byte)_fireCount,
 				isDashing = _dashTicksRemaining.Value > 0,
 				dashIsGrounded = _dashIsGrounded.Value,
-				dashElapsed = (DashDurationTicks - _dashTicksRemaining.Value + EntityManager.LerpFactor) * 0.05f,
+				dashElapsed = (DashDurationTicks - _dashTicksRemaining.Value + EntityManager.LerpFactor) * NetworkGeneral.SecondsPerTick,
 				dashDirection = _dashDirection.Value,
 				isCrouching = _isCrouching.Value,
 				isSliding = _isSliding.Value,
