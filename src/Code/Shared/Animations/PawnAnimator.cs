@@ -216,7 +216,7 @@ namespace Code.Shared
                 _headBindRotationInRoot = Quaternion.Inverse(transform.rotation) * _headBone.rotation;
 
             BuildGraph();
-            _state = new PawnAnimationState(3);
+            _state = new PawnAnimationState(LAYER_COUNT);
             _initialized = true;
         }
 
@@ -253,9 +253,9 @@ namespace Code.Shared
                 _graph.Connect(mixer, 0, _layerMixer, i);
                 _layerMixer.SetInputWeight(i, 1f);
 
-                if (i == 1)
+                if (i == LAYER_UPPER_BODY)
                     _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _upperBodyMask);
-                else if (i == 2)
+                else if (i == LAYER_LEFT_ARM)
                     _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _leftArmMask);
 
                 _clipPlayables[i] = new AnimationClipPlayable[clipCount];
