@@ -391,8 +391,8 @@ namespace Code.Shared
 
             if (input.isNoclip)
             {
-                AddLoopingClip(LAYER_FULL_BODY, _noclipIdx, input.currentTick * 0.05f, 1f);
-                _state.simulationTime = input.currentTick * 0.05f;
+                AddLoopingClip(LAYER_FULL_BODY, _noclipIdx, input.currentTick * NetworkGeneral.SecondsPerTick, 1f);
+                _state.simulationTime = input.currentTick * NetworkGeneral.SecondsPerTick;
                 return _state;
             }
 
@@ -470,7 +470,7 @@ namespace Code.Shared
                 Mathf.Clamp(input.look.y + input.headLookOffset.y, -89f, 89f));
 
             _state.isHoldingItem = input.isHoldingItem;
-            _state.simulationTime = input.currentTick * 0.05f;
+            _state.simulationTime = input.currentTick * NetworkGeneral.SecondsPerTick;
             _state.itemFireElapsed = input.itemFireElapsed;
             _state.fireVariant = input.fireVariant;
 
@@ -483,7 +483,7 @@ namespace Code.Shared
         {
             if (input.isSliding)
             {
-                AddLoopingClip(LAYER_FULL_BODY, _slideIdx, input.currentTick * 0.05f, maxWeight);
+                AddLoopingClip(LAYER_FULL_BODY, _slideIdx, input.currentTick * NetworkGeneral.SecondsPerTick, maxWeight);
                 return;
             }
 
@@ -508,7 +508,7 @@ namespace Code.Shared
 
             if (idleBlend > 0.001f)
             {
-                float time = input.currentTick * 0.05f;
+                float time = input.currentTick * NetworkGeneral.SecondsPerTick;
                 AddLoopingClip(LAYER_FULL_BODY, input.isCrouching ? _crouchIdleIdx : _idleIdx, time, idleBlend);
             }
         }
@@ -620,7 +620,7 @@ namespace Code.Shared
                 ? (_clips[_groundDashIdx].length - GroundDashStartSeconds) / GROUND_DASH_PLAYBACK_SPEED
                 : Mathf.Max(_clips[_airDashFwdIdx].length, Mathf.Max(_clips[_airDashBackIdx].length,
                       Mathf.Max(_clips[_airDashLeftIdx].length, _clips[_airDashRightIdx].length)));
-            return Mathf.CeilToInt((clipLength + DASH_BLEND_OUT_SECONDS) / 0.05f);
+            return Mathf.CeilToInt((clipLength + DASH_BLEND_OUT_SECONDS) / NetworkGeneral.SecondsPerTick);
         }
 
         float GroundDashStartSeconds => GROUND_DASH_START_FRAME / _clips[_groundDashIdx].frameRate;

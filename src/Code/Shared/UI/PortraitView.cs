@@ -89,7 +89,7 @@ namespace Code.Shared
             {
                 isGrounded = true,
                 isHoldingItem = _rigHoldsItem,
-                currentTick = Time.time / 0.05f,
+                currentTick = Time.time / NetworkGeneral.SecondsPerTick,
                 maxHorizontalSpeedSquared = 1f,
                 itemFireElapsed = 1000000f,
                 dashDirection = Vector3.forward
