@@ -33,7 +33,7 @@ namespace Code.Shared
             _rig = pawn.CreatePortraitRig(RigPosition);
             StripForPortrait(_rig);
             GameObjectLayers.SetRecursive(_rig, layer);
-            WorldRenderingLayers.Tag(_rig, 128u);
+            WorldRenderingLayers.Tag(_rig, WorldRenderingLayers.Portrait);
             SetupPose(source);
             _image = GetComponent<RawImage>();
             GameObject camObj = new GameObject("PortraitCamera");
@@ -166,7 +166,7 @@ namespace Code.Shared
             light.intensity = intensity;
             light.color = color;
             light.shadows = LightShadows.None;
-            WorldRenderingLayers.MaskLight(light, 128u);
+            WorldRenderingLayers.MaskLight(light, WorldRenderingLayers.Portrait);
         }
 
         private void OnRectTransformDimensionsChange()
