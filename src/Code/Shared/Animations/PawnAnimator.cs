@@ -508,8 +508,7 @@ namespace Code.Shared
 
             if (idleBlend > 0.001f)
             {
-                float time = input.currentTick * NetworkGeneral.SecondsPerTick;
-                AddLoopingClip(LAYER_FULL_BODY, input.isCrouching ? _crouchIdleIdx : _idleIdx, time, idleBlend);
+                AddLoopingClip(LAYER_FULL_BODY, input.isCrouching ? _crouchIdleIdx : _idleIdx, input.currentTick * NetworkGeneral.SecondsPerTick, idleBlend);
             }
         }
 
