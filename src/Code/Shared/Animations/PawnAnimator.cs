@@ -636,12 +636,12 @@ namespace Code.Shared
 
             Vector3 localDir = Quaternion.Inverse(Quaternion.Euler(0f, input.look.x, 0f)) * input.dashDirection;
             float rawSector = Mathf.Repeat(Mathf.Atan2(localDir.x, localDir.z) * Mathf.Rad2Deg, 360f) / 90f;
-            int leftIdx = Mathf.FloorToInt(rawSector) % 4;
-            int rightIdx = (leftIdx + 1) % 4;
+            int sectorIdx = Mathf.FloorToInt(rawSector) % 4;
+            int nextSectorIdx = (sectorIdx + 1) % 4;
             float blend = rawSector - Mathf.Floor(rawSector);
 
-            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[leftIdx], time, weight * (1f - blend));
-            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[rightIdx], time, weight * blend);
+            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[sectorIdx], time, weight * (1f - blend));
+            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[nextSectorIdx], time, weight * blend);
         }
 
         // ── Apply ─────────────────────────────────────────────────────────
@@ -806,10 +806,10 @@ namespace Code.Shared
         {
             if (_spineBone == null || _hipBone == null) return;
 
-            var stanceTouchdown = Quaternion.AngleAxis(stanceYawDegrees, Vector3.up)
-                                  * transform.rotation * _hipBindRotationInRoot;
-            var hipPitch = TwistAboutAxis(_hipBone.rotation * Quaternion.Inverse(stanceTouchdown), transform.right);
-            var compensation = hipPitch * stanceTouchdown * Quaternion.Inverse(_hipBone.rotation);
+            var stanceHipBind = Quaternion.AngleAxis(stanceYawDegrees, Vector3.up)
+                                * transform.rotation * _hipBindRotationInRoot;
+            var hipPitch = TwistAboutAxis(_hipBone.rotation * Quaternion.Inverse(stanceHipBind), transform.right);
+            var compensation = hipPitch * stanceHipBind * Quaternion.Inverse(_hipBone.rotation);
 
             _spineBone.rotation = compensation * _spineBone.rotation;
         }
@@ -860,9 +860,9 @@ namespace Code.Shared
             if (_secondaryGripTarget == null || _leftFistFrame == null) return;
 
             HeldItemPlacement.ResolveLeftGrip(_leftHandTransform, _leftFistFrame,
-                out var position, out var rotation);
+                out var palmOffset, out var handRebase);
             HeldItemPlacement.ApplyLeftHandIK(_leftUpperArm, _leftLowerArm, _leftHandTransform,
-                _secondaryGripTarget, position, rotation);
+                _secondaryGripTarget, palmOffset, handRebase);
         }
 
         void OnDestroy()
