@@ -30,11 +30,11 @@ namespace Code.Shared
         /// wrist→middle finger direction.</summary>
         public static Quaternion KnuckleRotation(bool left, Vector3 wrist, Vector3 index, Vector3 middle, Vector3 pinky)
         {
-            Vector3 z = (middle - wrist).normalized;
-            Vector3 up = PalmNormal(left, wrist, index, pinky);
+            Vector3 fingers = (middle - wrist).normalized;
+            Vector3 normal = PalmNormal(left, wrist, index, pinky);
             // Re-orthogonalize so the palm normal is perpendicular to the finger direction.
-            up = (up - z * Vector3.Dot(up, z)).normalized;
-            return Quaternion.LookRotation(up, z);
+            normal = (normal - fingers * Vector3.Dot(normal, fingers)).normalized;
+            return Quaternion.LookRotation(normal, fingers);
         }
 
         /// <summary>The item's anchor: the knuckle midpoint, offset along the palm normal by PalmDepth
@@ -54,8 +54,8 @@ namespace Code.Shared
 
         private static Vector3 PalmNormal(bool left, Vector3 wrist, Vector3 index, Vector3 pinky)
         {
-            Vector3 up = Vector3.Cross(index - wrist, pinky - wrist).normalized;
-            return left ? up : -up;
+            Vector3 normal = Vector3.Cross(index - wrist, pinky - wrist).normalized;
+            return left ? normal : -normal;
         }
 
         public static bool Resolve(Animator animator, bool left, out Vector3 localPosition, out Quaternion localRotation)
@@ -93,11 +93,11 @@ namespace Code.Shared
             var existing = hand.Find(Name(left));
             if (existing != null) return existing;
             if (!Resolve(animator, left, out Vector3 pos, out Quaternion rot)) return null;
-            var go = new GameObject(Name(left)).transform;
-            go.SetParent(hand, false);
-            go.localPosition = pos;
-            go.localRotation = rot;
-            return go;
+            var fist = new GameObject(Name(left)).transform;
+            fist.SetParent(hand, false);
+            fist.localPosition = pos;
+            fist.localRotation = rot;
+            return fist;
         }
 
         /// <summary>Puts the whole skeleton in the muscle zero pose, runs the sample, and restores
