@@ -5,7 +5,7 @@ namespace Code.Shared
     public class BoneTransformCache
     {
         private Transform[] _boneReferences;
-        private PawnAnimator _animator;
+        private PawnAnimator _pawnAnimator;
         private PawnAnimationInput _lastInput;
         private bool _hasLast;
         
@@ -15,7 +15,7 @@ namespace Code.Shared
         {
             if (animator == null || pawnAnimator == null || !animator.isHuman) return;
             
-            _animator = pawnAnimator;
+            _pawnAnimator = pawnAnimator;
             _boneReferences = CollectHumanoidBones(animator);
             _lastBones = new (Vector3, Quaternion)[_boneReferences.Length];
             _hasLast = false;
@@ -23,7 +23,7 @@ namespace Code.Shared
         
         public void SetAnimation(PawnAnimationInput input)
         {
-            if (_animator == null) return;
+            if (_pawnAnimator == null) return;
             
             if (_hasLast && input.Equals(_lastInput))
             {
@@ -32,8 +32,8 @@ namespace Code.Shared
             }
             
             // Calculate and apply new animation
-            var animationState = _animator.CalculateAnimation(input);
-            _animator.ApplyAnimation(animationState);
+            var animationState = _pawnAnimator.CalculateAnimation(input);
+            _pawnAnimator.ApplyAnimation(animationState);
             
             // Cache the new result
             CaptureBoneTransforms(_lastBones);
