@@ -9,7 +9,7 @@ namespace Code.Shared
         private static readonly InputSystem_Actions _inputActions;
         private static Vector2 _rawMouseDelta;
         private static GameKeys _stickyHeldKeys;
-        private static GameKeys _currentMovementKeys;
+        private static GameKeys _currentHeldKeys;
         private static GameKeys _clickedKeys;
 
         // Bound directly here rather than added to the .inputactions asset.
@@ -53,10 +53,10 @@ namespace Code.Shared
                 action.performed += _ =>
                 {
                     _stickyHeldKeys    |= capturedKey;
-                    _currentMovementKeys |= capturedKey;
+                    _currentHeldKeys   |= capturedKey;
                     _clickedKeys       |= capturedKey;
                 };
-                action.canceled += _ => _currentMovementKeys &= ~capturedKey;
+                action.canceled += _ => _currentHeldKeys &= ~capturedKey;
             }
 
             _inputActions.Player.Look.performed += ctx => _rawMouseDelta += ctx.ReadValue<Vector2>();
@@ -99,10 +99,10 @@ namespace Code.Shared
         public static PlayerInputPacket PollGameKeys()
         {
             PlayerInputPacket input = new PlayerInputPacket { stickyHeldKeys = _stickyHeldKeys, clickedKeys = _clickedKeys, bodyLowered = (byte)(_bodyLowered * 255f) };
-            if ((input.clickedKeys & GameKeys.Jump) != 0 && (_currentMovementKeys & GameKeys.Jump) == 0)
+            if ((input.clickedKeys & GameKeys.Jump) != 0 && (_currentHeldKeys & GameKeys.Jump) == 0)
                 input.stickyHeldKeys &= ~GameKeys.Jump;
             _clickedKeys = GameKeys.None;
-            _stickyHeldKeys = _currentMovementKeys;
+            _stickyHeldKeys = _currentHeldKeys;
             return input;
         }
     }
