@@ -16,16 +16,16 @@ namespace Code.Shared
         public static void AddUnlockFlag(CursorUnlockFlag cursorUnlockFlag)
         {
             _cursorUnlockBitflags |= (int)cursorUnlockFlag;
-            PollUnlocked();
+            ApplyLockState();
         }
 
         public static void RemoveUnlockFlag(CursorUnlockFlag cursorUnlock)
         {
             _cursorUnlockBitflags &= ~(int)cursorUnlock;
-            PollUnlocked();
+            ApplyLockState();
         }
 
-        private static void PollUnlocked()
+        private static void ApplyLockState()
         {
             Cursor.lockState = _cursorUnlockBitflags == 0 ? CursorLockMode.Locked : CursorLockMode.None;
         }
