@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Code.Shared
 {
     /// <summary>
-    /// Solver outputs: local rotation deltas and the resulting chain positions.
+    /// Solver outputs: world rotation deltas and the resulting chain positions.
     /// solved=false means no solution.
     /// </summary>
     public struct TwoBoneIKResult

@@ -231,7 +231,7 @@ namespace Code.Shared
                 return;
             }
 
-            // Reopen highest priority escapable layer
+            // Nothing to close: open the escape menu layer
             if (EscapeMenuLayer != null)
                 SetLayerEnabled(EscapeMenuLayer.Value, true);
         }
