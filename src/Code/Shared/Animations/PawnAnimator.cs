@@ -216,7 +216,7 @@ namespace Code.Shared
                 _headBindRotationInRoot = Quaternion.Inverse(transform.rotation) * _headBone.rotation;
 
             BuildGraph();
-            _state = new PawnAnimationState(3);
+            _state = new PawnAnimationState(LAYER_COUNT);
             _initialized = true;
         }
 
@@ -253,9 +253,9 @@ namespace Code.Shared
                 _graph.Connect(mixer, 0, _layerMixer, i);
                 _layerMixer.SetInputWeight(i, 1f);
 
-                if (i == 1)
+                if (i == LAYER_UPPER_BODY)
                     _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _upperBodyMask);
-                else if (i == 2)
+                else if (i == LAYER_LEFT_ARM)
                     _layerMixer.SetLayerMaskFromAvatarMask((uint)i, _leftArmMask);
 
                 _clipPlayables[i] = new AnimationClipPlayable[clipCount];
@@ -391,8 +391,8 @@ namespace Code.Shared
 
             if (input.isNoclip)
             {
-                AddLoopingClip(LAYER_FULL_BODY, _noclipIdx, input.currentTick * 0.05f, 1f);
-                _state.simulationTime = input.currentTick * 0.05f;
+                AddLoopingClip(LAYER_FULL_BODY, _noclipIdx, input.currentTick * NetworkGeneral.SecondsPerTick, 1f);
+                _state.simulationTime = input.currentTick * NetworkGeneral.SecondsPerTick;
                 return _state;
             }
 
@@ -470,7 +470,7 @@ namespace Code.Shared
                 Mathf.Clamp(input.look.y + input.headLookOffset.y, -89f, 89f));
 
             _state.isHoldingItem = input.isHoldingItem;
-            _state.simulationTime = input.currentTick * 0.05f;
+            _state.simulationTime = input.currentTick * NetworkGeneral.SecondsPerTick;
             _state.itemFireElapsed = input.itemFireElapsed;
             _state.fireVariant = input.fireVariant;
 
@@ -483,7 +483,7 @@ namespace Code.Shared
         {
             if (input.isSliding)
             {
-                AddLoopingClip(LAYER_FULL_BODY, _slideIdx, input.currentTick * 0.05f, maxWeight);
+                AddLoopingClip(LAYER_FULL_BODY, _slideIdx, input.currentTick * NetworkGeneral.SecondsPerTick, maxWeight);
                 return;
             }
 
@@ -508,8 +508,7 @@ namespace Code.Shared
 
             if (idleBlend > 0.001f)
             {
-                float time = input.currentTick * 0.05f;
-                AddLoopingClip(LAYER_FULL_BODY, input.isCrouching ? _crouchIdleIdx : _idleIdx, time, idleBlend);
+                AddLoopingClip(LAYER_FULL_BODY, input.isCrouching ? _crouchIdleIdx : _idleIdx, input.currentTick * NetworkGeneral.SecondsPerTick, idleBlend);
             }
         }
 
@@ -620,7 +619,7 @@ namespace Code.Shared
                 ? (_clips[_groundDashIdx].length - GroundDashStartSeconds) / GROUND_DASH_PLAYBACK_SPEED
                 : Mathf.Max(_clips[_airDashFwdIdx].length, Mathf.Max(_clips[_airDashBackIdx].length,
                       Mathf.Max(_clips[_airDashLeftIdx].length, _clips[_airDashRightIdx].length)));
-            return Mathf.CeilToInt((clipLength + DASH_BLEND_OUT_SECONDS) / 0.05f);
+            return Mathf.CeilToInt((clipLength + DASH_BLEND_OUT_SECONDS) / NetworkGeneral.SecondsPerTick);
         }
 
         float GroundDashStartSeconds => GROUND_DASH_START_FRAME / _clips[_groundDashIdx].frameRate;
@@ -637,12 +636,12 @@ namespace Code.Shared
 
             Vector3 localDir = Quaternion.Inverse(Quaternion.Euler(0f, input.look.x, 0f)) * input.dashDirection;
             float rawSector = Mathf.Repeat(Mathf.Atan2(localDir.x, localDir.z) * Mathf.Rad2Deg, 360f) / 90f;
-            int leftIdx = Mathf.FloorToInt(rawSector) % 4;
-            int rightIdx = (leftIdx + 1) % 4;
+            int sectorIdx = Mathf.FloorToInt(rawSector) % 4;
+            int nextSectorIdx = (sectorIdx + 1) % 4;
             float blend = rawSector - Mathf.Floor(rawSector);
 
-            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[leftIdx], time, weight * (1f - blend));
-            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[rightIdx], time, weight * blend);
+            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[sectorIdx], time, weight * (1f - blend));
+            AddClampedClip(LAYER_FULL_BODY, _airDashClipsCW[nextSectorIdx], time, weight * blend);
         }
 
         // ── Apply ─────────────────────────────────────────────────────────
@@ -807,10 +806,10 @@ namespace Code.Shared
         {
             if (_spineBone == null || _hipBone == null) return;
 
-            var stanceTouchdown = Quaternion.AngleAxis(stanceYawDegrees, Vector3.up)
-                                  * transform.rotation * _hipBindRotationInRoot;
-            var hipPitch = TwistAboutAxis(_hipBone.rotation * Quaternion.Inverse(stanceTouchdown), transform.right);
-            var compensation = hipPitch * stanceTouchdown * Quaternion.Inverse(_hipBone.rotation);
+            var stanceHipBind = Quaternion.AngleAxis(stanceYawDegrees, Vector3.up)
+                                * transform.rotation * _hipBindRotationInRoot;
+            var hipPitch = TwistAboutAxis(_hipBone.rotation * Quaternion.Inverse(stanceHipBind), transform.right);
+            var compensation = hipPitch * stanceHipBind * Quaternion.Inverse(_hipBone.rotation);
 
             _spineBone.rotation = compensation * _spineBone.rotation;
         }
@@ -861,9 +860,9 @@ namespace Code.Shared
             if (_secondaryGripTarget == null || _leftFistFrame == null) return;
 
             HeldItemPlacement.ResolveLeftGrip(_leftHandTransform, _leftFistFrame,
-                out var position, out var rotation);
+                out var palmOffset, out var handRebase);
             HeldItemPlacement.ApplyLeftHandIK(_leftUpperArm, _leftLowerArm, _leftHandTransform,
-                _secondaryGripTarget, position, rotation);
+                _secondaryGripTarget, palmOffset, handRebase);
         }
 
         void OnDestroy()
