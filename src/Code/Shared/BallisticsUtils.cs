@@ -87,7 +87,7 @@ namespace Code.Shared
         private static bool TrySimulateHeightAtRange(in BallisticProfile profile, float pitchDegrees,
             float range, out float height, out int flightTicks)
         {
-            float deltaTime = 0.05f;
+            float deltaTime = NetworkGeneral.SecondsPerTick;
             float dragMultiplier = Mathf.Pow(1f - profile.DragPerSecond, deltaTime);
             float pitchRadians = pitchDegrees * Mathf.Deg2Rad;
             float forward = profile.Speed * Mathf.Cos(pitchRadians);
@@ -127,7 +127,7 @@ namespace Code.Shared
         {
             if (!profile.IsValid) return false;
 
-            float deltaTime = 0.05f;
+            float deltaTime = NetworkGeneral.SecondsPerTick;
             float dragMultiplier = Mathf.Pow(1f - profile.DragPerSecond, deltaTime);
             Vector3 velocity = launchDirection.normalized * profile.Speed;
             Vector3 position = originWorld;

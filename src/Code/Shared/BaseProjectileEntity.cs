@@ -173,7 +173,7 @@ namespace Code.Shared
 
             if (_hasHit.Value)
             {
-                _remainingLifetime -= 0.05f;
+                _remainingLifetime -= NetworkGeneral.SecondsPerTick;
                 if (_remainingLifetime <= 0f)
                 {
                     Destroy();
@@ -202,7 +202,7 @@ namespace Code.Shared
                 return;
             }
 
-            Vector3 movementThisTick = 0.05f * _velocity.Value;
+            Vector3 movementThisTick = NetworkGeneral.SecondsPerTick * _velocity.Value;
 
             Vector3 worldPosition = _unityPhys.ToWorld(_position.Value);
 
@@ -256,14 +256,14 @@ namespace Code.Shared
         {
             _position.Value += movement;
 
-            _velocity.Value *= Mathf.Pow(1.0f - DragPerSecond, 0.05f);
+            _velocity.Value *= Mathf.Pow(1.0f - DragPerSecond, NetworkGeneral.SecondsPerTick);
 
             if (IsGravityAffected)
             {
-                _velocity.Value += Vector3.down * GravityConstant * 0.05f;
+                _velocity.Value += Vector3.down * GravityConstant * NetworkGeneral.SecondsPerTick;
             }
 
-            _remainingLifetime -= 0.05f;
+            _remainingLifetime -= NetworkGeneral.SecondsPerTick;
         }
 
         private float PortalCutoffDistance(Vector3 movementThisTick, out PortalEntity crossedPortal)

@@ -266,7 +266,7 @@ namespace Code.Shared
             
             if (_expiring)
             {
-                _remainingLifetime.Value -= 0.05f;
+                _remainingLifetime.Value -= NetworkGeneral.SecondsPerTick;
                 if (_remainingLifetime.Value <= 0)
                     Die();
             }

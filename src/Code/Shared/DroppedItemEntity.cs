@@ -49,7 +49,7 @@ namespace Code.Shared
         {
             if (!EntityManager.IsServer)
                 return;
-            _remainingLifetime.Value -= 0.05f;
+            _remainingLifetime.Value -= NetworkGeneral.SecondsPerTick;
             if (_remainingLifetime.Value <= 0)
                 Destroy();
         }
