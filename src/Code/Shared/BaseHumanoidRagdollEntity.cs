@@ -44,7 +44,7 @@ namespace Code.Shared
         private Vector3[] _hingeAxes = new Vector3[4]; // LeftLowerArm, RightLowerArm, LeftLowerLeg, RightLowerLeg
 
         // Scratch array for visual update (reused every frame)
-        private Quaternion[] _worldRotations = new Quaternion[11];
+        private Quaternion[] _worldRotations = new Quaternion[(int)HumanoidBone.Count];
 
         public BaseHumanoidRagdollEntity(EntityParams entityParams) : base(entityParams)
         {
@@ -65,7 +65,7 @@ namespace Code.Shared
 
         public static Quaternion[] GetBoneRotations(Animator animator)
         {
-            var rotations = new Quaternion[11];
+            var rotations = new Quaternion[(int)HumanoidBone.Count];
             for (int i = 0; i < rotations.Length; i++)
                 rotations[i] = animator.GetBoneTransform(BoneMapping[i]).rotation;
             return rotations;
@@ -73,7 +73,7 @@ namespace Code.Shared
 
         public static Vector3[] GetBonePositions(Animator animator)
         {
-            var positions = new Vector3[11];
+            var positions = new Vector3[(int)HumanoidBone.Count];
             for (int i = 0; i < positions.Length; i++)
                 positions[i] = animator.GetBoneTransform(BoneMapping[i]).position;
             return positions;
@@ -181,7 +181,7 @@ namespace Code.Shared
         }
 
         public override bool PartAttached(byte part) =>
-            part < 11 && !HumanoidAppendage.Has(_missing.Value, AppendageOf((HumanoidBone)part));
+            part < (int)HumanoidBone.Count && !HumanoidAppendage.Has(_missing.Value, AppendageOf((HumanoidBone)part));
 
         public override Transform PartTransform(byte part) =>
             _boneTransforms == null || part >= _boneTransforms.Length ? null : _boneTransforms[part];
@@ -192,7 +192,7 @@ namespace Code.Shared
         protected override int AppendageCount => HumanoidAppendage.Each.Length;
 
         protected override int AppendageOf(byte part) =>
-            _partModel.Value != ClimberPartModel.None && part < 11
+            _partModel.Value != ClimberPartModel.None && part < (int)HumanoidBone.Count
                 ? HumanoidAppendage.Index(AppendageOf((HumanoidBone)part))
                 : -1;
 
@@ -338,7 +338,7 @@ namespace Code.Shared
         {
             if (_boneRigidbodies == null) return;
 
-            var world = new Quaternion[11];
+            var world = new Quaternion[(int)HumanoidBone.Count];
             for (int i = 0; i < world.Length; i++)
                 world[i] = _boneRigidbodies[i].rotation;
 
