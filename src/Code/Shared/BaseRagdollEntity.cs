@@ -92,7 +92,7 @@ namespace Code.Shared
             if (hitDirection != Vector3.zero)
                 AddKnockback(hitDirection.normalized * (damage / Weight), hitPoint);
 
-            if (damage >= 10 && hitPoint != default)
+            if (damage >= SurfaceMarks.BloodDamage && hitPoint != default)
                 Bleed(hitPoint, hitDirection, damage / 25f);
         }
 
