@@ -117,7 +117,7 @@ namespace Code.Shared
             var inventory = interactor.OwnInventory;
             if (inventory == null) return;
             var added = inventory.TryAddItem(Stack);
-            var taken = (ushort)(_stackSize.Value - (ushort)added);
+            var taken = (ushort)(_stackSize.Value - added);
             if (taken > 0) ReduceStack(taken);
         }
 

@@ -86,7 +86,7 @@ namespace Code.Shared
             projector.fadeFactor = 1f;
 
             var kind = data.kind;
-            var normal = (Vector3) data.normal;
+            var normal = data.normal;
             // Steep surfaces count as walls and also get the drip variants.
             var wall = Mathf.Abs(normal.y) < ScorchSize;
             var variants = Variants((SurfaceMark) kind, wall);
