@@ -88,7 +88,7 @@ namespace Code.Shared
             var kind = data.kind;
             var normal = data.normal;
             // Steep surfaces count as walls and also get the drip variants.
-            var wall = Mathf.Abs(normal.y) < ScorchSize;
+            var wall = Mathf.Abs(normal.y) < 0.6f;
             var variants = Variants((SurfaceMark) kind, wall);
             var rect = variants[data.seed % variants.Length];
 
