@@ -212,10 +212,10 @@ namespace Code.Shared
                 : _unityPhys.PhysicsScene.Raycast(worldPosition, movementThisTick.normalized, _raycastHits,
                     movementThisTick.magnitude, HitMask);
 
-            float terminatorCutoff = PortalCutoffDistance(movementThisTick, out PortalEntity crossed);
+            float portalCutoff = PortalCutoffDistance(movementThisTick, out PortalEntity crossed);
 
             // A flight that crosses a portal this tick hands its trail over.
-            if (EntityManager.IsClient && terminatorCutoff < float.MaxValue)
+            if (EntityManager.IsClient && portalCutoff < float.MaxValue)
             {
                 TryHandOffTrail();
             }
@@ -233,7 +233,7 @@ namespace Code.Shared
             {
                 Array.Sort(_raycastHits, 0, hitCount, _hitDistanceComparer);
 
-                bool didHit = ProcessHits(_raycastHits, hitCount, terminatorCutoff);
+                bool didHit = ProcessHits(_raycastHits, hitCount, portalCutoff);
 
                 if (didHit)
                 {
@@ -268,8 +268,8 @@ namespace Code.Shared
 
         private float PortalCutoffDistance(Vector3 movementThisTick, out PortalEntity crossedPortal)
         {
-            Vector3 portalOrigin = _position.Value;
-            if (!PortalEntity.TryFindCrossing(EntityManager, portalOrigin, portalOrigin + movementThisTick, out crossedPortal, out float crossingT))
+            Vector3 origin = _position.Value;
+            if (!PortalEntity.TryFindCrossing(EntityManager, origin, origin + movementThisTick, out crossedPortal, out float crossingT))
                 return float.MaxValue;
 
             return crossingT * movementThisTick.magnitude;
