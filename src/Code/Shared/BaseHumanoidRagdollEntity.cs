@@ -206,11 +206,11 @@ namespace Code.Shared
             _missing.Value |= appendage;
             ApplyMissing();
 
-            // Lose the whole body and only the head is left – rip that off too, then die.
+            // Lose the head and every limb and only the torso is left – drop that too, then die.
             if (_missing.Value == HumanoidAppendages.All)
             {
-                var head = _boneRigidbodies[0];
-                DropPart(1, head.position + Vector3.up * 0.2f, head.linearVelocity + Vector3.up);
+                var hips = _boneRigidbodies[0];
+                DropPart(1, hips.position + Vector3.up * 0.2f, hips.linearVelocity + Vector3.up);
                 SpillInventory();
                 Destroy();
             }
