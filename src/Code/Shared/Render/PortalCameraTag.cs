@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Code.Shared
 {
-    // Marks a camera as a portal mirror camera (Portals.md section 7).
+    // Marks a camera as a portal mirror camera.
     public class PortalCameraTag : MonoBehaviour
     {
         public byte StyleId;

@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace Code.Shared
 {
-    // Mirror-camera ghosts and portal sectioning (Visuals.md, Portals.md section 7).
+    // Mirror-camera ghosts and portal sectioning.
     // Scratch state is reused across frames to avoid allocating on every LateUpdate.
     public class PortalGhostManager : MonoBehaviour
     {
