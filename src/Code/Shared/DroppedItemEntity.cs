@@ -63,8 +63,7 @@ namespace Code.Shared
         protected override GameObject BuildUnityObject()
         {
             var go = new GameObject($"DroppedItem_{Id}") { layer = LayerMask.NameToLayer("Interactable") };
-            var link = go.AddComponent<InteractableLink>();
-            link.Interactable = this;
+            go.AddComponent<InteractableLink>().Interactable = this;
             return go;
         }
 
