@@ -173,7 +173,7 @@ namespace Code.Shared
 
             if (_hasHit.Value)
             {
-                _remainingLifetime -= 0.05f;
+                _remainingLifetime -= NetworkGeneral.SecondsPerTick;
                 if (_remainingLifetime <= 0f)
                 {
                     Destroy();
@@ -202,7 +202,7 @@ namespace Code.Shared
                 return;
             }
 
-            Vector3 movementThisTick = 0.05f * _velocity.Value;
+            Vector3 movementThisTick = NetworkGeneral.SecondsPerTick * _velocity.Value;
 
             Vector3 worldPosition = _unityPhys.ToWorld(_position.Value);
 
@@ -212,10 +212,10 @@ namespace Code.Shared
                 : _unityPhys.PhysicsScene.Raycast(worldPosition, movementThisTick.normalized, _raycastHits,
                     movementThisTick.magnitude, HitMask);
 
-            float terminatorCutoff = PortalCutoffDistance(movementThisTick, out PortalEntity crossed);
+            float portalCutoff = PortalCutoffDistance(movementThisTick, out PortalEntity crossed);
 
             // A flight that crosses a portal this tick hands its trail over.
-            if (EntityManager.IsClient && terminatorCutoff < float.MaxValue)
+            if (EntityManager.IsClient && portalCutoff < float.MaxValue)
             {
                 TryHandOffTrail();
             }
@@ -233,7 +233,7 @@ namespace Code.Shared
             {
                 Array.Sort(_raycastHits, 0, hitCount, _hitDistanceComparer);
 
-                bool didHit = ProcessHits(_raycastHits, hitCount, terminatorCutoff);
+                bool didHit = ProcessHits(_raycastHits, hitCount, portalCutoff);
 
                 if (didHit)
                 {
@@ -256,20 +256,20 @@ namespace Code.Shared
         {
             _position.Value += movement;
 
-            _velocity.Value *= Mathf.Pow(1.0f - DragPerSecond, 0.05f);
+            _velocity.Value *= Mathf.Pow(1.0f - DragPerSecond, NetworkGeneral.SecondsPerTick);
 
             if (IsGravityAffected)
             {
-                _velocity.Value += Vector3.down * GravityConstant * 0.05f;
+                _velocity.Value += Vector3.down * GravityConstant * NetworkGeneral.SecondsPerTick;
             }
 
-            _remainingLifetime -= 0.05f;
+            _remainingLifetime -= NetworkGeneral.SecondsPerTick;
         }
 
         private float PortalCutoffDistance(Vector3 movementThisTick, out PortalEntity crossedPortal)
         {
-            Vector3 portalOrigin = _position.Value;
-            if (!PortalEntity.TryFindCrossing(EntityManager, portalOrigin, portalOrigin + movementThisTick, out crossedPortal, out float crossingT))
+            Vector3 origin = _position.Value;
+            if (!PortalEntity.TryFindCrossing(EntityManager, origin, origin + movementThisTick, out crossedPortal, out float crossingT))
                 return float.MaxValue;
 
             return crossingT * movementThisTick.magnitude;

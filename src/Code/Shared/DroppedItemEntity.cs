@@ -49,7 +49,7 @@ namespace Code.Shared
         {
             if (!EntityManager.IsServer)
                 return;
-            _remainingLifetime.Value -= 0.05f;
+            _remainingLifetime.Value -= NetworkGeneral.SecondsPerTick;
             if (_remainingLifetime.Value <= 0)
                 Destroy();
         }
@@ -63,8 +63,7 @@ namespace Code.Shared
         protected override GameObject BuildUnityObject()
         {
             var go = new GameObject($"DroppedItem_{Id}") { layer = LayerMask.NameToLayer("Interactable") };
-            var link = go.AddComponent<InteractableLink>();
-            link.Interactable = this;
+            go.AddComponent<InteractableLink>().Interactable = this;
             return go;
         }
 
@@ -117,7 +116,7 @@ namespace Code.Shared
             var inventory = interactor.OwnInventory;
             if (inventory == null) return;
             var added = inventory.TryAddItem(Stack);
-            var taken = (ushort)(_stackSize.Value - (ushort)added);
+            var taken = (ushort)(_stackSize.Value - added);
             if (taken > 0) ReduceStack(taken);
         }
 

@@ -86,9 +86,9 @@ namespace Code.Shared
             projector.fadeFactor = 1f;
 
             var kind = data.kind;
-            var normal = (Vector3) data.normal;
+            var normal = data.normal;
             // Steep surfaces count as walls and also get the drip variants.
-            var wall = Mathf.Abs(normal.y) < ScorchSize;
+            var wall = Mathf.Abs(normal.y) < 0.6f;
             var variants = Variants((SurfaceMark) kind, wall);
             var rect = variants[data.seed % variants.Length];
 
