@@ -119,9 +119,9 @@ namespace Code.Shared
                 _rig.SetHeldItemLocalTransform(prefabs.Item1.GameObject.transform, prefabs.Item3);
             }
 
-            if (prefabs.Item1.GameObject.TryGetComponent(out WeaponMuzzle random))
+            if (prefabs.Item1.GameObject.TryGetComponent(out WeaponMuzzle muzzle))
             {
-                MuzzleTransform = random.MuzzleTransform;
+                MuzzleTransform = muzzle.MuzzleTransform;
             }
 
             _itemAnimator = prefabs.Item1.GameObject.GetComponentInChildren<Animator>();
