@@ -36,17 +36,17 @@ namespace Code.Shared
                 trail.GetPositions(points);
 
                 // The point farthest from the plane tells which side the flight left from.
-                float nearSide = 0f;
+                float departureSide = 0f;
                 for (int i = 0; i < points.Length; i++)
                 {
                     float side = portal.SideOfSource(points[i]);
-                    if (Mathf.Abs(side) > Mathf.Abs(nearSide)) nearSide = side;
+                    if (Mathf.Abs(side) > Mathf.Abs(departureSide)) departureSide = side;
                 }
 
-                bool exitAtEnd = false;
+                bool crossingInTrail = false;
                 for (int i = 0; i < points.Length; i++)
                 {
-                    if (portal.SideOfSource(points[i]) * nearSide < 0f)
+                    if (portal.SideOfSource(points[i]) * departureSide < 0f)
                     {
                         points[i] = crossWorldPoint;
                     }
@@ -54,11 +54,11 @@ namespace Code.Shared
                     if ((points[i] - crossWorldPoint).sqrMagnitude < 0.0001f)
                     {
                         // The crossing point is already part of the trail.
-                        exitAtEnd = true;
+                        crossingInTrail = true;
                     }
                 }
 
-                if (!exitAtEnd)
+                if (!crossingInTrail)
                 {
                     // Add the crossing point at the end of the trail nearer the plane.
                     bool exitAtStart = Mathf.Abs(portal.SideOfSource(points[0])) < Mathf.Abs(portal.SideOfSource(points[points.Length - 1]));
