@@ -142,7 +142,7 @@ namespace Code.Shared
             r.BindOnChange(this, ref _active, OnActiveSynced, BindOnChangeFlags.ExecuteOnSync);
         }
 
-        private void OnActiveSynced(bool active)
+        private void OnActiveSynced(bool wasActive)
         {
             ApplyBlocker();
         }
