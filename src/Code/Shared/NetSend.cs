@@ -8,7 +8,7 @@ namespace Code.Shared
         public static void Send<T>(NetDataWriter writer, NetPacketProcessor processor, NetPeer peer, T packet, DeliveryMethod delivery) where T : class, new()
         {
             writer.Reset();
-            writer.Put((byte)1);
+            writer.Put((byte)PacketType.Serialized);
             processor.Write(writer, packet);
             peer.Send(writer, delivery);
         }
@@ -16,7 +16,7 @@ namespace Code.Shared
         public static void SendSerializable<T>(NetDataWriter writer, NetPacketProcessor processor, NetPeer peer, ref T packet, DeliveryMethod delivery) where T : class, INetSerializable, new()
         {
             writer.Reset();
-            writer.Put((byte)1);
+            writer.Put((byte)PacketType.Serialized);
             processor.WriteNetSerializable(writer, ref packet);
             peer.Send(writer, delivery);
         }
