@@ -64,7 +64,7 @@ namespace Code.Shared
             // Tick-derived offset, not local wall time: every client passes through this
             // call at a different local time, but `EntityManager.Tick` is one clock.
             playback.Initialize(music, SoundEffectRegistry.Get(SoundEffect.RadioMusic).Addressables,
-                () => EntityManager.Tick * 0.05f);
+                () => EntityManager.Tick * NetworkGeneral.SecondsPerTick);
             PortalAudioGhosts.AttachTo(music, playback);
         }
 
