@@ -157,14 +157,14 @@ namespace Code.Shared
         /// one head, then six torso segments with four sockets each
         private static InventorySection[] ModularCentipedeSections()
         {
-            var sections = new InventorySection[31];
-            sections[0] = new InventorySection
+            var sections = new InventorySection[ModularCentipedeBody.SlotCount];
+            sections[ModularCentipedeBody.Head] = new InventorySection
             {
-                Start = 0, Count = 1, Role = SlotRole.Body,
+                Start = ModularCentipedeBody.Head, Count = 1, Role = SlotRole.Body,
                 AllowedCategories = ItemCategory.ClimberHead,
                 KeepFilled = true,
             };
-            for (int segment = 0; segment < 6; segment++)
+            for (int segment = 0; segment < ModularCentipedeBody.MaxTorsos; segment++)
             {
                 int torsoSlot = ModularCentipedeBody.TorsoSlot(segment);
                 sections[torsoSlot] = new InventorySection
@@ -173,7 +173,7 @@ namespace Code.Shared
                     AllowedCategories = ItemCategory.ClimberTorso,
                     KeepFilled = segment == 0,
                 };
-                for (int socket = 0; socket < 4; socket++)
+                for (int socket = 0; socket < ModularCentipedeBody.SocketsPerTorso; socket++)
                 {
                     int socketSlot = ModularCentipedeBody.SocketSlot(segment, socket);
                     sections[socketSlot] = new InventorySection
