@@ -99,46 +99,46 @@ namespace Code.Shared
                     {
                         new InventorySection
                         {
-                            Start = 0, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.Head, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberHead,
                             KeepFilled = true,
                         },
                         new InventorySection
                         {
-                            Start = 1, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.Torso, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberTorso,
                             KeepFilled = true,
                         },
                         new InventorySection
                         {
-                            Start = 2, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.LeftArm, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberLeftArm,
                         },
                         new InventorySection
                         {
-                            Start = 3, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.RightArm, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberRightArm,
                         },
                         new InventorySection
                         {
-                            Start = 4, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.LeftLeg, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberLeftLeg,
                         },
                         new InventorySection
                         {
-                            Start = 5, Count = 1, Role = SlotRole.Body,
+                            Start = ClimberBodySlots.RightLeg, Count = 1, Role = SlotRole.Body,
                             AllowedCategories = ItemCategory.ClimberRightLeg,
                         },
                         // hotbar
                         new InventorySection
                         {
-                            Start = 6, Count = 6, Role = SlotRole.Hotbar,
+                            Start = ClimberBodySlots.HotbarStart, Count = 6, Role = SlotRole.Hotbar,
                             AllowedCategories = ItemCategory.None,
                         },
                         // backpack
                         new InventorySection
                         {
-                            Start = 12, Count = 12, Role = SlotRole.Main,
+                            Start = ClimberBodySlots.MainStart, Count = 12, Role = SlotRole.Main,
                             AllowedCategories = ItemCategory.None,
                         },
                     },
