@@ -54,7 +54,7 @@ namespace Code.Shared
             
             foreach (BaseProjectileEntity projectile in _projectiles)
             {
-                byte ownerId = ((InternalEntity) projectile).OwnerId;
+                byte ownerId = projectile.OwnerId;
 
                 if (!_projectilesByOwner.TryGetValue(ownerId, out List<BaseProjectileEntity> projectiles))
                 {

@@ -73,7 +73,7 @@ namespace Code.Shared
             _joinMode = mode;
             ServerDirectory.Entry entry = ServerDirectory.Get(ServerId);
             if (string.IsNullOrEmpty(entry.Address)) return; // instance not deployed
-            _netManager.Connect(entry.Address, (int)entry.Port, NetworkGeneral.CurrentGameKey);
+            _netManager.Connect(entry.Address, entry.Port, NetworkGeneral.CurrentGameKey);
         }
 
         public void SetWanted(bool wanted)
