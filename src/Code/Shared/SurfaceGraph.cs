@@ -143,9 +143,8 @@ namespace Code.Shared
         {
             normal = Vector3.zero;
             float closest = float.MaxValue;
-            foreach (var dirRaw in ProbeDirections)
+            foreach (var dir in ProbeDirections)
             {
-                var dir = dirRaw;
                 if (!_scene.Raycast(center, dir, out var hit, SolidRadius, _layerMask,
                         QueryTriggerInteraction.Ignore))
                     continue;
