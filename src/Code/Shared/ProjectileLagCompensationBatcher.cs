@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LiteEntitySystem;
-using LiteEntitySystem.Internal;
 using UnityEngine;
 
 namespace Code.Shared
