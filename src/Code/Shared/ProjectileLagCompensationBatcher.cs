@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LiteEntitySystem;
-using LiteEntitySystem.Internal;
 using UnityEngine;
 
 namespace Code.Shared
@@ -54,7 +53,7 @@ namespace Code.Shared
             
             foreach (BaseProjectileEntity projectile in _projectiles)
             {
-                byte ownerId = ((InternalEntity) projectile).OwnerId;
+                byte ownerId = projectile.OwnerId;
 
                 if (!_projectilesByOwner.TryGetValue(ownerId, out List<BaseProjectileEntity> projectiles))
                 {
