@@ -147,7 +147,7 @@ namespace Game.Tests
             Assert.Null(state.aimAngles);
             Assert.Null(state.headAim);
             float played = (2f - 20f / 30f) / 2f;
-            Assert.Equal(Mathf.CeilToInt((played + 0.1f) / 0.05f), _animator.GetDashDurationTicks(true));
+            Assert.Equal(Mathf.CeilToInt((played + 0.1f) / NetworkGeneral.SecondsPerTick), _animator.GetDashDurationTicks(true));
             dash.dashElapsed = played + 0.05f;
             AssertPose(_animator.CalculateAnimation(dash), (s.groundDashClip, 0.5f, 2f), (s.idleClip, 0.5f, 1f));
 
@@ -160,7 +160,7 @@ namespace Game.Tests
             state = _animator.CalculateAnimation(airDash);
             AssertPose(state, (s.airDashForwardClip, 0.5f, 0.1f), (s.airDashRightClip, 0.5f, 0.1f));
             Assert.Equal(new Vector2(0f, 10f), state.aimAngles);
-            Assert.Equal(Mathf.CeilToInt(0.6f / 0.05f), _animator.GetDashDurationTicks(false));
+            Assert.Equal(Mathf.CeilToInt(0.6f / NetworkGeneral.SecondsPerTick), _animator.GetDashDurationTicks(false));
 
             // Noclip overrides every other state.
             airDash.isNoclip = true;

@@ -66,7 +66,7 @@ namespace Game.Tests
             // Three seconds (60 ticks) without a pawn, then a fresh Koth pawn with its kit.
             world.TickServer(55);
             Assert.Null(controller.ControlledEntity);
-            Assert.Equal(3f - (ushort)(world.Server.Tick - died) * 0.05f, controller.RespawnTimer, 3);
+            Assert.Equal(3f - (ushort)(world.Server.Tick - died) * NetworkGeneral.SecondsPerTick, controller.RespawnTimer, 3);
             world.TickServer(7);
             BasePlayablePawnLogic respawned = controller.ControlledEntity;
             Assert.NotNull(respawned);
@@ -150,7 +150,7 @@ namespace Game.Tests
             BasePawnController controller = world.RelayedController(out Queue<PlayerInputPacket> relay);
             BasePlayablePawnLogic pawn = PawnSpawner.Spawn(server, GameType.Koth);
             controller.ResumeControl(pawn);
-            float drag = Mathf.Pow(1f - BaseProjectileEntity.DefaultDragPerSecond, 0.05f);
+            float drag = Mathf.Pow(1f - BaseProjectileEntity.DefaultDragPerSecond, NetworkGeneral.SecondsPerTick);
 
             // The player's wand bolt: speed 50, drag, no gravity, a step of velocity * tick per tick.
             relay.Enqueue(new PlayerInputPacket { clickedKeys = GameKeys.Item2 });
@@ -161,7 +161,7 @@ namespace Game.Tests
             Vector3 at = bolt.Position, velocity = bolt.Velocity;
             Assert.Equal(50f, velocity.magnitude, 3);
             world.TickServer(1);
-            Assert.True(Vector3.Distance(at + velocity * 0.05f, bolt.Position) < 1e-3f);
+            Assert.True(Vector3.Distance(at + velocity * NetworkGeneral.SecondsPerTick, bolt.Position) < 1e-3f);
             Assert.True(Vector3.Distance(velocity * drag, bolt.Velocity) < 1e-3f);
 
             // A server-owned pellet arriving with 0.3 s of life falls with gravity and is gone after 6 ticks.
@@ -170,7 +170,7 @@ namespace Game.Tests
             world.TickServer(1);
             Assert.True(Vector3.Distance(new Vector3(0, 50, 0.5f), pellet.Position) < 1e-3f);
             Assert.Equal(10f * drag, pellet.Velocity.z, 3);
-            Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION_PER_TICK * 0.05f, pellet.Velocity.y, 3);
+            Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION_PER_TICK * NetworkGeneral.SecondsPerTick, pellet.Velocity.y, 3);
             world.TickServer(4);
             Assert.False(pellet.IsDestroyed);
             world.TickServer(2);
