@@ -1,5 +1,5 @@
 // Stand-in for what a world's scene and its server spawn: the entities the world prefab marks (a PortalEntity per PortalAnchor,
-// the props at the empty markers named after them) and the NPCs each NpcSpawnVolume asks for (no controllers: the files hold none).
+// the props at the empty markers named after them) and the NPCs each NpcSpawnVolume asks for (no controllers).
 using System;
 using System.Collections.Generic;
 using System.Linq;
