@@ -6,34 +6,34 @@ namespace Code.Shared
 {
 	public abstract class HumanoidPlayablePawnLogic : BasePlayablePawnLogic
 	{
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated | SyncFlags.Interpolated)]
+		[SyncVarFlags((SyncFlags)67)]
 		protected SyncVar<float> _cumulativeHorizontalMovement;
 
-		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
+		[SyncVarFlags((SyncFlags)8)]
 		protected SyncVar<float> _stamina;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<int> _dashTicksRemaining;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<bool> _dashIsGrounded;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<Vector3> _dashDirection; // horizontal, normalized - where the dash points and what it carries
 
-		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
+		[SyncVarFlags((SyncFlags)8)]
 		protected SyncVar<bool> _airDashSpent;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<bool> _isCrouching;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<bool> _isSliding;
 
-		[SyncVarFlags(SyncFlags.OnlyForOtherPlayers)]
+		[SyncVarFlags((SyncFlags)8)]
 		protected SyncVar<float> _slideTimer;
 
-		[SyncVarFlags(SyncFlags.AlwaysPredict | SyncFlags.LagCompensated)]
+		[SyncVarFlags((SyncFlags)66)]
 		protected SyncVar<bool> _isNoclip;
 
 		private float _lastFootstepPlayed;
@@ -108,8 +108,8 @@ namespace Code.Shared
 		{
 			base.RegisterRPC(ref r);
 			r.BindOnChange(this, ref _cumulativeHorizontalMovement, OnCumulativeMovementChanged,
-				BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
-			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, BindOnChangeFlags.ExecuteOnSync | BindOnChangeFlags.ExecuteOnPrediction);
+				(BindOnChangeFlags)3);
+			r.BindOnChange(this, ref _isNoclip, OnNoclipChanged, (BindOnChangeFlags)3);
 		}
 
 		protected override void OnConstructed()
