@@ -170,7 +170,7 @@ namespace Game.Tests
             world.TickServer(1);
             Assert.True(Vector3.Distance(new Vector3(0, 50, 0.5f), pellet.Position) < 1e-3f);
             Assert.Equal(10f * drag, pellet.Velocity.z, 3);
-            Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION_PER_TICK * NetworkGeneral.SecondsPerTick, pellet.Velocity.y, 3);
+            Assert.Equal(-GameGeneral.GRAVITY_ACCELERATION * NetworkGeneral.SecondsPerTick, pellet.Velocity.y, 3);
             world.TickServer(4);
             Assert.False(pellet.IsDestroyed);
             world.TickServer(2);

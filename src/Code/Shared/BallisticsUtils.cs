@@ -27,7 +27,7 @@ namespace Code.Shared
                 {
                     Speed = 200f,
                     DragPerSecond = 0.08f,
-                    GravityPerSecond = GameGeneral.GRAVITY_ACCELERATION_PER_TICK
+                    GravityPerSecond = GameGeneral.GRAVITY_ACCELERATION
                 },
                 _ => default
             };

@@ -39,7 +39,7 @@ namespace Code.Shared
 
         protected virtual bool IsGravityAffected => true;
 
-        protected virtual float GravityConstant => GameGeneral.GRAVITY_ACCELERATION_PER_TICK;
+        protected virtual float GravityConstant => GameGeneral.GRAVITY_ACCELERATION;
 
         protected virtual float InitialSpeed => 50f;
 

@@ -23,6 +23,6 @@ namespace Code.Shared
         public static readonly int ALL_INTERACTABLE_LAYERS =
             ~LayerMask.GetMask("CharacterController", "Ragdoll");
 
-        public static float GRAVITY_ACCELERATION_PER_TICK = 16f;
+        public static float GRAVITY_ACCELERATION = 16f;
     }
 }

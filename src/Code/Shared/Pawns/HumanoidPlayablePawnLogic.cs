@@ -205,7 +205,7 @@ namespace Code.Shared
 			if (!_isGrounded.Value)
 			{
 				_velocity.Value +=
-					Vector3.down * (GameGeneral.GRAVITY_ACCELERATION_PER_TICK * EntityManager.DeltaTimeF);
+					Vector3.down * (GameGeneral.GRAVITY_ACCELERATION * EntityManager.DeltaTimeF);
 			}
 			if (!ProcessDash(rotatedMovementVector, hit))
 			{
